@@ -1,0 +1,1 @@
+namespace TorraLia.UI.Controls { public enum BtnStyle { Primary, Secondary, Success, Danger, Warning, Info, Purple, Dark, Ghost, Soft, Outline } public struct ItemState { public bool Hover, Pressed, Selected, Checked; } }
