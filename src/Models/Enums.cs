@@ -19,4 +19,8 @@ namespace TorraLia.Models
     /// OnayBekliyor.
     /// </summary>
     public enum DeliveryStatus { OnayBekliyor = 0, Hazirlaniyor = 1, Hazir = 2, Yolda = 3, Teslim = 4, Iptal = 5 }
+    /// <summary>
+    /// Payments.Method holds the name as text; platform payments are stored as "Online".
+    /// </summary>
+    public enum PayMethod { Online }
 }

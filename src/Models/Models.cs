@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 
 namespace TorraLia.Models
@@ -192,5 +193,145 @@ namespace TorraLia.Models
         public int PollSeconds { get; set; } = 30;
         public DateTime? LastSync { get; set; }
         public string LastError { get; set; }
+    }
+
+    // ================================================================
+    // Kullanıcı / rol
+    // ================================================================
+
+    public class User
+    {
+        public int Id { get; set; }
+        public string FullName { get; set; }
+        public string Username { get; set; }
+        public string PasswordHash { get; set; }
+        public int RoleId { get; set; }
+        public string RoleName { get; set; }
+        public string Permissions { get; set; }
+        public bool IsActive { get; set; }
+        public string Color { get; set; }
+        public string Phone { get; set; }
+    }
+
+    public class Role
+    {
+        public int Id { get; set; }
+        public string Name { get; set; }
+        public string Permissions { get; set; }
+    }
+
+    // ================================================================
+    // Müşteri / katalog / salon
+    // ================================================================
+
+    public class Customer
+    {
+        public int Id { get; set; }
+        public string Name { get; set; }
+        public string Phone { get; set; }
+        public string Address { get; set; }
+        public string AddressNote { get; set; }
+        public string Note { get; set; }
+        /// <summary>Not columns: summed over the customer's orders for the list.</summary>
+        public int OrderCount { get; set; }
+        public decimal TotalSpent { get; set; }
+    }
+
+    public class Category
+    {
+        public int Id { get; set; }
+        public string Name { get; set; }
+        public string Color { get; set; }
+        public int SortOrder { get; set; }
+        public bool IsActive { get; set; } = true;
+    }
+
+    public class Area
+    {
+        public int Id { get; set; }
+        public string Name { get; set; }
+        public int SortOrder { get; set; }
+    }
+
+    public class DiningTable
+    {
+        public int Id { get; set; }
+        public int AreaId { get; set; }
+        public string AreaName { get; set; }
+        public string Name { get; set; }
+        public int Capacity { get; set; }
+        public int SortOrder { get; set; }
+        public bool IsActive { get; set; } = true;
+    }
+
+    // ================================================================
+    // Ödeme / stok / kasa
+    // ================================================================
+
+    public class Payment
+    {
+        public int Id { get; set; }
+        public int OrderId { get; set; }
+        public decimal Amount { get; set; }
+        public string Method { get; set; }
+        public string UserName { get; set; }
+        public DateTime CreatedAt { get; set; }
+    }
+
+    public class StockMovement
+    {
+        public string ProductName { get; set; }
+        public decimal Quantity { get; set; }         // + giriş, - çıkış
+        public string Type { get; set; }
+        public string Note { get; set; }
+        public string UserName { get; set; }
+        public DateTime CreatedAt { get; set; }
+    }
+
+    public class CashMovement
+    {
+        public string Type { get; set; }              // Açılış, Giriş, Çıkış
+        public decimal Amount { get; set; }
+        public string Description { get; set; }
+        public string UserName { get; set; }
+        public DateTime CreatedAt { get; set; }
+    }
+
+    public class AppNotification
+    {
+        public string Title { get; set; }
+        public string Message { get; set; }
+        public string Kind { get; set; }              // info, warning, success, online
+        public DateTime CreatedAt { get; set; }
+    }
+
+    // ================================================================
+    // Mutfak / müşteri ekranı
+    // ================================================================
+
+    /// <summary>Mutfak ekranında bir siparişin henüz bitmemiş kalemleri.</summary>
+    public class KitchenTicket
+    {
+        public Order Order { get; set; }
+        public List<OrderItem> Items { get; set; } = new List<OrderItem>();
+        public DateTime FirstSent { get; set; }
+    }
+
+    /// <summary>Müşteri ekranına giden adisyon özeti.</summary>
+    public class DisplayOrder
+    {
+        public string Title { get; set; }
+        public string Subtitle { get; set; }
+        public List<OrderItem> Items { get; set; }
+        public decimal Discount { get; set; }
+        public decimal Paid { get; set; }
+        public decimal Total { get; set; }
+
+        /// <summary>Cancelled lines are left out; the total is the lines less the discount.</summary>
+        public static DisplayOrder From(string title, string subtitle, IEnumerable<OrderItem> items, decimal discount, decimal paid)
+        {
+            var list = items.Where(i => i.Status != ItemStatus.Iptal).ToList();
+            return new DisplayOrder { Title = title, Subtitle = subtitle, Items = list, Discount = discount, Paid = paid, Total = list.Sum(i => i.LineTotal) - discount };
+        }
     }
 }
