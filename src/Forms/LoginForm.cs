@@ -11,8 +11,6 @@ using TorraLia.UI.Controls;
 
 namespace TorraLia.Forms
 {
-    public enum LoginResult { Success, Settings, Exit }
-
     public class LoginForm : Form
     {
         public LoginResult Result { get; private set; }

@@ -108,7 +108,7 @@ namespace TorraLia.Services.Integrations
                         cust.Id = CustomerService.Save(s, new Customer { Name = po.CustomerName, Phone = po.Phone, Address = po.Address, Note = cfg.Platform });
 
                     int oid = OrderService.CreateOrder(s, OrderType.Online, null, 0, cust, cfg.Platform, po.ExternalId, po.Note,
-                                                       po.PaymentType, po.IsPrepaid, cfg.AutoAccept ? DeliveryStatus.Accepted : DeliveryStatus.Pending);
+                                                       po.PaymentType, po.IsPrepaid, cfg.AutoAccept ? DeliveryStatus.Hazirlaniyor : DeliveryStatus.OnayBekliyor);
                     OrderService.InsertItems(s, oid, items);
 
                     if (po.IsPrepaid)
@@ -118,7 +118,7 @@ namespace TorraLia.Services.Integrations
                             new { oid, total, m = nameof(PayMethod.Online), note = cfg.Platform });
                     }
                     Sync.Notify(s, "Yeni Online Sipariş", cfg.Platform + ": " + po.CustomerName + " - " + items.Sum(i => i.Quantity * i.UnitPrice).ToString("N2") + " ₺",
-                                targetRoles: "Kasiyer,Müdür,Yönetici", kind: "online");
+                                targetRole: "Kasiyer,Müdür,Yönetici", kind: "online");
                     Db.Touch(s, "online", "delivery", "kitchen", "orders");
                     return oid;
                 });
