@@ -34,7 +34,6 @@ namespace TorraLia.Data
         public string CustomerScreen { get; set; } = "";
         public string AdsFolder { get; set; } = "";
         public int AdSeconds { get; set; } = 8;
-        [XmlIgnore]
         public string AdsFolderOrDefault => string.IsNullOrWhiteSpace(AdsFolder) ? Path.Combine(Folder, "Reklamlar") : AdsFolder;
 
         /// <summary>Sets Current from the file, or to a new default config when there is no file.</summary>
