@@ -322,16 +322,17 @@ namespace TorraLia.Models
     {
         public string Title { get; set; }
         public string Subtitle { get; set; }
-        public List<OrderItem> Items { get; set; }
+        public List<OrderItem> Lines { get; set; }
         public decimal Discount { get; set; }
         public decimal Paid { get; set; }
         public decimal Total { get; set; }
+        public decimal Remaining => Math.Max(0, Total - Paid);
 
         /// <summary>Cancelled lines are left out; the total is the lines less the discount.</summary>
         public static DisplayOrder From(string title, string subtitle, IEnumerable<OrderItem> items, decimal discount, decimal paid)
         {
             var list = items.Where(i => i.Status != ItemStatus.Iptal).ToList();
-            return new DisplayOrder { Title = title, Subtitle = subtitle, Items = list, Discount = discount, Paid = paid, Total = list.Sum(i => i.LineTotal) - discount };
+            return new DisplayOrder { Title = title, Subtitle = subtitle, Lines = list, Discount = discount, Paid = paid, Total = list.Sum(i => i.LineTotal) - discount };
         }
     }
 }
