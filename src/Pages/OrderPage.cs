@@ -680,7 +680,7 @@ namespace TorraLia.Pages
             Add("Mutfak Fişi", '\uED56', Theme.Primary, () => PrintService.PrintKitchen(oid, _saved.Where(i => i.Status != ItemStatus.Iptal), true));
             Add("Servis Edildi", '\uE8FB', Theme.Success, () => { OrderService.MarkServed(oid); Toast.Show("Hazır ürünler servis edildi", ToastKind.Success); }, masa);
             Add("Garson Değiştir", '\uE77B', Theme.Info, ChangeWaiter, masa);
-            Add("Sipariş Notu", '\uE70B', Theme.TextMuted, () => { var n = Dlg.Text("Sipariş notu", _order?.Note, multi: true); if (n != null) OrderService.SetNote(oid, n); });
+            Add("Sipariş Notu", '\uE70B', Theme.TextMuted, () => { var n = Dlg.Text("Sipariş notu", _order?.Note, multiline: true); if (n != null) OrderService.SetNote(oid, n); });
             Add("Siparişi İptal Et", '\uE74D', Theme.Danger, CancelWholeOrder);
             d.Content.Controls.Add(flow);
             d.AddButton("Kapat", BtnStyle.Secondary, '\0', null, DialogResult.Cancel, 120);

@@ -56,22 +56,22 @@ namespace TorraLia.Pages
 
             var bar = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 62, BackColor = Theme.Bg, WrapContents = false };
             _view = new TabStrip { Size = new Size(300, 50), Margin = new Padding(0, 4, 16, 0) };
-            _view.SetTabs(new[] { new TabStrip.Tab { Text = "Stok Durumu", Tag = 0 }, new TabStrip.Tab { Text = "Hareketler", Tag = 1 } }, leftAligned: true);
+            _view.SetTabs(new[] { new TabStrip.Tab { Text = "Stok Durumu", Tag = 0 }, new TabStrip.Tab { Text = "Hareketler", Tag = 1 } });
             // Movements are fetched only when their tab is shown, so the query does not run while
             // the stock view is active.
             _view.SelectedChanged += t => { _stockHost.Visible = (int)t.Tag == 0; _movesHost.Visible = (int)t.Tag == 1; if ((int)t.Tag == 1) LoadMoves(); };
             _search = Ui.Search("Ürün ara...", 220); _search.Margin = new Padding(0, 6, 16, 0);
             _search.OnValueChanged += (_, __) => Fill();
             bar.Controls.Add(_view); bar.Controls.Add(_search);
-            bar.Controls.Add(Btn("Stok Girişi", Icons.Plus, BtnStyle.Success, 150, () => MoveStock("Giriş", 1)));
+            bar.Controls.Add(Btn("Stok Girişi", Icons.Add, BtnStyle.Success, 150, () => MoveStock("Giriş", 1)));
             bar.Controls.Add(Btn("Çıkış / Fire", Icons.Minus, BtnStyle.Danger, 150, () => MoveStock("Fire", -1)));
             bar.Controls.Add(Btn("Sayım", '\uE8EF', BtnStyle.Info, 120, Count));
-            bar.Controls.Add(Btn("", Icons.Rotate, BtnStyle.Outline, 50, Reload));
+            bar.Controls.Add(Btn("", Icons.Sync, BtnStyle.Outline, 50, Reload));
 
             _filter = new TabStrip { Dock = DockStyle.Top, Height = 50 };
             _filter.SetTabs(new[] { new TabStrip.Tab { Text = "Tümü", Tag = 0 },
                 new TabStrip.Tab { Text = "Kritik Seviye", Tag = 1, Color = Theme.Warning },
-                new TabStrip.Tab { Text = "Tükenen", Tag = 2, Color = Theme.Danger } }, leftAligned: true);
+                new TabStrip.Tab { Text = "Tükenen", Tag = 2, Color = Theme.Danger } });
             _filter.SelectedChanged += _ => Fill();
 
             _stockHost = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Bg };
@@ -157,7 +157,7 @@ namespace TorraLia.Pages
         private void PaintCards(object sender, PaintEventArgs e)
         {
             var g = e.Graphics; Theme.HighQuality(g); g.Clear(Theme.Bg);
-            var items = new[] { ("Stoklu ürün", _items.Count.ToString(), Theme.Info, Icons.Inventory),
+            var items = new[] { ("Stoklu ürün", _items.Count.ToString(), Theme.Info, Icons.Box),
                 ("Kritik seviyede", _items.Count(p => p.StockQty > 0 && p.StockQty <= p.CriticalStock).ToString(), Theme.Warning, Icons.Warning),
                 ("Tükenen", _items.Count(p => p.StockQty <= 0).ToString(), Theme.Danger, Icons.Close),
                 ("Toplam stok değeri", Theme.Money(_items.Sum(p => Math.Max(0m, p.StockQty) * p.CostPrice)), Theme.Success, Icons.Money) };
@@ -184,7 +184,7 @@ namespace TorraLia.Pages
             var sel = (_grid.CurrentRow?.DataBoundItem as StockRow)?.P;
             if (sel != null && _stockHost.Visible) return sel;
             var items = _items;
-            var d = new DialogBase(title, 640, 700, Icons.Inventory);
+            var d = new DialogBase(title, 640, 700, Icons.Box);
             Product picked = null;
             var lv = new ItemView { Dock = DockStyle.Fill, GridMode = false, BackColor = Color.White, Gap = 4, Pad = new Padding(0, 4, 6, 4) };
             lv.RowHeight = _ => 50;
@@ -198,7 +198,7 @@ namespace TorraLia.Pages
             lv.ItemClick += o => { picked = (Product)o; d.Finish(DialogResult.OK); };
             lv.SetItems(items);
             d.Content.Controls.Add(lv);
-            d.AddButton("Vazgeç", BtnStyle.Secondary, res: DialogResult.Cancel, w: 120);
+            d.AddButton("Vazgeç", BtnStyle.Secondary, result: DialogResult.Cancel, width: 120);
             Dlg.Show(d);
             return picked;
         }
@@ -209,7 +209,7 @@ namespace TorraLia.Pages
             var prod = PickProduct(sign > 0 ? "Stok girişi • ürün seçin" : "Stok çıkışı • ürün seçin");
             if (prod == null) return;
             var qty = Dlg.Number($"{prod.Name} • {(sign > 0 ? "Giriş" : "Çıkış")} miktarı", null,
-                sub: $"Mevcut: {prod.StockQty:0.##} {prod.Unit}", suffix: " " + prod.Unit);
+                hint: $"Mevcut: {prod.StockQty:0.##} {prod.Unit}", suffix: " " + prod.Unit);
             // Zero, negative or cancelled input stops here. The direction comes only from sign,
             // which is applied on line 186.
             if (qty == null || qty <= 0) return;
@@ -242,7 +242,7 @@ namespace TorraLia.Pages
             if (prod == null) return;
             // The dialog is prefilled with the current stock, and zero is accepted as a valid
             // count. Only a cancel stops the count.
-            var qty = Dlg.Number($"{prod.Name} • Sayılan miktar", prod.StockQty, sub: $"Sistemde görünen: {prod.StockQty:0.##} {prod.Unit}", suffix: " " + prod.Unit);
+            var qty = Dlg.Number($"{prod.Name} • Sayılan miktar", prod.StockQty, hint: $"Sistemde görünen: {prod.StockQty:0.##} {prod.Unit}", suffix: " " + prod.Unit);
             if (qty == null) return;
             // The note records the old and new quantities, for example "Sayım: 12 → 9".
             StockService.Count(prod.Id, qty.Value, $"Sayım: {prod.StockQty:0.##} → {qty:0.##}");

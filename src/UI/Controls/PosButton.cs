@@ -11,7 +11,7 @@ namespace TorraLia.UI.Controls
         private bool _hover, _down;
         [System.ComponentModel.DefaultValue(10)]
         public int Radius { get; set; } = 10;
-        private BtnStyle _style = BtnStyle.Light;
+        private BtnStyle _style = BtnStyle.Secondary;
         private char _icon;
         private Color? _custom;
         public int IconSize { get; set; } = 20;
