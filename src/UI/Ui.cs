@@ -72,12 +72,14 @@ namespace TorraLia.UI
             g.ColumnHeadersDefaultCellStyle = new DataGridViewCellStyle
             {
                 BackColor = Theme.SurfaceAlt, ForeColor = Theme.TextMuted, Font = Theme.Semi(10f),
-                SelectionBackColor = Theme.SurfaceAlt, SelectionForeColor = Theme.TextMuted, Padding = new Padding(8, 0, 8, 0)
+                SelectionBackColor = Theme.SurfaceAlt, SelectionForeColor = Theme.TextMuted, Padding = new Padding(8, 0, 8, 0),
+                Alignment = DataGridViewContentAlignment.MiddleLeft
             };
             g.DefaultCellStyle = new DataGridViewCellStyle
             {
                 BackColor = Color.White, ForeColor = Theme.Text, Font = Theme.F(10.5f),
-                SelectionBackColor = Theme.PrimarySoft, SelectionForeColor = Theme.PrimaryDark, Padding = new Padding(8, 0, 8, 0)
+                SelectionBackColor = Theme.PrimarySoft, SelectionForeColor = Theme.PrimaryDark, Padding = new Padding(8, 0, 8, 0),
+                Alignment = DataGridViewContentAlignment.MiddleLeft
             };
             return g;
         }

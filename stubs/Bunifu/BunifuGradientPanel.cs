@@ -2,7 +2,6 @@
 using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
 using System.Windows.Forms;
 
 namespace Bunifu.Framework.UI
@@ -17,8 +16,8 @@ namespace Bunifu.Framework.UI
         public Color GradientTopRight { get => _tr; set { _tr = value; Invalidate(); } }
         public Color GradientBottomLeft { get => _bl; set { _bl = value; Invalidate(); } }
         public Color GradientBottomRight { get => _br; set { _br = value; Invalidate(); } }
-        /// <summary>Size of the colour grid that is stretched over the panel.</summary>
-        public int Quality { get => _quality; set { _quality = Math.Max(2, value); Invalidate(); } }
+        /// <summary>Smoothness of the blend: tens of stripes across the panel.</summary>
+        public int Quality { get => _quality; set { _quality = Math.Max(1, value); Invalidate(); } }
 
         public BunifuGradientPanel()
         {
@@ -29,24 +28,14 @@ namespace Bunifu.Framework.UI
         protected override void OnPaintBackground(PaintEventArgs e)
         {
             if (Width <= 0 || Height <= 0) return;
-            // Bilinear blend of the corners on a small grid, then drawn stretched and smoothed.
-            int q = _quality;
-            using (var bmp = new Bitmap(q, q, PixelFormat.Format32bppArgb))
+            // Bilinear blend of the corners: each vertical stripe runs from its top colour to its
+            // bottom colour; Quality 10 gives a hundred stripes across the panel.
+            int stripe = Math.Max(1, Width / (_quality * 10));
+            for (int x = 0; x < Width; x += stripe)
             {
-                for (int y = 0; y < q; y++)
-                    for (int x = 0; x < q; x++)
-                    {
-                        float u = x / (float)(q - 1), v = y / (float)(q - 1);
-                        bmp.SetPixel(x, y, Blend(Blend(_tl, _tr, u), Blend(_bl, _br, u), v));
-                    }
-                var g = e.Graphics;
-                g.InterpolationMode = InterpolationMode.HighQualityBilinear;
-                g.PixelOffsetMode = PixelOffsetMode.HighQuality;
-                using (var ia = new ImageAttributes())
-                {
-                    ia.SetWrapMode(WrapMode.TileFlipXY);
-                    g.DrawImage(bmp, new Rectangle(0, 0, Width, Height), 0, 0, q, q, GraphicsUnit.Pixel, ia);
-                }
+                float u = Width <= 1 ? 0 : Math.Min(1f, (x + stripe / 2f) / Width);
+                using (var b = new LinearGradientBrush(new Rectangle(x, -1, stripe, Height + 2), Blend(_tl, _tr, u), Blend(_bl, _br, u), 90f))
+                    e.Graphics.FillRectangle(b, x, 0, stripe, Height);
             }
         }
 

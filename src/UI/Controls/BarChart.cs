@@ -99,7 +99,7 @@ namespace TorraLia.UI.Controls
                 Theme.FillRound(g, Theme.SurfaceAlt, track, 7);
                 float w = (float)(d.Value / max) * track.Width;
                 if (w > 0) Theme.FillRound(g, BarColor, new RectangleF(track.X, track.Y, Math.Max(w, 6), track.Height), 7);
-                Theme.DrawText(g, Theme.Money(d.Value), Theme.Semi(9.5f), Theme.Text, new RectangleF(area.Right - valueW, y, valueW, rowH), StringAlignment.Far, StringAlignment.Center, true);
+                Theme.DrawText(g, Theme.Money(d.Value), Theme.Semi(9.5f), Theme.Text, new RectangleF(area.Right - valueW - 4, y, valueW, rowH), StringAlignment.Far, StringAlignment.Center, true);
             }
         }
     }
