@@ -235,7 +235,7 @@ namespace TorraLia.Pages
             // under the default customer name.
             if (name == null) return;
             var cust = new Customer { Name = string.IsNullOrWhiteSpace(name) ? "Gel-Al Müşteri" : name.Trim() };
-            Main.Push(OrderPage.NewDelivery(OrderType.GelAl, cust));
+            Main.Push(OrderPage.NewDelivery(OrderType.GelAl, cust, null, 0));
         }
 
         protected override void Dispose(bool disposing)
