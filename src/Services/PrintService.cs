@@ -43,12 +43,20 @@ namespace TorraLia.Services
         public Receipt Line() { _rows.Add(new Row { Kind = Kind.Line }); return this; }
         public Receipt Space() { _rows.Add(new Row { Kind = Kind.Space }); return this; }
 
+        /// <summary>En son yazdırılan ya da önizlenen fiş.</summary>
+        public static Receipt Last { get; private set; }
+
+        /// <summary>Fişin düz metni: her satır bir satır, çiftin iki yanı sekmeyle ayrılır.</summary>
+        public override string ToString() => string.Join("\n", _rows.Where(r => r.Kind == Kind.Text || r.Kind == Kind.Pair)
+            .Select(r => r.Kind == Kind.Pair ? r.Left + "\t" + r.Right : r.Left));
+
         /// <summary>
         /// Copies are clamped to 1..5; the page height is measured from the rows before printing,
         /// so all rows must be added before Print is called.
         /// </summary>
         public void Print(string printerName, bool preview, string title, int copies = 1)
         {
+            Last = this;
             var doc = new PrintDocument { DocumentName = title };
             if (!string.IsNullOrWhiteSpace(printerName)) doc.PrinterSettings.PrinterName = printerName;
             doc.PrinterSettings.Copies = (short)Math.Max(1, Math.Min(5, copies));
