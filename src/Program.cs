@@ -47,7 +47,7 @@ namespace TorraLia
         }
 
         /// <summary>Creates and updates the database, then loads the shared settings.</summary>
-        static bool Connect(AppConfig cfg)
+        internal static bool Connect(AppConfig cfg)
         {
             if (string.IsNullOrWhiteSpace(cfg.Server)) return false;
             try
