@@ -121,6 +121,8 @@ CREATE OR REPLACE FUNCTION tds_setup_1() RETURNS void LANGUAGE sql AS '';
         return d;
     });
 
+    public static void Forget(string database) => Spellings.TryRemove(database, out _);
+
     /// <summary>After CREATE TABLE/VIEW or ALTER TABLE: keeps how the statement spelled the relation and its columns.</summary>
     public static void Remember(NpgsqlConnection c, string database, List<Tok> s)
     {

@@ -299,7 +299,7 @@ sealed class Session
         if (s[0].Is("IF"))
         {
             TSql.SplitIf(s, out var cond, out var then, out var other);
-            var c = TSql.Translate(cond, rowCount, tx != null);
+            var c = TSql.Translate(cond, rowCount, tx != null, IsNull(prms));
             var res = Run(new PgStatement { Sql = "SELECT CASE WHEN " + c.Sql + " THEN 1 ELSE 0 END", Params = c.Params }, prms);
             var branch = (int)res.Rows[0][0] == 1 ? then : other;
             if (branch != null) Exec(branch, prms, w, rpc);
@@ -318,13 +318,21 @@ sealed class Session
             w.Done(done, More, 0, 0);
             return;
         }
+        if (s[0].Is("DROP") && s.Count >= 3 && s[1].Is("DATABASE"))
+        {
+            string db = Pg.Resolve(s[2].Text) ?? throw new SqlError(3701, "Cannot drop the database '" + s[2].Text + "', because it does not exist or you do not have permission.", 11);
+            using (var cmd = new NpgsqlCommand("DROP DATABASE \"" + db.Replace("\"", "\"\"") + "\" WITH (FORCE)", pg)) cmd.ExecuteNonQuery();
+            Pg.Forget(db);
+            w.Done(done, More, 0, 0);
+            return;
+        }
         if (s[0].Is("BACKUP") && s.Count >= 3 && s[1].Is("DATABASE"))
         {
             Backup(s, prms);
             w.Done(done, More, 0, 0);
             return;
         }
-        var st = TSql.Translate(s, rowCount, tx != null);
+        var st = TSql.Translate(s, rowCount, tx != null, IsNull(prms));
         if (st.Lock != null) Run(new PgStatement { Sql = st.Lock, Params = new() }, prms);
         var r = Run(st, prms);
         string verb = s[0].Text.ToUpperInvariant();
@@ -340,6 +348,8 @@ sealed class Session
         if ((s[0].Is("CREATE") && (s[1].Is("TABLE") || s[1].Is("VIEW"))) || (s[0].Is("ALTER") && s[1].Is("TABLE")))
             Pg.Remember(pg, pgDatabase, s);
     }
+
+    static Func<string, bool> IsNull(Dictionary<string, (object, NpgsqlDbType?)> prms) => n => prms != null && prms.TryGetValue(n, out var v) && v.Item1 == null;
 
     void Backup(List<Tok> s, Dictionary<string, (object, NpgsqlDbType?)> prms)
     {
@@ -425,6 +435,7 @@ sealed class Session
                 _ when clr == typeof(float) => (W.Real, 0, 0),
                 _ when clr == typeof(decimal) => Dec(type, vals),
                 _ when clr == typeof(DateTime) => type == "date" ? (W.Date, 0, 0) : (W.DateTime, 0, 0),
+                _ when clr == typeof(DateOnly) => (W.Date, 0, 0),
                 _ when clr == typeof(Guid) => (W.Guid, 0, 0),
                 _ when clr == typeof(byte[]) => (W.Binary, 0, 0),
                 _ => Str(type)
@@ -516,7 +527,7 @@ sealed class Session
                 }
                 case W.Date:
                 {
-                    int days = (((DateTime)v).Date - DateTime.MinValue).Days;
+                    int days = v is DateOnly o ? o.DayNumber : (((DateTime)v).Date - DateTime.MinValue).Days;
                     w.B(3); w.B((byte)days); w.B((byte)(days >> 8)); w.B((byte)(days >> 16));
                     break;
                 }

@@ -180,11 +180,12 @@ static class TSql
         other = e < 0 ? null : s.GetRange(e + 1, s.Count - e - 1);
     }
 
-    public static PgStatement Translate(List<Tok> s, int rowCount, bool inTx)
+    /// <summary>isNull tells the parameters whose value is NULL: they go in as NULL, which takes its type from where it stands.</summary>
+    public static PgStatement Translate(List<Tok> s, int rowCount, bool inTx, Func<string, bool> isNull)
     {
         s = UpdateFrom(s);
         s = Output(s);
-        var tr = new Tr(s, rowCount, inTx);
+        var tr = new Tr(s, rowCount, inTx, isNull);
         var st = new PgStatement { Sql = tr.Range(0, s.Count), Params = tr.Params };
         if (tr.LockTable != null)
         {
@@ -304,12 +305,14 @@ static class TSql
         readonly List<Tok> t;
         readonly int rowCount;
         readonly bool inTx;
+        readonly Func<string, bool> isNull;
         public readonly List<string> Params = new();
         public string LockTable, LockAlias;
         public bool HoldLock;
 
-        public Tr(List<Tok> t, int rowCount, bool inTx)
+        public Tr(List<Tok> t, int rowCount, bool inTx, Func<string, bool> isNull)
         {
+            this.isNull = isNull;
             this.t = t;
             this.rowCount = rowCount;
             this.inTx = inTx;
@@ -336,6 +339,7 @@ static class TSql
 
         string Param(string name)
         {
+            if (isNull(name)) return "NULL";
             int i = Params.FindIndex(p => p.Equals(name, StringComparison.OrdinalIgnoreCase));
             if (i < 0) { Params.Add(name); i = Params.Count - 1; }
             return "$" + (i + 1);
@@ -482,6 +486,10 @@ static class TSql
                     case "DB_ID" when call:
                         g = Args(i + 1);
                         Add("(SELECT CAST(CAST(oid AS bigint) AS int) FROM pg_database WHERE lower(datname) = lower(" + (g.Count == 0 ? "current_database()" : Range(g[0].a, g[0].b)) + "))");
+                        i = Close(t, i + 1);
+                        continue;
+                    case "DB_NAME" when call:
+                        Add("(CASE current_database() WHEN 'postgres' THEN 'master' ELSE current_database() END)");
                         i = Close(t, i + 1);
                         continue;
                     case "SELECT":
