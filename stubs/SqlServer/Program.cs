@@ -48,7 +48,7 @@ static class Pg
 
     public static NpgsqlConnection Open(string database)
     {
-        var b = new NpgsqlConnectionStringBuilder(Program.Postgres) { Database = database, Pooling = false, CommandTimeout = 0 };
+        var b = new NpgsqlConnectionStringBuilder(Program.Postgres) { Database = database, Pooling = false, CommandTimeout = 0, IncludeErrorDetail = true };
         // GETDATE() is this machine's local time, as the program compares it with DateTime.Now.
         if (Zone != null) b.Timezone = Zone;
         var c = new NpgsqlConnection(b.ConnectionString);
