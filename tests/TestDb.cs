@@ -28,6 +28,7 @@ namespace TorraLia.Tests
                     Database = "TorraLiaTest_" + DateTime.Now.ToString("yyyyMMdd_HHmmss_") + Guid.NewGuid().ToString("N").Substring(0, 6),
                     UserId = "sa",
                     Password = "TorraLia.2026",
+                    WindowsAuth = false,
                     TerminalName = "TEST"
                 };
                 Schema.EnsureDatabase(AppConfig.Current);
