@@ -45,6 +45,7 @@ static class Pg
     static readonly string Zone = TimeZoneInfo.Local.Id.Contains('/') || TimeZoneInfo.Local.Id == "UTC" ? TimeZoneInfo.Local.Id : null;
     static readonly ConcurrentDictionary<string, ConcurrentDictionary<string, string>> Spellings = new();
     static readonly object SetupLock = new();
+    static readonly ConcurrentDictionary<string, bool> Ready = new();
 
     public static NpgsqlConnection Open(string database)
     {
@@ -69,13 +70,17 @@ static class Pg
     /// <summary>Makes PostgreSQL take the T-SQL forms the translation leaves in place (once per database).</summary>
     public static void Setup(NpgsqlConnection c)
     {
+        if (Ready.ContainsKey(c.Database)) return;
         lock (SetupLock)
         {
             using (var check = new NpgsqlCommand("SELECT to_regprocedure('tds_setup_1()') IS NOT NULL", c))
-                if ((bool)check.ExecuteScalar()) return;
-            using var tx = c.BeginTransaction();
-            using (var cmd = new NpgsqlCommand(SetupSql, c, tx)) cmd.ExecuteNonQuery();
-            tx.Commit();
+                if (!(bool)check.ExecuteScalar())
+                {
+                    using var tx = c.BeginTransaction();
+                    using (var cmd = new NpgsqlCommand(SetupSql, c, tx)) cmd.ExecuteNonQuery();
+                    tx.Commit();
+                }
+            Ready[c.Database] = true;
         }
     }
 
@@ -121,7 +126,11 @@ CREATE OR REPLACE FUNCTION tds_setup_1() RETURNS void LANGUAGE sql AS '';
         return d;
     });
 
-    public static void Forget(string database) => Spellings.TryRemove(database, out _);
+    public static void Forget(string database)
+    {
+        Spellings.TryRemove(database, out _);
+        Ready.TryRemove(database, out _);
+    }
 
     /// <summary>After CREATE TABLE/VIEW or ALTER TABLE: keeps how the statement spelled the relation and its columns.</summary>
     public static void Remember(NpgsqlConnection c, string database, List<Tok> s)
