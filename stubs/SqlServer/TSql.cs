@@ -359,10 +359,12 @@ static class TSql
         public string Range(int a, int b)
         {
             var o = new StringBuilder();
+            string last = null;
             void Add(string s)
             {
-                if (o.Length > 0 && s != "." && s != "," && s != ")" && o[^1] != '.' && o[^1] != '(') o.Append(' ');
+                if (last != null && last != "." && s != "." && s != ",") o.Append(' ');
                 o.Append(s);
+                last = s;
             }
             for (int i = a; i < b; i++)
             {
