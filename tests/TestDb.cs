@@ -26,6 +26,7 @@ namespace TorraLia.Tests
                 {
                     Server = "127.0.0.1",
                     Database = "TorraLiaTest_" + DateTime.Now.ToString("yyyyMMdd_HHmmss_") + Guid.NewGuid().ToString("N").Substring(0, 6),
+                    WindowsAuth = false,
                     UserId = "sa",
                     Password = "TorraLia.2026",
                     TerminalName = "TEST"
