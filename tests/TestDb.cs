@@ -29,7 +29,6 @@ namespace TorraLia.Tests
                     WindowsAuth = false,
                     UserId = "sa",
                     Password = "TorraLia.2026",
-                    WindowsAuth = false,
                     TerminalName = "TEST"
                 };
                 Schema.EnsureDatabase(AppConfig.Current);
