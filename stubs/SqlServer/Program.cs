@@ -12,6 +12,7 @@ static class Program
     public static int Port = 1433;
     public static string Login = "sa", Password = "TorraLia.2026";
     public static string Postgres = "Host=127.0.0.1;Port=5432;Username=torralia_tds;Password=torralia_tds";
+    public static string BackupFolder = "/var/lib/torralia-sqlserver/backup";
 
     static void Main()
     {
@@ -27,6 +28,8 @@ static class Program
         Login = Setting("Login", Login);
         Password = Setting("Password", Password);
         Postgres = Setting("Postgres", Postgres);
+        BackupFolder = Setting("BackupFolder", BackupFolder);
+        Directory.CreateDirectory(BackupFolder);
 
         var listener = new TcpListener(IPAddress.Loopback, Port);
         listener.Start();

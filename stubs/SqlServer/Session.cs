@@ -358,6 +358,8 @@ sealed class Session
         var p = s[disk + 2];
         string file = p.Kind == K.Param ? prms != null && prms.TryGetValue(p.Text, out var v) ? v.Item1 as string : null : p.Text;
         if (file == null) throw new SqlError(137, "Must declare the scalar variable \"" + p.Text + "\".");
+        // a bare file name goes to the instance's default backup folder, as on SQL Server
+        file = Path.Combine(Program.BackupFolder, file);
         string db = Pg.Resolve(s[2].Text) ?? throw new SqlError(911, "Database '" + s[2].Text + "' does not exist. Make sure that the name is entered correctly.");
         var b = new NpgsqlConnectionStringBuilder(Program.Postgres);
         var psi = new ProcessStartInfo("pg_dump") { RedirectStandardError = true, UseShellExecute = false };

@@ -490,6 +490,21 @@ static class TSql
                         Add("(SELECT CAST(CAST(oid AS bigint) AS int) FROM pg_database WHERE lower(datname) = lower(" + (g.Count == 0 ? "current_database()" : Range(g[0].a, g[0].b)) + "))");
                         i = Close(t, i + 1);
                         continue;
+                    case "SERVERPROPERTY" when call:
+                    {
+                        g = Args(i + 1);
+                        string prop = t[g[0].a].Text.ToUpperInvariant();
+                        Add(prop switch
+                        {
+                            "INSTANCEDEFAULTBACKUPPATH" => Lit(Program.BackupFolder),
+                            "MACHINENAME" or "SERVERNAME" => Lit(Environment.MachineName),
+                            "PRODUCTVERSION" => "'15.0.2000.5'",
+                            "EDITION" => "'Express Edition (stand-in)'",
+                            _ => "NULL"
+                        });
+                        i = Close(t, i + 1);
+                        continue;
+                    }
                     case "DB_NAME" when call:
                         Add("(CASE current_database() WHEN 'postgres' THEN 'master' ELSE current_database() END)");
                         i = Close(t, i + 1);
