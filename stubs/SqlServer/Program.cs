@@ -12,6 +12,7 @@ static class Program
     public static int Port = 1433;
     public static string Login = "sa", Password = "TorraLia.2026";
     public static string Postgres = "Host=127.0.0.1;Port=5432;Username=torralia_tds;Password=torralia_tds";
+    public static string BackupFolder = "/var/lib/torralia-sqlserver/backup";
 
     static void Main()
     {
@@ -27,6 +28,8 @@ static class Program
         Login = Setting("Login", Login);
         Password = Setting("Password", Password);
         Postgres = Setting("Postgres", Postgres);
+        BackupFolder = Setting("BackupFolder", BackupFolder);
+        Directory.CreateDirectory(BackupFolder);
 
         var listener = new TcpListener(IPAddress.Loopback, Port);
         listener.Start();
@@ -45,10 +48,11 @@ static class Pg
     static readonly string Zone = TimeZoneInfo.Local.Id.Contains('/') || TimeZoneInfo.Local.Id == "UTC" ? TimeZoneInfo.Local.Id : null;
     static readonly ConcurrentDictionary<string, ConcurrentDictionary<string, string>> Spellings = new();
     static readonly object SetupLock = new();
+    static readonly ConcurrentDictionary<string, bool> Ready = new();
 
     public static NpgsqlConnection Open(string database)
     {
-        var b = new NpgsqlConnectionStringBuilder(Program.Postgres) { Database = database, Pooling = false, CommandTimeout = 0 };
+        var b = new NpgsqlConnectionStringBuilder(Program.Postgres) { Database = database, Pooling = false, CommandTimeout = 0, IncludeErrorDetail = true };
         // GETDATE() is this machine's local time, as the program compares it with DateTime.Now.
         if (Zone != null) b.Timezone = Zone;
         var c = new NpgsqlConnection(b.ConnectionString);
@@ -69,13 +73,17 @@ static class Pg
     /// <summary>Makes PostgreSQL take the T-SQL forms the translation leaves in place (once per database).</summary>
     public static void Setup(NpgsqlConnection c)
     {
+        if (Ready.ContainsKey(c.Database)) return;
         lock (SetupLock)
         {
             using (var check = new NpgsqlCommand("SELECT to_regprocedure('tds_setup_1()') IS NOT NULL", c))
-                if ((bool)check.ExecuteScalar()) return;
-            using var tx = c.BeginTransaction();
-            using (var cmd = new NpgsqlCommand(SetupSql, c, tx)) cmd.ExecuteNonQuery();
-            tx.Commit();
+                if (!(bool)check.ExecuteScalar())
+                {
+                    using var tx = c.BeginTransaction();
+                    using (var cmd = new NpgsqlCommand(SetupSql, c, tx)) cmd.ExecuteNonQuery();
+                    tx.Commit();
+                }
+            Ready[c.Database] = true;
         }
     }
 
@@ -120,6 +128,12 @@ CREATE OR REPLACE FUNCTION tds_setup_1() RETURNS void LANGUAGE sql AS '';
         while (r.Read()) d[r.GetString(0)] = r.GetString(1);
         return d;
     });
+
+    public static void Forget(string database)
+    {
+        Spellings.TryRemove(database, out _);
+        Ready.TryRemove(database, out _);
+    }
 
     /// <summary>After CREATE TABLE/VIEW or ALTER TABLE: keeps how the statement spelled the relation and its columns.</summary>
     public static void Remember(NpgsqlConnection c, string database, List<Tok> s)
