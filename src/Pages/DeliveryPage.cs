@@ -307,6 +307,48 @@ namespace TorraLia.Pages
         /// </summary>
         public decimal DeliveryFee { get { return Ui.ParseDecimal(_fee.Text); } }
 
+        public NewDeliveryDialog(OrderType type)
+            : base(type == OrderType.Paket ? "Yeni Paket Sipariş" : "Yeni Gel-Al Sipariş", 720, type == OrderType.Paket ? 700 : 500, type == OrderType.Paket ? '\uE804' : '\uE719')
+        {
+            bool paket = type == OrderType.Paket;
+            var fields = new FlowLayoutPanel { Dock = DockStyle.Fill, BackColor = Color.White, AutoScroll = true, Padding = new Padding(0, 4, 0, 0) };
+            _phone = Ui.Input("", false, 300);
+            var inner = Ui.Inner(_phone);
+            if (inner != null) inner.KeyDown += (s, e) => { if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; Ui.Guard(Lookup); } };
+            fields.Controls.Add(Ui.Field("Telefon", _phone, 300));
+            var find = Ui.Button("Müşteri Bul", '\uE721', BtnStyle.Soft, 170, 42, Lookup);
+            find.Margin = new Padding(0, 24, 16, 10);
+            fields.Controls.Add(find);
+            fields.SetFlowBreak(find, true);
+            _found = new Label { AutoSize = false, Size = new Size(640, 40), Font = Theme.F(10), ForeColor = Theme.TextMuted, Margin = new Padding(0, 0, 0, 8),
+                Text = "Telefon numarasını yazıp Enter'a basın; kayıtlı müşteri bilgileri otomatik gelir." };
+            fields.Controls.Add(_found);
+            _name = Ui.Input("", false, 320);
+            _name.UpperCase = true;
+            fields.Controls.Add(Ui.Field("Ad Soyad", _name, 320));
+            _address = new TextArea { Height = 80 };
+            _addrNote = new TextArea { Height = 60 };
+            var addr = Ui.Field("Adres", _address, 640);
+            var note = Ui.Field("Adres tarifi", _addrNote, 640);
+            // Gel-Al has no address; Continue leaves it untouched for that type.
+            addr.Visible = note.Visible = paket;
+            fields.Controls.Add(addr);
+            fields.Controls.Add(note);
+            _payment = new SelectBox();
+            _payment.SetItems(new[] { "Nakit", "Kredi Kartı", "Yemek Kartı" }.Select(x => (paket ? "Kapıda " : "") + x).ToList());
+            _payment.SelectedItem = _payment.Items[0];
+            fields.Controls.Add(Ui.Field("Ödeme", _payment, 300));
+            _fee = Ui.Input(paket ? Prefs.DeliveryFee.ToString("0.##") : "0", false, 180);
+            var fee = Ui.Field("Teslimat ücreti (₺)", _fee, 180);
+            fee.Visible = paket;
+            fields.Controls.Add(fee);
+            Body.Controls.Add(fields);
+
+            AddButton("Devam", BtnStyle.Primary, '\uE72A', () => Continue(type), DialogResult.None, 160);
+            AddButton("Vazgeç", BtnStyle.Secondary, '\0', null, DialogResult.Cancel, 120);
+            Shown += (s, e) => (inner ?? (Control)_phone).Focus();
+        }
+
         private void Lookup()
         {
             _existing = CustomerService.FindByPhone(_phone.Text);

@@ -58,7 +58,7 @@ namespace TorraLia.Pages
             {
                 // A tap moves an item one step. An item in the kitchen becomes prepared, and an
                 // item in any other status becomes served.
-                ItemStatus next = it.Status == ItemStatus.Mutfakta ? ItemStatus.Hazirlandi : ItemStatus.TamamlandiServis;
+                ItemStatus next = it.Status == ItemStatus.Mutfakta ? ItemStatus.Hazirlaniyor : ItemStatus.Hazir;
                 KitchenService.SetItemStatus(it.Id, next);
                 Reload();
             });
@@ -164,7 +164,7 @@ namespace TorraLia.Pages
                 Theme.FillRound(g, st.Hover ? Theme.PrimarySoft : Theme.SurfaceAlt, r, 10);
                 Theme.DrawText(g, ((double)it.Quantity).ToString("0.##") + " × " + it.ProductName, Theme.Semi(11f), Theme.Text,
                     new System.Drawing.Rectangle(r.X + 14, r.Y, r.Width - 200, r.Height), System.Drawing.StringAlignment.Near);
-                Theme.DrawText(g, "Sipariş " + it.OrderId + " • " + it.ReadyAt.ToString("HH:mm"), Theme.F(9.5f, false), Theme.TextMuted,
+                Theme.DrawText(g, "Sipariş " + it.OrderId + " • " + it.ReadyAt?.ToString("HH:mm"), Theme.F(9.5f, false), Theme.TextMuted,
                     new System.Drawing.Rectangle(r.Right - 190, r.Y, 176, r.Height), System.Drawing.StringAlignment.Far);
             };
             iv.ItemClick += o =>
@@ -173,7 +173,7 @@ namespace TorraLia.Pages
                 if (Dlg.Confirm(it.ProductName + " tekrar mutfak ekranına alınsın mı?", "Geri Çağır", "Geri Çağır", "Vazgeç", false))
                 { KitchenService.Recall(it.Id); d.Finish(DialogResult.OK); Reload(); }
             };
-            iv.SetItems(list, startFresh: true);
+            iv.SetItems(list, keepScroll: false);
             d.Content.Controls.Add(iv);
             d.AddButton("Kapat", BtnStyle.Secondary, '\0', null, DialogResult.Cancel, 120);
             Dlg.Show(d);

@@ -21,6 +21,72 @@ namespace TorraLia.Pages
 
         public OrderDetailDialog(int orderId) : this(OrderService.Get(orderId)) { }
 
+        public OrderDetailDialog(Order o)
+            : base("Sipariş #" + o.OrderNo + " • " + (o.OrderType == OrderType.Online ? o.Platform : OrderService.TypeText(o.OrderType)), 1000, 760,
+                   o.OrderType == OrderType.GelAl ? '\uE719' : o.OrderType == OrderType.Online ? '\uE909' : '\uE804', OrderCard.TypeColor(o))
+        {
+            _o = o;
+            _accent = OrderCard.TypeColor(o);
+            // Cancelled lines carry no amount and stay out of the list.
+            _items = OrderService.GetItems(o.Id).Where(i => i.Status != ItemStatus.Iptal).ToList();
+            bool open = o.Status == OrderStatus.Acik;
+            bool gel = o.OrderType == OrderType.GelAl;
+            // Online orders still awaiting approval are accepted or rejected on the online page.
+            bool flow = open && o.DeliveryStatus != DeliveryStatus.OnayBekliyor;
+
+            var steps = new PaintPanel { Dock = DockStyle.Top, Height = 104, BackColor = Color.White };
+            steps.Paint += PaintSteps;
+
+            var quick = new TableLayoutPanel { Dock = DockStyle.Top, Height = 78, RowCount = 1, BackColor = Color.White, Padding = new Padding(0, 6, 0, 0) };
+            var buttons = new[]
+            {
+                Quick("Siparişi Düzenle", '\uE70F', Theme.Primary, () => { Finish(DialogResult.OK); (Dlg.MainWindow as MainForm)?.Push(OrderPage.ForOrder(_o.Id)); },
+                    flow && Session.Can("paket_siparis")),
+                Quick("Kurye Ata", '\uE806', Theme.Teal, () => { DeliveryActions.AssignCourier(_o); Finish(DialogResult.OK); },
+                    flow && !gel && Session.Can("kurye_yonet")),
+                Quick("Haritada Göster", '\uE707', Theme.Info, () => DeliveryActions.OpenMap(_o.DeliveryAddress), !gel && !string.IsNullOrWhiteSpace(o.DeliveryAddress)),
+                Quick("Ödeme Al", '\uE825', Theme.Success, () => { if (!OrderPage.RequirePermission("odeme_al")) return; Dlg.Show(new PaymentDialog(_o.Id)); Finish(DialogResult.OK); },
+                    flow && o.Remaining > 0),
+                Quick("Adisyon Yazdır", '\uE749', Theme.Sidebar, () => { if (OrderPage.RequirePermission("adisyon_yazdir")) PrintService.PrintBill(_o.Id, false); }, true),
+                Quick("Siparişi İptal Et", '\uE74D', Theme.Danger, CancelOrder, open),
+            };
+            quick.ColumnCount = buttons.Length;
+            foreach (var b in buttons)
+            {
+                quick.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f / buttons.Length));
+                quick.Controls.Add(b);
+            }
+
+            var info = new PaintPanel { Dock = DockStyle.Left, Width = 360, BackColor = Color.White };
+            info.Paint += PaintInfo;
+
+            var right = new Panel { Dock = DockStyle.Fill, BackColor = Theme.SurfaceAlt, Padding = new Padding(10, 8, 10, 10) };
+            var list = new ItemView
+            {
+                Dock = DockStyle.Fill, GridMode = false, BackColor = Theme.SurfaceAlt, Gap = 6, Pad = new Padding(0, 4, 4, 4), SelectOnClick = false,
+                RowHeight = x => string.IsNullOrEmpty(((OrderItem)x).Note) ? 50 : 68, Painter = PaintItem, EmptyText = "Ürün yok"
+            };
+            list.SetItems(_items);
+            var totals = new PaintPanel { Dock = DockStyle.Bottom, Height = 136, BackColor = Theme.SurfaceAlt };
+            totals.Paint += PaintTotals;
+            var head = new Label { Dock = DockStyle.Top, Height = 30, Font = Theme.Semi(11), ForeColor = Theme.Text, BackColor = Theme.SurfaceAlt, Text = "Ürünler  (" + _items.Count + ")" };
+            right.Controls.Add(list);
+            right.Controls.Add(totals);
+            right.Controls.Add(head);
+
+            Body.Controls.Add(right);
+            Body.Controls.Add(new Panel { Dock = DockStyle.Left, Width = 16, BackColor = Color.White });
+            Body.Controls.Add(info);
+            Body.Controls.Add(new Panel { Dock = DockStyle.Top, Height = 12, BackColor = Color.White });
+            Body.Controls.Add(quick);
+            Body.Controls.Add(steps);
+
+            // Footer buttons run right to left: the next step of the delivery comes first.
+            if (flow && !gel && o.DeliveryStatus != DeliveryStatus.Yolda) Act("Yola Çıktı", BtnStyle.Warning, '\uE806', () => DeliveryActions.Dispatch(_o), 170);
+            if (flow) Act("Teslim Edildi", BtnStyle.Success, '\uE8FB', () => DeliveryActions.Deliver(_o), 180);
+            AddButton("Kapat", BtnStyle.Secondary, '\0', null, DialogResult.Cancel, 120);
+        }
+
         private void Act(string text, BtnStyle style, char icon, Action a, int w)
         {
             AddButton(text, style, icon, a, DialogResult.OK, w);
