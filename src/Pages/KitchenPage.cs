@@ -56,8 +56,8 @@ namespace TorraLia.Pages
             _board = new KitchenBoard { Dock = DockStyle.Fill };
             _board.ItemTapped += (t, it) => Ui.Guard(() =>
             {
-                // A tap moves an item one step. An item in the kitchen becomes prepared, and an
-                // item in any other status becomes served.
+                // A tap moves an item one step. An item in the kitchen goes into preparation, and an
+                // item in preparation becomes ready.
                 ItemStatus next = it.Status == ItemStatus.Mutfakta ? ItemStatus.Hazirlaniyor : ItemStatus.Hazir;
                 KitchenService.SetItemStatus(it.Id, next);
                 Reload();
