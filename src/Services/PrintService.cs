@@ -68,7 +68,13 @@ namespace TorraLia.Services
             // full page.
             int height = Math.Max(400, Measure(width - 16) + 60);
             doc.DefaultPageSettings.PaperSize = new PaperSize("Fis" + Prefs.PaperWidth, width, height);
-            doc.PrintPage += (s, e) => Render(e.Graphics, e.MarginBounds.Left, e.MarginBounds.Top, e.MarginBounds.Width);
+            doc.PrintPage += (s, e) =>
+            {
+                // Mono'nun yazıcı grafiği konumları sayfa birimiyle ölçekler, yazıyı ölçeklemez;
+                // yazıcıya nokta (pt) biriminde çizilir: 1/100 inç = 0,72 pt.
+                if (!doc.PrintController.IsPreview) { e.Graphics.PageUnit = GraphicsUnit.Point; Render(e.Graphics, e.MarginBounds.Left * .72f, e.MarginBounds.Top * .72f, e.MarginBounds.Width * .72f); }
+                else Render(e.Graphics, e.MarginBounds.Left, e.MarginBounds.Top, e.MarginBounds.Width);
+            };
             // Windows'un "yazdırılıyor" iletişim kutusu gösterilmez. Tüm
             // fiş/mutfak/Z yazdırmaları bu noktadan geçer.
             doc.PrintController = new StandardPrintController();
@@ -101,13 +107,13 @@ namespace TorraLia.Services
 
         private int Measure(int width)
         {
-            // A throwaway 1x1 bitmap gives a Graphics to measure text with, using display units to
-            // match the printer's hundredths of an inch.
+            // A throwaway 1x1 bitmap gives a Graphics to measure text with, in points as the
+            // printer draws, turned back into the printer's hundredths of an inch.
             using (var bmp = new Bitmap(1, 1))
             using (var g = Graphics.FromImage(bmp))
             {
-                g.PageUnit = GraphicsUnit.Display;
-                return (int)Render(g, 0, 0, width, measureOnly: true);
+                g.PageUnit = GraphicsUnit.Point;
+                return (int)(Render(g, 0, 0, width * .72f, measureOnly: true) / .72f);
             }
         }
 
