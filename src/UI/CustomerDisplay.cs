@@ -162,7 +162,7 @@ namespace TorraLia.UI
                 string phone = AppSettings.Get("RestaurantPhone", "");
                 Theme.DrawText(g, AppSettings.RestaurantName + (phone.Length > 0 ? "   •   " + phone : ""), Theme.Semi(band / 3f), Color.White, bandR, StringAlignment.Center);
                 if (_preview)
-                    Theme.DrawText(g, "Önizleme • kapatmak için tıklayın", Theme.F(11f), Color.White, new RectangleF(16, 8, 400, 30), StringAlignment.Near, StringAlignment.Center);
+                    Theme.DrawText(g, "Önizleme • kapatmak için tıklayın", Theme.F(11f), Color.White, new RectangleF(16, bandR.Y, 400, band), StringAlignment.Near, StringAlignment.Center);
             }
 
             void PaintSlide(Graphics g, RectangleF r)
