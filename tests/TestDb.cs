@@ -22,6 +22,8 @@ namespace TorraLia.Tests
             {
                 if (_ready) return;
                 StartServer();
+                // A login saves AppConfig; this keeps the tests off the real per-user settings file.
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "TorraLiaTests"));
                 AppConfig.Current = new AppConfig
                 {
                     Server = "127.0.0.1",
