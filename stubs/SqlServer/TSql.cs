@@ -447,35 +447,6 @@ static class TSql
                         Add("CAST(EXTRACT(" + pu + " FROM " + Range(g[1].a, g[1].b) + ")" + (pu == "dow" ? " + 1" : "") + " AS int)");
                         i = Close(t, i + 1);
                         continue;
-                    case "YEAR" or "MONTH" or "DAY" when call:
-                        Add("CAST(EXTRACT(" + u + " FROM " + Range(i + 2, Close(t, i + 1)) + ") AS int)");
-                        i = Close(t, i + 1);
-                        continue;
-                    case "DATEDIFF" when call:
-                    {
-                        g = Args(i + 1);
-                        string x = Range(g[1].a, g[1].b), y = Range(g[2].a, g[2].b);
-                        string dd = Unit(t[g[0].a].Text);
-                        Add(dd switch
-                        {
-                            "year" => $"CAST(EXTRACT(year FROM {y}) - EXTRACT(year FROM {x}) AS int)",
-                            "month" => $"CAST((EXTRACT(year FROM {y}) - EXTRACT(year FROM {x})) * 12 + EXTRACT(month FROM {y}) - EXTRACT(month FROM {x}) AS int)",
-                            "day" => $"(CAST({y} AS date) - CAST({x} AS date))",
-                            _ => $"CAST(FLOOR(EXTRACT(epoch FROM date_trunc('{dd}', CAST({y} AS timestamp)) - date_trunc('{dd}', CAST({x} AS timestamp))) / {(dd == "hour" ? 3600 : dd == "minute" ? 60 : 1)}) AS int)"
-                        });
-                        i = Close(t, i + 1);
-                        continue;
-                    }
-                    case "CONVERT" when call:
-                        g = Args(i + 1);
-                        Add("CAST(" + Range(g[1].a, g[1].b) + " AS " + Range(g[0].a, g[0].b) + ")");
-                        i = Close(t, i + 1);
-                        continue;
-                    case "IIF" when call:
-                        g = Args(i + 1);
-                        Add("(CASE WHEN " + Range(g[0].a, g[0].b) + " THEN " + Range(g[1].a, g[1].b) + " ELSE " + Range(g[2].a, g[2].b) + " END)");
-                        i = Close(t, i + 1);
-                        continue;
                     case "OBJECT_ID" when call:
                     {
                         g = Args(i + 1);
