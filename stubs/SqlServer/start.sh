@@ -18,7 +18,7 @@ for i in $(seq 1 300); do
     sleep 2
 done
 if ! listening 5432; then
-    pg_ctlcluster 15 main start || true
+    pg_ctlcluster 15 main start 9>&- || true
     for i in $(seq 1 60); do listening 5432 && break; sleep 1; done
 fi
 su postgres -c "psql -q -v ON_ERROR_STOP=1" <<SQL
