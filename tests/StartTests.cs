@@ -1,9 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
+using System.Windows.Forms;
 using TorraLia.Data;
+using TorraLia.Forms;
 using TorraLia.Models;
 using TorraLia.Services;
+using TorraLia.UI.Controls;
 using Xunit;
 
 namespace TorraLia.Tests
@@ -44,6 +48,25 @@ namespace TorraLia.Tests
             Session.Logout();
             Assert.False(Session.IsLoggedIn);
         }
+
+        /// <summary>A wrong PIN typed on the login pad leaves its message on screen until the next digit.</summary>
+        [Fact]
+        public void WrongPinMessageStaysUntilTheNextDigit()
+        {
+            TestDb.Use();
+            using (var f = new LoginForm())
+            {
+                f.Show();
+                var pad = All(f).OfType<NumPad>().First();
+                pad.Value = "9876";
+                Application.DoEvents();
+                var error = All(f).OfType<Label>().Single(l => l.Text == "PIN hatalı. Lütfen tekrar deneyin.");
+                pad.Value = "1";
+                Assert.Equal("", error.Text);
+            }
+        }
+
+        static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));
 
         [Fact]
         public void SyncReportsTopicsAndNotificationsFromAnotherTerminal()

@@ -200,6 +200,7 @@ namespace TorraLia.Forms
             // value has changed.
             if (_pad.Value.Length < 4) return;
             var pin = _pad.Value;
+            _pad.Value = "";
             try
             {
                 var u = Session.LoginWithPin(pin);
@@ -209,7 +210,6 @@ namespace TorraLia.Forms
             catch (Exception ex) { _error.Text = "Bağlantı hatası: " + ex.Message; }
             // Both a wrong PIN and a connection error clear the pad and trigger the shake and
             // sound.
-            _pad.Value = "";
             _shakeT = 0; _shake.Start();
             SystemSounds.Hand.Play();
         }
