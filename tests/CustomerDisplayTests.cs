@@ -37,5 +37,29 @@ namespace TorraLia.Tests
             }
             finally { cfg.CustomerDisplay = false; }
         }
+
+        /// <summary>While the payment or thank-you view is shown, an order pushed by the order page's reload leaves it
+        /// in place; Idle ends the payment view and the order shows again.</summary>
+        [Fact]
+        public void OrderDoesNotReplaceThePaymentOrThankYouView()
+        {
+            TestDb.Use();
+            var d = DisplayOrder.From("Masa 1", null, new[] { new OrderItem { ProductName = "Çay", Quantity = 2, UnitPrice = 25 } }, 0, 0);
+            try
+            {
+                CustomerDisplay.Start(true);
+                var mode = Shown().GetType().GetField("Mode");
+                CustomerDisplay.Payment(d, 20);
+                CustomerDisplay.Order(d);
+                Assert.Equal("Payment", mode.GetValue(Shown()).ToString());
+                CustomerDisplay.Idle();
+                CustomerDisplay.Order(d);
+                Assert.Equal("Order", mode.GetValue(Shown()).ToString());
+                CustomerDisplay.Thanks(30);
+                CustomerDisplay.Order(d);
+                Assert.Equal("Thanks", mode.GetValue(Shown()).ToString());
+            }
+            finally { CustomerDisplay.Start(false); }
+        }
     }
 }

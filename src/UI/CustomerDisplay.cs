@@ -43,7 +43,7 @@ namespace TorraLia.UI
 
         public static void Order(DisplayOrder d)
         {
-            if (_form == null) return;
+            if (_form == null || _form.Mode == Mode.Payment || _form.Mode == Mode.Thanks) return;
             _form.Set(d.Lines.Count == 0 ? Mode.Idle : Mode.Order, d, 0);
         }
 
