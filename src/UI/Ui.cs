@@ -66,7 +66,7 @@ namespace TorraLia.UI
                 AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill, CellBorderStyle = DataGridViewCellBorderStyle.SingleHorizontal,
                 EnableHeadersVisualStyles = false, ColumnHeadersBorderStyle = DataGridViewHeaderBorderStyle.None,
                 ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.DisableResizing, ColumnHeadersHeight = 44,
-                Font = Theme.F(10.5f)
+                ScrollBars = ScrollBars.Vertical, Font = Theme.F(10.5f)
             };
             g.RowTemplate.Height = 40;
             g.ColumnHeadersDefaultCellStyle = new DataGridViewCellStyle
