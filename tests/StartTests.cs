@@ -57,16 +57,14 @@ namespace TorraLia.Tests
             using (var f = new LoginForm())
             {
                 f.Show();
-                var pad = All(f).OfType<NumPad>().First();
+                var pad = OrderServiceTests.All(f).OfType<NumPad>().First();
                 pad.Value = "9876";
                 Application.DoEvents();
-                var error = All(f).OfType<Label>().Single(l => l.Text == "PIN hatalı. Lütfen tekrar deneyin.");
+                var error = OrderServiceTests.All(f).OfType<Label>().Single(l => l.Text == "PIN hatalı. Lütfen tekrar deneyin.");
                 pad.Value = "1";
                 Assert.Equal("", error.Text);
             }
         }
-
-        static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));
 
         [Fact]
         public void SyncReportsTopicsAndNotificationsFromAnotherTerminal()
