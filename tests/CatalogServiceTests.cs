@@ -1,7 +1,9 @@
 using System.Linq;
 using TorraLia.Data;
 using TorraLia.Models;
+using TorraLia.Pages;
 using TorraLia.Services;
+using TorraLia.UI.Controls;
 using Xunit;
 
 namespace TorraLia.Tests
@@ -29,6 +31,17 @@ namespace TorraLia.Tests
 
             // ProductsPage.BulkPrice: +10 % on the selected category, rounded to whole lira
             Db.Tx(s => s.Exec("UPDATE Products SET Price = ROUND(Price * @factor, 0) WHERE (@cat = 0 OR CategoryId = @cat)", new { factor = 1.1m, cat = c.Id }));
+            Assert.Equal(61, CatalogService.Products(false).Single(x => x.Id == p.Id).Price);
+
+            // through the page: a cut of 100 % is refused and leaves the prices
+            Session.LoginWithPassword("admin", "admin");
+            using (var page = new ProductsPage())
+            {
+                var said = OrderServiceTests.Modal(() => OrderServiceTests.Click(page, "Fiyat Güncelle"),
+                    f => { var pad = OrderServiceTests.All(f).OfType<NumPad>().Single(); pad.Value = "100"; pad.Press("OK"); },
+                    f => OrderServiceTests.Click(f, "%100 indir"));
+                Assert.Contains("%100'den küçük", said.Single());
+            }
             Assert.Equal(61, CatalogService.Products(false).Single(x => x.Id == p.Id).Price);
         }
 

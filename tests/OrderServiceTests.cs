@@ -48,7 +48,7 @@ namespace TorraLia.Tests
 
         /// <summary>Runs act; each dialog it opens goes to the next step, or with no step (null) left its message is
         /// recorded and it is closed. Returns the recorded messages.</summary>
-        static List<string> Modal(Action act, params Action<Form>[] steps)
+        internal static List<string> Modal(Action act, params Action<Form>[] steps)
         {
             var said = new List<string>(); var busy = new HashSet<Form>(); int next = 0;
             using (var timer = new Timer { Interval = 100 })
@@ -70,7 +70,7 @@ namespace TorraLia.Tests
 
         internal static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));
 
-        static void Click(Control root, string text) =>
+        internal static void Click(Control root, string text) =>
             typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)
                 .Invoke(All(root).OfType<PosButton>().First(b => b.Text == text), new object[] { EventArgs.Empty });
 
@@ -167,6 +167,9 @@ namespace TorraLia.Tests
 
             OrderService.ApplyDiscount(a, 5);
             OrderService.ApplyDiscount(b, 10);
+            // to the table it already stands on: nothing to merge
+            Assert.Equal(a, OrderService.TransferOrder(a, t[1]));
+            Assert.Equal((OrderStatus.Acik, 5m, a), (OrderService.Get(a).Status, OrderService.Get(a).Discount, OpenOrder(t[1])));
             Assert.Equal(b, OrderService.TransferOrder(a, t[2]));
             var src = OrderService.Get(a);
             Assert.Equal(OrderStatus.Birlesti, src.Status);
@@ -303,6 +306,28 @@ namespace TorraLia.Tests
             Assert.Equal("Bir masa seçin.", said.Single());
             Assert.Equal(DialogResult.OK, r);
             Assert.Equal(t[1], dlg.Picked.Single().Id);
+        }
+
+        [Fact]
+        public void PickerListAndTabsScrollByPartWheelStepsAndStayInRange()
+        {
+            var wheel = typeof(Control).GetMethod("OnMouseWheel", BindingFlags.Instance | BindingFlags.NonPublic);
+            int Scrolled(Control c) => (int)c.GetType().GetField("_scroll", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(c);
+            // a touchpad sends a third of a notch at a time
+            var view = new ItemView { Size = new System.Drawing.Size(400, 300) };
+            view.SetItems(Enumerable.Range(1, 40));
+            wheel.Invoke(view, new object[] { new MouseEventArgs(MouseButtons.None, 0, 0, 0, -40) });
+            Assert.True(Scrolled(view) > 0);
+            // tabs scrolled to their end come back into view when they shrink
+            using (var strip = new TabStrip { Size = new System.Drawing.Size(300, 50) })
+            {
+                Assert.NotEqual(IntPtr.Zero, strip.Handle);
+                strip.SetTabs(Enumerable.Range(1, 12).Select(i => new TabStrip.Tab { Text = "Salon " + i }));
+                wheel.Invoke(strip, new object[] { new MouseEventArgs(MouseButtons.None, 0, 0, 0, -2400) });
+                Assert.True(Scrolled(strip) > 0);
+                strip.SetTabs(new[] { new TabStrip.Tab { Text = "Bahçe" } });
+                Assert.Equal(0, Scrolled(strip));
+            }
         }
 
         [Fact]

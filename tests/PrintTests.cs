@@ -47,7 +47,7 @@ namespace TorraLia.Tests
             Assert.Contains("ADİSYON", lines);
             Assert.Equal(new[] { "2 x " + x + "\t" + N(100), "1 x " + y + "\t" + N(30), "1 x " + x + " (İKRAM)\t0,00" },
                 lines.Where(l => l.Contains(tag)));
-            foreach (var l in new[] { "Ara Toplam\t" + N(130), "İndirim\t-" + N(10), "KDV %10\t" + N(9.09m), "KDV %20\t" + N(5),
+            foreach (var l in new[] { "Ara Toplam\t" + N(130), "İndirim\t-" + N(10), "KDV %10\t" + N(8.39m), "KDV %20\t" + N(4.62m),
                 "TOPLAM\t" + N(120) + " ₺", "Nakit\t" + N(50), "KALAN\t" + N(70) + " ₺" })
                 Assert.Contains(l, lines);
         }

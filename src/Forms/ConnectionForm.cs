@@ -133,10 +133,11 @@ namespace TorraLia.Forms
                 return;
             }
             // Settings are saved only after a successful connection. A failed test leaves _cfg and
-            // the saved file unchanged.
+            // the saved file unchanged. They are built before the test, so they are the ones it
+            // tried.
+            var c = Build();
             var ok = await Test();
             if (!ok) return;
-            var c = Build();
             // The values are copied field by field into the shared _cfg instead of replacing it,
             // so anyone holding that instance sees the new values.
             _cfg.Server = c.Server; _cfg.Database = c.Database; _cfg.WindowsAuth = c.WindowsAuth;

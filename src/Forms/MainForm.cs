@@ -262,7 +262,7 @@ namespace TorraLia.Forms
                 : Session.Can("raporlar") ? "dashboard"
                 : Session.Can("masa_siparis") ? "tables"
                 : Session.Can("mutfak_ekrani") ? "kitchen"
-                : Session.Can("kurye_ekrani") ? "courier" : (_nav.FirstOrDefault(n => n.Shown)?.Key);
+                : Session.Can("kurye_ekrani") && !Session.Can("kurye_yonet") ? "courier" : (_nav.FirstOrDefault(n => n.Shown)?.Key);
             if (first != null) Navigate(first);
             // Kitchen-only users start with the sidebar collapsed, as does anyone whose
             // configuration asks for it. The _collapsed check prevents toggling an already narrow

@@ -115,6 +115,7 @@ namespace TorraLia.Pages
                 if (cfg.IsEnabled && string.IsNullOrEmpty(AppSettings.Get("IntegrationTerminal", "")))
                 {
                     AppSettings.Set("IntegrationTerminal", Data.AppConfig.Current.TerminalName);
+                    Data.Db.Touch(new[] { "settings" });
                     IntegrationHub.Start();
                 }
                 Toast.Show(cfg.Platform + " ayarları kaydedildi", ToastKind.Success);

@@ -16,7 +16,7 @@ namespace TorraLia.Pages
         private readonly TabStrip _filter;
         private readonly Panel _stats;
         private List<KitchenTicket> _tickets = new List<KitchenTicket>();
-        private HashSet<int> _known = new HashSet<int>();
+        private HashSet<int> _known;
         /// <summary>
         /// This only repaints, to advance ticket ages and the late counts. It never reloads data.
         /// New orders arrive through OnSync, activation or the refresh button.
@@ -106,7 +106,7 @@ namespace TorraLia.Pages
             _tickets = KitchenService.ActiveTickets();
             var ids = new HashSet<int>(_tickets.Select(t => t.Order.Id));
             // Yeni sipariş sesi
-            if (_known.Count > 0 && ids.Any(i => !_known.Contains(i)) && Prefs.KdsSound)
+            if (_known != null && ids.Any(i => !_known.Contains(i)) && Prefs.KdsSound)
             { try { System.Media.SystemSounds.Exclamation.Play(); } catch { } }
             // Replace rather than merge, so an order that drops off and later returns counts as
             // new again and plays the sound.

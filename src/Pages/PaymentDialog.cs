@@ -485,7 +485,7 @@ namespace TorraLia.Pages
                 Theme.FillRound(g, Theme.Success, badge, 8);
                 // The badge shows the selected quantity, while the right-hand amount always shows
                 // the value of the whole unpaid quantity.
-                Theme.DrawText(g, sel.ToString("0.#"), Theme.Semi(10f), Color.White, badge, StringAlignment.Center, StringAlignment.Center, true);
+                Theme.DrawText(g, sel.ToString("0.##"), Theme.Semi(10f), Color.White, badge, StringAlignment.Center, StringAlignment.Center, true);
             }
             Theme.DrawText(g, Theme.Money(Unpaid(i) * i.UnitPrice), Theme.Semi(10.5f), Theme.Text,
                 new RectangleF(r.Right - 90, r.Y, 80, r.Height), StringAlignment.Far, StringAlignment.Center, true);

@@ -232,10 +232,9 @@ namespace TorraLia.Pages
                 if (!EditDialog.Require((name, "Ürün adı"))) return false;
                 if (cat.SelectedItem == null) { Dlg.Warn("Kategori seçin."); return false; }
                 string bc = barcode.Text.Trim();
-                // Barcodes are checked for uniqueness only against the loaded _products list. When
-                // passive items are hidden, that list leaves them out, so a passive product's
-                // barcode is not caught here.
-                if (bc.Length > 0 && _products.Any(x => x.Id != p.Id && x.Barcode == bc))
+                // Barcodes are checked for uniqueness against every product, passive ones included,
+                // even when the list hides them.
+                if (bc.Length > 0 && CatalogService.Products(false).Any(x => x.Id != p.Id && x.Barcode == bc))
                 { Dlg.Warn("Bu barkod başka bir üründe kayıtlı."); return false; }
                 p.Name = name.Text.Trim();
                 p.CategoryId = ((Category)cat.SelectedItem).Id;
@@ -289,10 +288,9 @@ namespace TorraLia.Pages
             // sign, and any other result from the dialog ends the method.
             int dir = Dlg.Choice("Yön", new[] { "%" + val.Value.ToString("0.##") + " zam yap", "%" + val.Value.ToString("0.##") + " indir" }, null, '\uE94C');
             if (dir < 0) return;
+            if (dir == 1 && val.Value >= 100m) { Dlg.Warn("İndirim oranı %100'den küçük olmalıdır."); return; }
 
-            // Markup is val percent: 15 gives a factor of 1.15, and a 15 percent cut gives 0.85. A
-            // cut of 100 or more gives a factor of zero or below, so every price in scope becomes
-            // zero or negative.
+            // Markup is val percent: 15 gives a factor of 1.15, and a 15 percent cut gives 0.85.
             decimal factor = dir == 0 ? (1 + val.Value / 100m) : (1 - val.Value / 100m);
             Db.Tx(s =>
             {

@@ -657,7 +657,13 @@ namespace TorraLia.Pages
                         ? (open2 ? "Ayarlar kaydedildi, ekran açıldı" : "Ayarlar kaydedildi; ikinci ekran bulunamadı")
                         : "Müşteri ekranı kapatıldı", ToastKind.Success);
                 }),
-                Ui.Button("Önizleme", '\uE7F8', BtnStyle.Outline, 160, 52, () => { Save(); CustomerDisplay.Start(true); }));
+                Ui.Button("Önizleme", '\uE7F8', BtnStyle.Outline, 160, 52, () =>
+                {
+                    // The preview reads the edits from cfg, which then gets its saved values back.
+                    var keep = cfg.Clone();
+                    Save(); CustomerDisplay.Start(true);
+                    cfg.CustomerDisplay = keep.CustomerDisplay; cfg.CustomerScreen = keep.CustomerScreen; cfg.AdsFolder = keep.AdsFolder; cfg.AdSeconds = keep.AdSeconds;
+                }));
             return page;
         }
 

@@ -68,11 +68,13 @@ namespace TorraLia.Pages
                 u.FullName = name.Text.Trim(); u.Username = uname.Text.Trim(); u.RoleId = ((Role)role.SelectedItem).Id; u.Phone = phone.Text.Trim(); u.Color = color.Value; u.IsActive = active.Value;
                 string e = UserService.SaveUser(u, pw.Text, p);
                 // The fields of u have already been assigned at this point. If the save is
-                // refused, the dialog stays open and the object keeps the edited values.
+                // refused, the dialog stays open and the object keeps the edited values until the
+                // grid is reloaded below.
                 if (e != null) { Dlg.Warn(e, "Uyarı"); return false; }
                 return true;
             });
-            if (Dlg.Show(d) == DialogResult.OK) { Toast.Show("Kullanıcı kaydedildi", ToastKind.Success); Reload(); }
+            if (Dlg.Show(d) == DialogResult.OK) Toast.Show("Kullanıcı kaydedildi", ToastKind.Success);
+            Reload();
         }
     }
 }

@@ -283,7 +283,7 @@ ORDER BY a.SortOrder, a.Id, t.SortOrder, t.Id", null);
             {
                 int? target = OpenOrderIdForTable(s, targetTableId);
                 int outId;
-                if (target == null)
+                if (target == null || target == orderId)
                 {
                     s.Exec("UPDATE Orders SET TableId=@targetTableId WHERE Id=@orderId", new { targetTableId, orderId });
                     outId = orderId;

@@ -231,9 +231,11 @@ namespace TorraLia.Services
             r.Pair("Ara Toplam", gross.ToString("N2"), 9);
             if (order.Discount > 0) r.Pair("İndirim", "-" + order.Discount.ToString("N2"), 9);
             // Prices are treated as VAT-inclusive: the tax is total minus total/(1+rate). For
-            // 110.00 at 10% this gives 110 − 100 = 10.00. Complimentary items are excluded.
+            // 110.00 at 10% this gives 110 − 100 = 10.00. Complimentary items are excluded, and a
+            // discount lowers each rate's total by the same share as the order total.
+            decimal share = gross > 0 ? order.Total / gross : 1;
             var vat = items.Where(i => !i.IsComplimentary).GroupBy(i => i.VatRate)
-                .Select(g => new { Rate = g.Key, Amount = g.Sum(i => i.LineTotal) - g.Sum(i => i.LineTotal) / (1 + g.Key / 100m) });
+                .Select(g => new { Rate = g.Key, Amount = (g.Sum(i => i.LineTotal) - g.Sum(i => i.LineTotal) / (1 + g.Key / 100m)) * share });
             if (Prefs.ReceiptShowVat)
                 foreach (var v in vat.Where(v => v.Amount > 0)) r.Pair("KDV %" + v.Rate.ToString("0"), v.Amount.ToString("N2"), 8);
             r.Pair("TOPLAM", order.Total.ToString("N2") + " ₺", 13, true);
@@ -300,13 +302,13 @@ namespace TorraLia.Services
             r.Print(KitchenPrinter, preview, "Mutfak " + order.OrderNo, preview ? 1 : Prefs.KitchenCopies);
         }
 
-        /// <summary>Otomatik mutfak fişi açık ve mutfak yazıcısı seçiliyse mutfak fişi basar.
+        /// <summary>Otomatik mutfak fişi açık ve mutfak yazıcısı seçili ve kuruluysa mutfak fişi basar.
         /// Yazıcı hatası gönderimi engellemez.</summary>
         public static void AutoKitchen(int orderId, IEnumerable<OrderItem> items)
         {
             // Any exception, including a missing order or printer error, is swallowed so the order
             // send is not blocked by printing.
-            try { if (AppSettings.GetBool("AutoPrintKitchen") && !string.IsNullOrWhiteSpace(KitchenPrinter)) PrintKitchen(orderId, items, false); }
+            try { if (AppSettings.GetBool("AutoPrintKitchen") && !string.IsNullOrWhiteSpace(KitchenPrinter) && new PrinterSettings { PrinterName = KitchenPrinter }.IsValid) PrintKitchen(orderId, items, false); }
             catch { }   // yazıcı hatası göndermeyi bloke etmesin
         }
 

@@ -29,12 +29,14 @@ namespace TorraLia.Services
             // Fails at once off the UI thread, because every event is posted through this context.
             _ui = SynchronizationContext.Current ?? throw new InvalidOperationException("Sync.Start UI iş parçacığından çağrılmalıdır.");
             Versions.Clear();
+            _lastNotificationId = -1;
             try
             {
                 foreach (DataRow r in Db.Table("SELECT Topic, Version FROM SyncVersion", null).Rows)
                     Versions[(string)r["Topic"]] = (long)r["Version"];
                 // Starts from the newest notification so older ones are not replayed at startup; a
-                // load failure leaves the baseline empty.
+                // load failure leaves it at -1, and the first tick that reaches the database takes
+                // the baseline instead.
                 _lastNotificationId = Db.Scalar<int>("SELECT ISNULL(MAX(Id),0) FROM Notifications", null);
             }
             catch { }
@@ -67,6 +69,7 @@ namespace TorraLia.Services
                 var notes = new List<AppNotification>();
                 using (var s = Db.Open())
                 {
+                    bool baseline = _lastNotificationId < 0;
                     foreach (DataRow r in s.Table("SELECT Topic, Version FROM SyncVersion", null).Rows)
                     {
                         string topic = (string)r["Topic"];
@@ -74,8 +77,9 @@ namespace TorraLia.Services
                         // A topic unseen before counts as changed.
                         if (Versions.TryGetValue(topic, out var old) && old == version) continue;
                         Versions[topic] = version;
-                        changed.Add(topic);
+                        if (!baseline) changed.Add(topic);
                     }
+                    if (baseline) _lastNotificationId = s.Scalar<int>("SELECT ISNULL(MAX(Id),0) FROM Notifications", null);
                     var me = Session.User;
                     if (me != null)
                     {

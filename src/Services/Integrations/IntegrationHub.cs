@@ -156,13 +156,15 @@ namespace TorraLia.Services.Integrations
         public static void Accept(int orderId)
         {
             var o = OrderService.Get(orderId);
-            Db.Tx(s =>
+            bool accepted = Db.Tx(s =>
             {
-                s.Exec("UPDATE Orders SET DeliveryStatus=1 WHERE Id=@orderId AND DeliveryStatus=0", new { orderId });
+                if (s.Exec("UPDATE Orders SET DeliveryStatus=1 WHERE Id=@orderId AND DeliveryStatus=0", new { orderId }) == 0) return false;
                 s.Exec("UPDATE OrderItems SET SentAt=GETDATE() WHERE OrderId=@orderId", new { orderId });
                 Audit.Log(s, "Online Onay", o.Platform + " " + o.PlatformOrderId);
                 Db.Touch(s, "online", "kitchen", "delivery");
+                return true;
             });
+            if (!accepted) return;
             RunAdapter(o, a => a.Accept(o.PlatformOrderId));
             PrintService.AutoKitchen(orderId, OrderService.GetItems(orderId));
         }

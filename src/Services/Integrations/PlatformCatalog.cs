@@ -187,7 +187,9 @@ namespace TorraLia.Services.Integrations
     {
         private readonly IntegrationConfig _cfg;
         public SimulatedAdapter(IntegrationConfig cfg) { _cfg = cfg; }
-        private static readonly Random Rnd = new Random();
+        // One generator per thread: the screen's test order and the polling timer use it at once.
+        [ThreadStatic] private static Random _rnd;
+        private static Random Rnd => _rnd ?? (_rnd = new Random(Guid.NewGuid().GetHashCode()));
         private static readonly string[] Names = { "Elif Yılmaz", "Burak Şahin", "Selin Aydın", "Emre Koç", "Deniz Öztürk", "Kerem Çelik", "Ece Yıldırım", "Oğuz Kaplan" };
         private static readonly string[] Streets = { "Bağdat Cad. No:", "Moda Sok. No:", "Cumhuriyet Mah. 12. Sok. No:", "Barbaros Bulv. No:", "İnönü Cad. No:", "Fenerbahçe Mah. Lale Sok. No:" };
         private static readonly string[] Notes = { "", "", "Zile basmayın, arayın lütfen.", "Kapıya bırakın.", "Bol sos olsun.", "Soğan olmasın.", "Çatal bıçak istemiyorum." };

@@ -82,6 +82,7 @@ namespace TorraLia.UI.Controls
                     x += tw + 8;
                 }
             }
+            _scroll = Math.Min(_scroll, MaxScroll);
         }
         /// <summary>
         /// Scroll range is the right edge of the last tab, less the control width, plus a 4 px

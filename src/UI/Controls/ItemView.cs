@@ -241,9 +241,8 @@ public class ItemView : Control
     protected override void OnMouseWheel(MouseEventArgs e)
     {
         base.OnMouseWheel(e);
-        // Each 120-unit wheel notch scrolls 80 px; integer division drops partial notches from
-        // high-resolution wheels.
-        ScrollTo(_scroll - e.Delta / 120 * 80);
+        // Each 120-unit wheel notch scrolls 80 px; smaller deltas scroll their share of it.
+        ScrollTo(_scroll - e.Delta * 80 / 120);
     }
 
     protected override void OnPaint(PaintEventArgs e)

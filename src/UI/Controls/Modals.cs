@@ -44,7 +44,7 @@ namespace TorraLia.UI.Controls
             {
                 // Clipping to the rounded shape makes the 4 px accent strip follow the top
                 // corners.
-                g.SetClip(Theme.Round(r, Radius));
+                using (var path = Theme.Round(r, Radius)) g.SetClip(path);
                 using (var b = new SolidBrush(AccentTop.Value)) g.FillRectangle(b, r.X, r.Y, r.Width, 4);
                 g.ResetClip();
             }
@@ -144,18 +144,19 @@ namespace TorraLia.UI.Controls
                 case "⌫": if (_value.Length > 0) Value = _value.Substring(0, _value.Length - 1); break;
                 case "C": Value = ""; break;
                 case "OK": OkPressed?.Invoke(); break;
-                case ",": if (!AllowDecimal || _value.Contains(",")) break;
+                case ",": if (!AllowDecimal || _value.Contains(",") || _value.Length >= MaxLength) break;
                           // Only one comma is allowed, and a leading comma becomes "0,".
                           Value = (_value.Length == 0 ? "0" : _value) + ","; break;
                 default:
                     // MaxLength counts every character, including the comma; "00" needs two free
                     // places.
                     if (_value.Length + k.Length > MaxLength) break;
-                    // At most two digits after the comma: "3,45" refuses any further digit.
-                    if (_value.Contains(",") && _value.Length - _value.IndexOf(',') > 2) break;
+                    // At most two digits after the comma: "3,45" refuses any further digit, "3,4"
+                    // refuses "00".
+                    if (_value.Contains(",") && _value.Length - _value.IndexOf(',') - 1 + k.Length > 2) break;
                     // A lone "0" is replaced instead of extended, so "0" then "7" gives "7", not
-                    // "07".
-                    Value = _value == "0" ? k.TrimStart('0') : _value + k;
+                    // "07"; "0" or "00" leaves it "0".
+                    Value = _value == "0" ? (k.TrimStart('0') == "" ? "0" : k.TrimStart('0')) : _value + k;
                     break;
             }
         }

@@ -249,8 +249,9 @@ public class NavMenu : Control
     {
         base.OnMouseWheel(e);
         if (MaxScroll == 0) return;
-        // One wheel notch scrolls exactly one item pitch (height plus gap).
-        _scroll = Math.Max(0, Math.Min(MaxScroll, _scroll - e.Delta / 120 * (ItemHeight + Gap)));
+        // One wheel notch scrolls exactly one item pitch (height plus gap), smaller deltas their
+        // share of it.
+        _scroll = Math.Max(0, Math.Min(MaxScroll, _scroll - e.Delta * (ItemHeight + Gap) / 120));
         Invalidate();
     }
 
