@@ -15,7 +15,7 @@ namespace TorraLia.Forms
         private readonly Toggle _winAuth;
         private readonly Label _result;
 
-        public ConnectionForm(AppConfig cfg) : base("Veritabanı Bağlantısı", 760, 700, '\uE909')
+        public ConnectionForm(AppConfig cfg) : base("Veritabanı Bağlantısı", 760, 700, Icons.Globe)
         {
             _cfg = cfg;
             StartPosition = FormStartPosition.CenterScreen;
@@ -72,10 +72,10 @@ namespace TorraLia.Forms
             Body.Controls.Add(flow);
             Body.Controls.Add(info);
 
-            AddButton("Kaydet ve Devam", BtnStyle.Primary, '\uE73E', Save);
+            AddButton("Kaydet ve Devam", BtnStyle.Primary, Icons.Check, Save);
             // DialogResult.None keeps the dialog open after a test, so the result label stays
             // visible.
-            AddButton("Bağlantıyı Test Et", BtnStyle.Secondary, '\uE895', async () => { await Test(); }, DialogResult.None);
+            AddButton("Bağlantıyı Test Et", BtnStyle.Secondary, Icons.Sync, async () => { await Test(); }, DialogResult.None);
             AddButton("Kapat", BtnStyle.Ghost, '\0', null, DialogResult.Cancel, 110);
         }
 

@@ -91,9 +91,9 @@ namespace TorraLia.Forms
             _user.Location = new Point(0, 32);
             var lblP = new Label { Text = "Şifre", ForeColor = Theme.SidebarText, Font = Theme.Semi(9.5f), Location = new Point(0, 100), AutoSize = true };
             _pass.Location = new Point(0, 126);
-            var btnGo = new PosButton { Text = "Giriş Yap", Icon = '\uE785', Style = BtnStyle.Primary, Location = new Point(0, 204), Size = new Size(400, 58), Font = Theme.Semi(12.5f) };
+            var btnGo = new PosButton { Text = "Giriş Yap", Icon = Icons.Unlock, Style = BtnStyle.Primary, Location = new Point(0, 204), Size = new Size(400, 58), Font = Theme.Semi(12.5f) };
             btnGo.Click += (s, e) => TryPassword();
-            var btnKb = new PosButton { Text = "Ekran Klavyesi", Icon = '\uE765', CustomColor = Theme.Hex("#1F2546"), Location = new Point(0, 274), Size = new Size(400, 50) };
+            var btnKb = new PosButton { Text = "Ekran Klavyesi", Icon = Icons.Keyboard, CustomColor = Theme.Hex("#1F2546"), Location = new Point(0, 274), Size = new Size(400, 50) };
             btnKb.Click += (s, e) => { Ui.Inner(_user)?.Focus(); Ui.OpenTouchKeyboard(); };
             _pwPanel.Controls.AddRange(new Control[] { lblU, _user, lblP, _pass, btnGo, btnKb });
             foreach (var tb in new[] { _user, _pass })
@@ -127,9 +127,9 @@ namespace TorraLia.Forms
             };
 
             // close + settings buttons (top right)
-            var close = new PosButton { Icon = '\uE7E8', CustomColor = Theme.Hex("#1F2546"), Size = new Size(48, 48), Anchor = AnchorStyles.Top | AnchorStyles.Right, IconSize = 18 };
+            var close = new PosButton { Icon = Icons.Power, CustomColor = Theme.Hex("#1F2546"), Size = new Size(48, 48), Anchor = AnchorStyles.Top | AnchorStyles.Right, IconSize = 18 };
             close.Click += (s, e) => { Result = LoginResult.Exit; Close(); };
-            var settings = new PosButton { Icon = '\uE713', CustomColor = Theme.Hex("#1F2546"), Size = new Size(48, 48), Anchor = AnchorStyles.Top | AnchorStyles.Right, IconSize = 18 };
+            var settings = new PosButton { Icon = Icons.Settings, CustomColor = Theme.Hex("#1F2546"), Size = new Size(48, 48), Anchor = AnchorStyles.Top | AnchorStyles.Right, IconSize = 18 };
             settings.Click += (s, e) => { Result = LoginResult.Settings; Close(); };
             _right.Controls.Add(close);
             _right.Controls.Add(settings);

@@ -102,7 +102,7 @@ namespace TorraLia.Forms
             var bottom = new Panel { Dock = DockStyle.Bottom, Height = 76, BackColor = Theme.Sidebar, Padding = new Padding(0) };
             bottom.Paint += (s, e) => { using (var p = new Pen(Theme.SidebarHover)) e.Graphics.DrawLine(p, NavMargin, 0, bottom.Width - NavMargin, 0); };
             bottom.Resize += (s, e) => bottom.Invalidate();
-            _collapse = new PosButton { Icon = '\uE700', CustomColor = Theme.SidebarHover, Size = new Size(44, 44),
+            _collapse = new PosButton { Icon = Icons.Menu, CustomColor = Theme.SidebarHover, Size = new Size(44, 44),
                 Location = new Point(compactCenter - 22, 16), IconSize = 18 };
             _collapse.Click += (s, e) => ToggleSidebar();
             var terminal = new Label { Text = AppConfig.Current?.TerminalName, Font = Theme.Semi(9.5F), ForeColor = Theme.SidebarText,
@@ -130,16 +130,16 @@ namespace TorraLia.Forms
             var right = new FlowLayoutPanel { Dock = DockStyle.Right, FlowDirection = FlowDirection.RightToLeft,
                 Width = 640, Padding = new Padding(0, (_header.Height - HeaderItemHeight) / 2, 0, 0),
                 BackColor = Theme.Bg, WrapContents = false };
-            var closeBtn = HeaderButton('\uE7E8', "Kapat", () =>
+            var closeBtn = HeaderButton(Icons.Power, "Kapat", () =>
             {
                 if (Prefs.ConfirmExit && !Dlg.Confirm("Programdan çıkılsın mı?", "Çıkış", "Çık", "Vazgeç")) return;
                 // Closing is refused while the current page reports it cannot be left.
                 if (_current?.CanLeave() ?? true) Close();
             });
-            var lockBtn = HeaderButton('\uE72E', "Kilitle / Kullanıcı değiştir", Logout);
-            var minBtn = HeaderButton('\uE921', "Simge durumuna küçült", () => WindowState = FormWindowState.Minimized);
-            var touchBtn = HeaderButton('\uE765', "Dokunmatik klavye", Ui.OpenTouchKeyboard);
-            _bell = HeaderButton('\uEA8F', "Bildirimler", ShowNotifications);
+            var lockBtn = HeaderButton(Icons.Lock, "Kilitle / Kullanıcı değiştir", Logout);
+            var minBtn = HeaderButton(Icons.WinMin, "Simge durumuna küçült", () => WindowState = FormWindowState.Minimized);
+            var touchBtn = HeaderButton(Icons.Keyboard, "Dokunmatik klavye", Ui.OpenTouchKeyboard);
+            _bell = HeaderButton(Icons.Bell, "Bildirimler", ShowNotifications);
             var userChip = new UserChip(Session.User) { Height = HeaderItemHeight, Margin = new Padding(0, 0, 8, 0) };
             right.Controls.AddRange(new Control[] { closeBtn, lockBtn, minBtn, touchBtn, _bell, userChip });
             _header.Controls.Add(right);
@@ -150,7 +150,7 @@ namespace TorraLia.Forms
             _offline.Paint += (s, e) =>
             {
                 Theme.HighQuality(e.Graphics);
-                Icons.Draw(e.Graphics, '\uE7BA', new RectangleF(20f, 0, 30, _offline.Height), Color.White, 16);
+                Icons.Draw(e.Graphics, Icons.Warning, new RectangleF(20f, 0, 30, _offline.Height), Color.White, 16);
                 Theme.DrawText(e.Graphics, "Sunucu bağlantısı kesildi. Yeniden bağlanılmaya çalışılıyor... Bu sırada yapılan işlemler kaydedilemeyebilir.",
                     Theme.Semi(10), Color.White, new RectangleF(54, 0, _offline.Width - SidebarTextX, _offline.Height));
             };
@@ -195,21 +195,21 @@ namespace TorraLia.Forms
         // ------------------------------------------------------------ Menü
         private void BuildNav()
         {
-            Add("dashboard", "Ana Sayfa", '\uE80F', () => Session.Can("raporlar"), () => new DashboardPage());
-            Add("tables", "Masalar", '\uE80A', () => Session.Can("masa_siparis"), () => new TablesPage());
-            Add("delivery", "Paket Servis", '\uE804', () => Session.Can("paket_siparis") || Session.Can("kurye_yonet"), () => new DeliveryPage());
-            Add("online", "Online Siparişler", '\uE909', () => Session.Can("online_siparis"), () => new OnlinePage());
-            Add("kitchen", "Mutfak Ekranı", '\uED56', () => Session.Can("mutfak_ekrani"), () => new KitchenPage());
+            Add("dashboard", "Ana Sayfa", Icons.Home, () => Session.Can("raporlar"), () => new DashboardPage());
+            Add("tables", "Masalar", Icons.Grid, () => Session.Can("masa_siparis"), () => new TablesPage());
+            Add("delivery", "Paket Servis", Icons.Car, () => Session.Can("paket_siparis") || Session.Can("kurye_yonet"), () => new DeliveryPage());
+            Add("online", "Online Siparişler", Icons.Globe, () => Session.Can("online_siparis"), () => new OnlinePage());
+            Add("kitchen", "Mutfak Ekranı", Icons.Pizza, () => Session.Can("mutfak_ekrani"), () => new KitchenPage());
             // The courier screen is offered only to couriers without delivery-management rights.
             // Managers reach deliveries through the delivery page instead.
-            Add("courier", "Teslimatlarım", '\uE806', () => Session.Can("kurye_ekrani") && !Session.Can("kurye_yonet"), () => new CourierPage());
-            Add("reservations", "Rezervasyonlar", '\uEC92', () => Session.Can("rezervasyon"), () => new ReservationsPage());
-            Add("customers", "Müşteriler", '\uE716', () => Session.Can("musteriler"), () => new CustomersPage());
-            Add("products", "Ürünler & Menü", '\uE8EC', () => Session.Can("urun_yonetimi"), () => new ProductsPage());
-            Add("stock", "Stok Takibi", '\uE7B8', () => Session.Can("stok_yonetimi"), () => new StockPage());
-            Add("cash", "Kasa", '\uE825', () => Session.Can("kasa_islemleri"), () => new CashPage());
-            Add("reports", "Raporlar", '\uE9D2', () => Session.Can("raporlar"), () => new ReportsPage());
-            Add("settings", "Ayarlar", '\uE713', () => Session.Can("ayarlar") || Session.Can("kullanici_yonetimi"), () => new SettingsPage());
+            Add("courier", "Teslimatlarım", Icons.Bus, () => Session.Can("kurye_ekrani") && !Session.Can("kurye_yonet"), () => new CourierPage());
+            Add("reservations", "Rezervasyonlar", Icons.CalendarClock, () => Session.Can("rezervasyon"), () => new ReservationsPage());
+            Add("customers", "Müşteriler", Icons.People, () => Session.Can("musteriler"), () => new CustomersPage());
+            Add("products", "Ürünler & Menü", Icons.Tag, () => Session.Can("urun_yonetimi"), () => new ProductsPage());
+            Add("stock", "Stok Takibi", Icons.Box, () => Session.Can("stok_yonetimi"), () => new StockPage());
+            Add("cash", "Kasa", Icons.Money, () => Session.Can("kasa_islemleri"), () => new CashPage());
+            Add("reports", "Raporlar", Icons.Chart, () => Session.Can("raporlar"), () => new ReportsPage());
+            Add("settings", "Ayarlar", Icons.Settings, () => Session.Can("ayarlar") || Session.Can("kullanici_yonetimi"), () => new SettingsPage());
 
             // Visibility is checked once, at build time, against the signed-in user's permissions.
             // Navigate only accepts items marked Shown, so hidden screens cannot be opened by key.
@@ -412,12 +412,12 @@ namespace TorraLia.Forms
         {
             // Opening the list counts every notification as read.
             _unread = 0; _bell.Badge = null;
-            var dlg = new DialogBase("Bildirimler", 560, 640, '\uEA8F');
+            var dlg = new DialogBase("Bildirimler", 560, 640, Icons.Bell);
             var list = new ItemView
             {
                 Dock = DockStyle.Fill, GridMode = false, BackColor = Color.White,
                 Gap = 8, Pad = new Padding(0), RowHeight = o => 76,
-                EmptyText = "Bildirim yok", EmptyIcon = '\uEA8F',
+                EmptyText = "Bildirim yok", EmptyIcon = Icons.Bell,
                 Painter = (g, r, o, st) =>
                 {
                     var n = (AppNotification)o;

@@ -39,11 +39,11 @@ namespace TorraLia.Pages
             _date = Ui.Date(DateTime.Today, 240); _date.Margin = new System.Windows.Forms.Padding(0, 8, 12, 0);
             _date.ValueChanged += (s, e) => Reload();
             bar.Controls.Add(_date);
-            bar.Controls.Add(Btn("Kasa Açılış", '\uE785', BtnStyle.Info, 160, () => AddMove("Açılış")));
-            bar.Controls.Add(Btn("Kasa Giriş", '\uE710', BtnStyle.Success, 150, () => AddMove("Giriş")));
-            bar.Controls.Add(Btn("Kasa Çıkış / Gider", '\uE738', BtnStyle.Danger, 200, () => AddMove("Çıkış")));
-            bar.Controls.Add(Btn("Z Raporu", '\uE749', BtnStyle.Dark, 150, () => PrintService.PrintZReport(From, To, true)));
-            bar.Controls.Add(Btn("", '\uE895', BtnStyle.Outline, 50, Reload));
+            bar.Controls.Add(Btn("Kasa Açılış", Icons.Unlock, BtnStyle.Info, 160, () => AddMove("Açılış")));
+            bar.Controls.Add(Btn("Kasa Giriş", Icons.Add, BtnStyle.Success, 150, () => AddMove("Giriş")));
+            bar.Controls.Add(Btn("Kasa Çıkış / Gider", Icons.Minus, BtnStyle.Danger, 200, () => AddMove("Çıkış")));
+            bar.Controls.Add(Btn("Z Raporu", Icons.Print, BtnStyle.Dark, 150, () => PrintService.PrintZReport(From, To, true)));
+            bar.Controls.Add(Btn("", Icons.Sync, BtnStyle.Outline, 50, Reload));
 
             _cards = new PaintPanel { Dock = System.Windows.Forms.DockStyle.Top, Height = 210, BackColor = Theme.Bg };
             _cards.Paint += PaintCards;
@@ -137,14 +137,14 @@ namespace TorraLia.Pages
             decimal others = _sum.Payments.Where(kv => kv.Key != "Nakit" && kv.Key != "Kredi Kartı" && kv.Key != "Online").Sum(kv => kv.Value);
             var items = new[]
             {
-                ("Nakit satış", Get("Nakit"), Theme.Success, '\uE825'),
-                ("Kredi kartı", Get("Kredi Kartı"), Theme.Info, '\uE8C7'),
-                ("Yemek kartı / diğer", others, Theme.Purple, '\uE8EC'),
-                ("Online ödeme", Get("Online"), Theme.Primary, '\uE909'),
-                ("Kasa açılış", _sum.Opening, Theme.Teal, '\uE785'),
-                ("Kasa giriş", _sum.CashIn, Theme.Success, '\uE710'),
-                ("Kasa çıkış / gider", _sum.CashOut, Theme.Danger, '\uE738'),
-                ("BEKLENEN NAKİT", _sum.ExpectedCash, Theme.Sidebar, '\uE825'),
+                ("Nakit satış", Get("Nakit"), Theme.Success, Icons.Money),
+                ("Kredi kartı", Get("Kredi Kartı"), Theme.Info, Icons.Card),
+                ("Yemek kartı / diğer", others, Theme.Purple, Icons.Tag),
+                ("Online ödeme", Get("Online"), Theme.Primary, Icons.Globe),
+                ("Kasa açılış", _sum.Opening, Theme.Teal, Icons.Unlock),
+                ("Kasa giriş", _sum.CashIn, Theme.Success, Icons.Add),
+                ("Kasa çıkış / gider", _sum.CashOut, Theme.Danger, Icons.Minus),
+                ("BEKLENEN NAKİT", _sum.ExpectedCash, Theme.Sidebar, Icons.Money),
             };
             // The cards are laid out as four columns with 14px gaps, e.g. a 1000px panel gives
             // (1000-42)/4 = 239.5px per card. Index 7, the expected-cash card, is drawn dark to

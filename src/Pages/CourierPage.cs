@@ -85,7 +85,7 @@ namespace TorraLia.Pages
                 RowHeight = _ => 150,
                 KeyOf = o => ((Order)o).Id,
                 EmptyText = "Teslimat yok",
-                EmptyIcon = '\uE806',
+                EmptyIcon = Icons.Bus,
             };
             lv.Painter = (g, r, o, st) => OrderCard.Paint(g, r, (Order)o, st);
             card.Controls.Add(lv);
@@ -143,10 +143,10 @@ namespace TorraLia.Pages
             var earned = delivered.Sum(o => o.Paid);
             var cards = new[]
             {
-                (Caption: "Aktif teslimat", Value: _my.Count(o => o.Status == OrderStatus.Acik).ToString(), Color: Theme.Primary, Icon: '\uE806'),
-                (Caption: "Bugün teslim", Value: delivered.Count.ToString(), Color: Theme.Success, Icon: '\uE8FB'),
-                (Caption: "Teslim tutarı", Value: Theme.Money(earned), Color: Theme.Info, Icon: '\uE825'),
-                (Caption: "Bekleyen paket", Value: _ready.Count.ToString(), Color: Theme.Warning, Icon: '\uE823'),
+                (Caption: "Aktif teslimat", Value: _my.Count(o => o.Status == OrderStatus.Acik).ToString(), Color: Theme.Primary, Icon: Icons.Bus),
+                (Caption: "Bugün teslim", Value: delivered.Count.ToString(), Color: Theme.Success, Icon: Icons.CheckBig),
+                (Caption: "Teslim tutarı", Value: Theme.Money(earned), Color: Theme.Info, Icon: Icons.Money),
+                (Caption: "Bekleyen paket", Value: _ready.Count.ToString(), Color: Theme.Warning, Icon: Icons.Clock),
             };
             // Four cards share the width minus 42 px, which is three 14 px gaps. For example, a
             // 1000 px panel gives cards of (1000-42)/4 = 239.5 px placed at x = 0, 253.5, 507 and
@@ -203,7 +203,7 @@ namespace TorraLia.Pages
             int i = Dlg.Choice("#" + o.OrderNo + " • " + o.CustomerName,
                 actions, o.DeliveryAddress + "\nTel: " + o.Phone
                     + (o.Remaining > 0 ? "  •  Tahsil edilecek: " + Theme.Money(o.Remaining) : "  •  Ödendi"),
-                '\uE806');
+                Icons.Bus);
             // A negative index means the dialog was dismissed, and nothing changes.
             if (i < 0)
             {

@@ -28,15 +28,15 @@ namespace TorraLia.Pages
             _search.Margin = new Padding(0, 4, 16, 0);
             _search.OnValueChanged += (s, e) => { Reload(); };
             bar.Controls.Add(_search);
-            bar.Controls.Add(Btn("Yeni Müşteri", '\uE1E2', BtnStyle.Primary, 170, () => EditRow(new Customer())));
-            bar.Controls.Add(Btn("Düzenle", '\uE70F', BtnStyle.Outline, 130, () =>
+            bar.Controls.Add(Btn("Yeni Müşteri", Icons.AddPerson, BtnStyle.Primary, 170, () => EditRow(new Customer())));
+            bar.Controls.Add(Btn("Düzenle", Icons.Edit, BtnStyle.Outline, 130, () =>
             {
                 var c = Current();
                 if (c != null) EditRow(c);
             }));
-            bar.Controls.Add(Btn("Geçmiş", '\uE81C', BtnStyle.Outline, 130, History));
-            bar.Controls.Add(Btn("Paket Sipariş", '\uE804', BtnStyle.Soft, 170, NewOrder));
-            bar.Controls.Add(Btn("Sil", '\uE74D', BtnStyle.Outline, 100, Delete));
+            bar.Controls.Add(Btn("Geçmiş", Icons.History, BtnStyle.Outline, 130, History));
+            bar.Controls.Add(Btn("Paket Sipariş", Icons.Car, BtnStyle.Soft, 170, NewOrder));
+            bar.Controls.Add(Btn("Sil", Icons.Delete, BtnStyle.Outline, 100, Delete));
 
             var card = new RoundPanel { Dock = DockStyle.Fill, Padding = new Padding(8, 8, 12, 12) };
             _grid = Ui.Grid();
@@ -95,7 +95,7 @@ namespace TorraLia.Pages
         {
             // Id 0 marks a new customer and changes the dialog title. Save returns the stored Id,
             // which is written back so that a second edit updates the same record.
-            var d = new EditDialog(c.Id == 0 ? "Yeni Müşteri" : "Müşteri Düzenle", 720, 580, '\uE77B');
+            var d = new EditDialog(c.Id == 0 ? "Yeni Müşteri" : "Müşteri Düzenle", 720, 580, Icons.Person);
             var name = d.TextField("Ad Soyad", c.Name, 320);
             // Names are entered in upper case.
             name.UpperCase = true;
@@ -134,7 +134,7 @@ namespace TorraLia.Pages
         {
             var c = Current();
             if (c == null) return;
-            var d = new DialogBase(c.Name + " • Sipariş geçmişi", 820, 640, '\uE81C');
+            var d = new DialogBase(c.Name + " • Sipariş geçmişi", 820, 640, Icons.History);
             var grid = Ui.Grid();
             grid.Dock = DockStyle.Fill;
             grid.AutoGenerateColumns = false;

@@ -53,9 +53,9 @@ namespace TorraLia.Pages
             };
             // Shortcuts are added only for permitted pages, and the row is built once at
             // construction, so permission changes show only on a new page instance.
-            if (Session.Can("raporlar")) qadd("Raporlar", '\uE9D2', "reports");
-            if (Session.Can("paket_siparis")) qadd("Paket Servis", '\uE804', "delivery");
-            if (Session.Can("masa_siparis")) qadd("Masalar", '\uE80A', "tables");
+            if (Session.Can("raporlar")) qadd("Raporlar", Icons.Chart, "reports");
+            if (Session.Can("paket_siparis")) qadd("Paket Servis", Icons.Car, "delivery");
+            if (Session.Can("masa_siparis")) qadd("Masalar", Icons.Grid, "tables");
             // Lays shortcuts right to left from 24 px off the right edge with 12 px gaps,
             // vertically centred; the first added ends up rightmost.
             _hero.Resize += delegate
@@ -72,11 +72,11 @@ namespace TorraLia.Pages
             };
             var specs = new[]
             {
-                ("Bugünkü Ciro", Theme.Primary, '\uEAFC'),
-                ("Tahsilat", Theme.Success, '\uE825'),
-                ("Açık Adisyon", Theme.Warning, '\uE77F'),
-                ("Paket / Online", Theme.Purple, '\uE804'),
-                ("Ortalama Adisyon", Theme.Info, '\uE9D2'),
+                ("Bugünkü Ciro", Theme.Primary, Icons.Trend),
+                ("Tahsilat", Theme.Success, Icons.Money),
+                ("Açık Adisyon", Theme.Warning, Icons.Clipboard),
+                ("Paket / Online", Theme.Purple, Icons.Car),
+                ("Ortalama Adisyon", Theme.Info, Icons.Chart),
             };
             for (int i = 0; i < specs.Length; i++)
             {
@@ -178,7 +178,7 @@ namespace TorraLia.Pages
             {
                 Dock = DockStyle.Fill, GridMode = false, BackColor = Color.White,
                 Gap = 6, Pad = new Padding(0, 4, 6, 4), RowHeight = _ => 46,
-                EmptyText = "Tüm stoklar yeterli", EmptyIcon = '\uE8FB', SelectOnClick = false
+                EmptyText = "Tüm stoklar yeterli", EmptyIcon = Icons.CheckBig, SelectOnClick = false
             };
             _stock.Painter = delegate(Graphics g, Rectangle r, object o, ItemState st)
             {

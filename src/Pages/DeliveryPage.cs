@@ -33,13 +33,13 @@ namespace TorraLia.Pages
         public DeliveryPage()
         {
             var actions = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 62, BackColor = Theme.Bg, WrapContents = false };
-            var paket = Ui.Button("Yeni Paket Sipariş", '\uE804', BtnStyle.Primary, 220, 50, () => NewOrder(OrderType.Paket));
-            var gelal = Ui.Button("Yeni Gel-Al", '\uE719', BtnStyle.Soft, 170, 50, () => NewOrder(OrderType.GelAl));
+            var paket = Ui.Button("Yeni Paket Sipariş", Icons.Car, BtnStyle.Primary, 220, 50, () => NewOrder(OrderType.Paket));
+            var gelal = Ui.Button("Yeni Gel-Al", Icons.Bag, BtnStyle.Soft, 170, 50, () => NewOrder(OrderType.GelAl));
             // Both new-order buttons share a single permission check, so both are shown or both
             // are hidden.
             paket.Visible = gelal.Visible = Session.Can("paket_siparis");
             gelal.Margin = new Padding(10, 0, 0, 0);
-            var refresh = Ui.Button("", '\uE895', BtnStyle.Outline, 50, 50, Reload);
+            var refresh = Ui.Button("", Icons.Sync, BtnStyle.Outline, 50, 50, Reload);
             refresh.Margin = new Padding(10, 0, 0, 0);
             actions.Controls.AddRange(new Control[] { paket, gelal, refresh });
 
@@ -64,7 +64,7 @@ namespace TorraLia.Pages
                 // Cards have a fixed 150 height, and the card painter lays text out from the top
                 // and bottom edges of that box. KeyOf uses the order Id so items keep their
                 // identity across SetItems calls.
-                var view = new ItemView { Dock = DockStyle.Fill, GridMode = false, BackColor = Color.White, Gap = 10, Pad = new Padding(2, 4, 6, 4), RowHeight = _ => 150, KeyOf = o => ((Order)o).Id, EmptyText = "Sipariş yok", EmptyIcon = '\uE804' };
+                var view = new ItemView { Dock = DockStyle.Fill, GridMode = false, BackColor = Color.White, Gap = 10, Pad = new Padding(2, 4, 6, 4), RowHeight = _ => 150, KeyOf = o => ((Order)o).Id, EmptyText = "Sipariş yok", EmptyIcon = Icons.Car };
                 view.Painter = (g, r, o, st) => OrderCard.Paint(g, r, (Order)o, st);
                 // The board is reloaded after the detail dialog closes because actions taken there
                 // can move the order to another stage.
@@ -134,7 +134,7 @@ namespace TorraLia.Pages
                 Theme.FillRound(g, Color.White, r, 23);
                 Theme.DrawRound(g, Theme.Border, r, 23);
                 using (var bg = new SolidBrush(Theme.Hex(c.Color))) g.FillEllipse(bg, r.X + 6, r.Y + 6, 34, 34);
-                Icons.Draw(g, '\uE806', new RectangleF(r.X + 6, r.Y + 6, 34, 34), Color.White, 15);
+                Icons.Draw(g, Icons.Bus, new RectangleF(r.X + 6, r.Y + 6, 34, 34), Color.White, 15);
                 Theme.DrawText(g, c.FullName, Theme.Semi(10), Theme.Text, new RectangleF(r.X + 48, r.Y + 3, 120, 22), StringAlignment.Near, StringAlignment.Center);
                 Theme.DrawText(g, load == 0 ? "Müsait" : load + " teslimat", Theme.F(8.5f, false),
                     load == 0 ? Theme.Success : Theme.Warning, new RectangleF(r.X + 48, r.Y + 22, 120, 20), StringAlignment.Near, StringAlignment.Center);
@@ -215,7 +215,7 @@ namespace TorraLia.Pages
             if (o.OrderType == OrderType.GelAl) return;
             var courier = o.CourierName ?? "Kurye atanmadı";
             var courierColor = o.CourierName == null ? Theme.Danger : Theme.Info;
-            Icons.Draw(g, '\uE806', new RectangleF(r.Right - 160, r.Bottom - 40, 22, 28), courierColor, 13);
+            Icons.Draw(g, Icons.Bus, new RectangleF(r.Right - 160, r.Bottom - 40, 22, 28), courierColor, 13);
             Theme.DrawText(g, courier, Theme.Semi(9), courierColor,
                 new RectangleF(r.Right - 136, r.Bottom - 40, 124, 28), StringAlignment.Far, StringAlignment.Center);
         }
@@ -234,7 +234,7 @@ namespace TorraLia.Pages
             // last. The colour list has no entry for that last option, so it is one shorter than
             // the options.
             var options = couriers.Select(c => c.FullName + "  (" + (load.TryGetValue(c.Id, out var n) ? n + " teslimat" : "müsait") + ")").Concat(new[] { "Kuryeyi Kaldır" }).ToList();
-            var idx = Dlg.Choice("Kurye seçin", options, "#" + o.OrderNo + " " + o.CustomerName, '\uE806',
+            var idx = Dlg.Choice("Kurye seçin", options, "#" + o.OrderNo + " " + o.CustomerName, Icons.Bus,
                 couriers.Select(c => Theme.Hex(c.Color)).ToList());
             if (idx < 0) return;
             // Indexes below couriers.Count pick a courier. The extra last option, "Kuryeyi
@@ -268,7 +268,7 @@ namespace TorraLia.Pages
             if (o.Remaining > 0)
             {
                 var methods = new[] { "Nakit", "Kredi Kartı", "Yemek Kartı", "Online Ödeme" };
-                var idx = Dlg.Choice("Tahsilat • " + Theme.Money(o.Remaining), methods, "Teslimatta tahsil edilen ödeme yöntemi:", '\uE825',
+                var idx = Dlg.Choice("Tahsilat • " + Theme.Money(o.Remaining), methods, "Teslimatta tahsil edilen ödeme yöntemi:", Icons.Money,
                     new[] { Theme.Success, Theme.Info, Theme.Purple, Theme.Sidebar });
                 // Cancelling the payment choice leaves the order undelivered.
                 if (idx < 0) return;
@@ -308,7 +308,7 @@ namespace TorraLia.Pages
         public decimal DeliveryFee { get { return Ui.ParseDecimal(_fee.Text); } }
 
         public NewDeliveryDialog(OrderType type)
-            : base(type == OrderType.Paket ? "Yeni Paket Sipariş" : "Yeni Gel-Al Sipariş", 720, type == OrderType.Paket ? 700 : 500, type == OrderType.Paket ? '\uE804' : '\uE719')
+            : base(type == OrderType.Paket ? "Yeni Paket Sipariş" : "Yeni Gel-Al Sipariş", 720, type == OrderType.Paket ? 700 : 500, type == OrderType.Paket ? Icons.Car : Icons.Bag)
         {
             bool paket = type == OrderType.Paket;
             var fields = new FlowLayoutPanel { Dock = DockStyle.Fill, BackColor = Color.White, AutoScroll = true, Padding = new Padding(0, 4, 0, 0) };
@@ -316,7 +316,7 @@ namespace TorraLia.Pages
             var inner = Ui.Inner(_phone);
             if (inner != null) inner.KeyDown += (s, e) => { if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; Ui.Guard(Lookup); } };
             fields.Controls.Add(Ui.Field("Telefon", _phone, 300));
-            var find = Ui.Button("Müşteri Bul", '\uE721', BtnStyle.Soft, 170, 42, Lookup);
+            var find = Ui.Button("Müşteri Bul", Icons.Search, BtnStyle.Soft, 170, 42, Lookup);
             find.Margin = new Padding(0, 24, 16, 10);
             fields.Controls.Add(find);
             fields.SetFlowBreak(find, true);
@@ -344,7 +344,7 @@ namespace TorraLia.Pages
             fields.Controls.Add(fee);
             Body.Controls.Add(fields);
 
-            AddButton("Devam", BtnStyle.Primary, '\uE72A', () => Continue(type), DialogResult.None, 160);
+            AddButton("Devam", BtnStyle.Primary, Icons.Forward, () => Continue(type), DialogResult.None, 160);
             AddButton("Vazgeç", BtnStyle.Secondary, '\0', null, DialogResult.Cancel, 120);
             Shown += (s, e) => (inner ?? (Control)_phone).Focus();
         }

@@ -27,18 +27,18 @@ namespace TorraLia.Pages
             {
                 Area a = (Area)o;
                 Theme.FillRound(g, st.Selected ? Theme.PrimarySoft : st.Hover ? Theme.SurfaceAlt : Color.White, r, 10);
-                Icons.Draw(g, '\uEC06', new RectangleF(r.X + 8, r.Y, 30, r.Height), Theme.Primary, 15);
+                Icons.Draw(g, Icons.Building, new RectangleF(r.X + 8, r.Y, 30, r.Height), Theme.Primary, 15);
                 Theme.DrawText(g, a.Name, Theme.Semi(10.5f), Theme.Text, new RectangleF(r.X + 42, r.Y, r.Width - 50, r.Height), StringAlignment.Near, StringAlignment.Center);
             };
             _areas.ItemClick += o => LoadTables();
             FlowLayoutPanel bot = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 58, BackColor = Color.White, Padding = new Padding(0, 8, 0, 0) };
             // A new area starts at the end of the order, so with three areas its SortOrder is 4.
             // The user can still change it in the dialog.
-            bot.Controls.Add(Ui.Button("Ekle", '\uE710', BtnStyle.Soft, 90, 46, () => EditArea(new Area { SortOrder = _areaList.Count + 1 })));
-            bot.Controls.Add(Ui.Button("", '\uE70F', BtnStyle.Outline, 50, 46, () => { var a = _areas.Selected as Area; if (a != null) EditArea(a); }));
+            bot.Controls.Add(Ui.Button("Ekle", Icons.Add, BtnStyle.Soft, 90, 46, () => EditArea(new Area { SortOrder = _areaList.Count + 1 })));
+            bot.Controls.Add(Ui.Button("", Icons.Edit, BtnStyle.Outline, 50, 46, () => { var a = _areas.Selected as Area; if (a != null) EditArea(a); }));
             // The confirmation runs before the delete. A non-null string from DeleteArea is a
             // message to show, not a failure to throw, and the list is reloaded either way.
-            bot.Controls.Add(Ui.Button("", '\uE74D', BtnStyle.Outline, 50, 46, () => { var a = _areas.Selected as Area; if (a == null || !Dlg.Confirm(a.Name + " bölgesi silinsin mi?", "Bölge Sil", "Sil", "Vazgeç", true)) return; string e = FloorService.DeleteArea(a.Id); if (e != null) Dlg.Warn(e, "Uyarı"); Reload(); }));
+            bot.Controls.Add(Ui.Button("", Icons.Delete, BtnStyle.Outline, 50, 46, () => { var a = _areas.Selected as Area; if (a == null || !Dlg.Confirm(a.Name + " bölgesi silinsin mi?", "Bölge Sil", "Sil", "Vazgeç", true)) return; string e = FloorService.DeleteArea(a.Id); if (e != null) Dlg.Warn(e, "Uyarı"); Reload(); }));
             left.Controls.Add(_areas); left.Controls.Add(bot); left.Controls.Add(lt);
 
             // sağ: masalar
@@ -46,13 +46,13 @@ namespace TorraLia.Pages
             FlowLayoutPanel tools = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 60, BackColor = Theme.Bg };
             // This does nothing while no area is selected. A new table takes the selected area and
             // a default capacity of 4.
-            tools.Controls.Add(Ui.Button("Masa Ekle", '\uE710', BtnStyle.Primary, 150, 48, () => { var a = _areas.Selected as Area; if (a != null) EditTable(new DiningTable { AreaId = a.Id, Capacity = 4 }); }));
-            tools.Controls.Add(Ui.Button("Toplu Masa Ekle", '\uE80A', BtnStyle.Soft, 190, 48, BulkAdd));
+            tools.Controls.Add(Ui.Button("Masa Ekle", Icons.Add, BtnStyle.Primary, 150, 48, () => { var a = _areas.Selected as Area; if (a != null) EditTable(new DiningTable { AreaId = a.Id, Capacity = 4 }); }));
+            tools.Controls.Add(Ui.Button("Toplu Masa Ekle", Icons.Grid, BtnStyle.Soft, 190, 48, BulkAdd));
             var hint = Ui.Label("Masayı düzenlemek için dokunun.", 9.5f, false, Theme.TextMuted);
             hint.Margin = new Padding(12, 16, 0, 0);
             tools.Controls.Add(hint);
             RoundPanel tp = new RoundPanel { Dock = DockStyle.Fill, Padding = new Padding(8, 8, 12, 12) };
-            _tables = new ItemView { Dock = DockStyle.Fill, TileMinWidth = 140, TileHeight = 96, BackColor = Color.White, EmptyText = "Bu bölgede masa yok", EmptyIcon = '\uE80A' };
+            _tables = new ItemView { Dock = DockStyle.Fill, TileMinWidth = 140, TileHeight = 96, BackColor = Color.White, EmptyText = "Bu bölgede masa yok", EmptyIcon = Icons.Grid };
             _tables.Painter = (g, r, o, st) =>
             {
                 DiningTable t = (DiningTable)o;
@@ -93,7 +93,7 @@ namespace TorraLia.Pages
 
         private void EditArea(Area a)
         {
-            EditDialog d = new EditDialog(a.Id == 0 ? "Yeni Bölge" : "Bölge Düzenle", 560, 360, '\uEC06');
+            EditDialog d = new EditDialog(a.Id == 0 ? "Yeni Bölge" : "Bölge Düzenle", 560, 360, Icons.Building);
             InputBox name = d.TextField("Bölge adı (ör. Salon, Bahçe, Teras)", a.Name, 460);
             InputBox order = d.NumberField("Sıra", a.SortOrder, 160);
             d.OnSave(() =>
@@ -107,7 +107,7 @@ namespace TorraLia.Pages
 
         private void EditTable(DiningTable t)
         {
-            EditDialog d = new EditDialog(t.Id == 0 ? "Yeni Masa" : "Masa " + t.Name, 620, 470, '\uE80A');
+            EditDialog d = new EditDialog(t.Id == 0 ? "Yeni Masa" : "Masa " + t.Name, 620, 470, Icons.Grid);
             InputBox name = d.TextField("Masa adı / no", t.Name, 260);
             InputBox cap = d.NumberField("Kapasite", t.Capacity, 200);
             var area = d.SelectField<Area>("Bölge", _areaList, x => x.Id == t.AreaId, x => x.Name, 260);
@@ -116,7 +116,7 @@ namespace TorraLia.Pages
             // Delete is offered only for tables that are already stored. The dialog result stays
             // None so the window remains open when the user cancels or the service refuses.
             // Finish(OK) after a successful delete makes the caller reload the tables.
-            if (t.Id != 0) d.AddButton("Sil", BtnStyle.Danger, '\uE74D', () =>
+            if (t.Id != 0) d.AddButton("Sil", BtnStyle.Danger, Icons.Delete, () =>
             {
                 if (!Dlg.Confirm(t.Name + " silinsin mi? (Geçmiş siparişi olan masalar pasif yapılır)", "Masa Sil", "Sil", "Vazgeç", true)) return;
                 string e = FloorService.DeleteTable(t.Id); if (e != null) { Dlg.Warn(e, "Uyarı"); return; }
@@ -142,7 +142,7 @@ namespace TorraLia.Pages
         {
             Area a = _areas.Selected as Area;
             if (a == null) return;
-            EditDialog d = new EditDialog(a.Name + " • Toplu masa ekle", 620, 420, '\uE80A');
+            EditDialog d = new EditDialog(a.Name + " • Toplu masa ekle", 620, 420, Icons.Grid);
             // The default prefix is the first letter of the area name in upper case plus a dash,
             // so "Bahçe" gives "B-". Substring(0, 1) throws on an empty name, and area names are
             // required on save.

@@ -29,7 +29,7 @@ namespace TorraLia.Pages
             var hint = Ui.Label("Çift sipariş oluşmaması için yalnızca bir terminal (genellikle kasa) sorgulama yapar; "
                 + "gelen siparişler tüm terminallere anında düşer.", 9.5f, false, Theme.TextMuted); hint.Location = new Point(24, 82);
             hint.MaximumSize = new Size(760, 0);
-            var setBtn = Ui.Button("Bu terminali seç", '\uE7F8', BtnStyle.Primary, 200, 50, () =>
+            var setBtn = Ui.Button("Bu terminali seç", Icons.Laptop, BtnStyle.Primary, 200, 50, () =>
             {
                 // Marks this terminal as the only poller, so orders are not pulled twice. Touching
                 // the settings table signals the change before the hub is started here.
@@ -98,7 +98,7 @@ namespace TorraLia.Pages
             var poll = Ui.Input(cfg.PollSeconds.ToString(), false, 120); poll.Location = new Point(22, y + 20); poll.Height = 38;
             card.Controls.Add(l5); card.Controls.Add(poll);
 
-            var saveBtn = Ui.Button("Kaydet", '\uE73E', BtnStyle.Primary, 130, 46, () =>
+            var saveBtn = Ui.Button("Kaydet", Icons.Check, BtnStyle.Primary, 130, 46, () =>
             {
                 cfg.IsEnabled = en.Value; cfg.SimulationMode = sim.Value; cfg.AutoAccept = auto.Value;
                 cfg.BaseUrl = url.Text.Trim(); cfg.ApiKey = key.Text.Trim(); cfg.ApiSecret = secret.Text.Trim();
@@ -121,7 +121,7 @@ namespace TorraLia.Pages
                 Toast.Show(cfg.Platform + " ayarları kaydedildi", ToastKind.Success);
             });
             saveBtn.Location = new Point(156, y + 12);
-            var testBtn = Ui.Button("Bağlantı Testi", '\uE895', BtnStyle.Outline, 170, 46, () =>
+            var testBtn = Ui.Button("Bağlantı Testi", Icons.Sync, BtnStyle.Outline, 170, 46, () =>
             {
                 // The test uses a throwaway config built from the current field values. Nothing is
                 // saved, and cfg is not changed by an unsaved test.

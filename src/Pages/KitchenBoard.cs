@@ -97,7 +97,7 @@ namespace TorraLia.Pages
 
             if (_tickets.Count == 0)
             {
-                Icons.Draw(g, '\uE8FB', new RectangleF(0, Height / 2f - 90, Width, 80), Theme.Hex("#3B4479"), 60);
+                Icons.Draw(g, Icons.CheckBig, new RectangleF(0, Height / 2f - 90, Width, 80), Theme.Hex("#3B4479"), 60);
                 Theme.DrawText(g, "Bekleyen sipariş yok", Theme.Semi(16), Theme.SidebarText, new RectangleF(0, Height / 2f, Width, 40), StringAlignment.Center, StringAlignment.Center, true, false);
                 Theme.DrawText(g, "Yeni siparişler geldiğinde burada görünecek ve sesli uyarı verilecek.", Theme.F(10.5f), Theme.Hex("#5D658E"), new RectangleF(0, Height / 2f + 40, Width, 30), StringAlignment.Center, StringAlignment.Center, true, false);
                 return;
@@ -148,7 +148,7 @@ namespace TorraLia.Pages
             Theme.DrawText(g, $"{(int)min} dk", Theme.Font(16f, FontStyle.Bold), Color.White, new RectangleF(r.Right - 100, r.Y + 8, 86, 32), StringAlignment.Far, StringAlignment.Center);
             // print on card
             var pr = new RectangleF(r.Right - 48, r.Y + 38, 36, 28);
-            Icons.Draw(g, '\uE749', pr, Color.White, 15);
+            Icons.Draw(g, Icons.Print, pr, Color.White, 15);
             // The print target lies inside the header. No other hit rectangle is added over it.
             _hits.Add((pr, t, null, "print"));
 
@@ -163,7 +163,7 @@ namespace TorraLia.Pages
                 Theme.FillRound(g, prep ? Theme.Purple : Theme.KdsLine, qb, 7);
                 Theme.DrawText(g, it.Quantity.ToString("0.##"), Theme.Semi(12), Color.White, qb, StringAlignment.Center, StringAlignment.Center);
                 Theme.DrawText(g, it.ProductName, Theme.Semi(12), Color.White, new RectangleF(row.X + 54, row.Y + 4, row.Width - 96, 36), StringAlignment.Near, StringAlignment.Center);
-                Icons.Draw(g, prep ? '\uE823' : '\uE76C', new RectangleF(row.Right - 38, row.Y + 4, 32, 36), prep ? Theme.Hex("#C4B5FD") : Theme.Hex("#5D658E"), 16);
+                Icons.Draw(g, prep ? Icons.Clock : Icons.ChevronRight, new RectangleF(row.Right - 38, row.Y + 4, 32, 36), prep ? Theme.Hex("#C4B5FD") : Theme.Hex("#5D658E"), 16);
                 if (!string.IsNullOrWhiteSpace(it.Note))
                     Theme.DrawText(g, "» " + it.Note, Theme.Font(10f, FontStyle.Italic), Theme.Hex("#FCD34D"), new RectangleF(row.X + 54, row.Y + 38, row.Width - 60, 22), StringAlignment.Near, StringAlignment.Center);
                 _hits.Add((row, t, it, "item"));
@@ -181,10 +181,10 @@ namespace TorraLia.Pages
             var bump = new RectangleF(start.Right + 10, start.Y, r.Width - 30 - start.Width, 48);
             bool anyWaiting = t.Items.Any(i => i.Status == ItemStatus.Mutfakta);
             Theme.FillRound(g, anyWaiting ? Theme.Purple : Theme.KdsLine, start, 10);
-            Icons.Draw(g, anyWaiting ? '\uED56' : '\uE823', new RectangleF(start.X + 8, start.Y, 28, start.Height), Color.White, 15);
+            Icons.Draw(g, anyWaiting ? Icons.Pizza : Icons.Clock, new RectangleF(start.X + 8, start.Y, 28, start.Height), Color.White, 15);
             Theme.DrawText(g, anyWaiting ? "Başla" : "Hazırlanıyor", Theme.Semi(11), Color.White, new RectangleF(start.X + 26, start.Y, start.Width - 30, start.Height), StringAlignment.Center, StringAlignment.Center);
             Theme.FillRound(g, Theme.Success, bump, 10);
-            Icons.Draw(g, '\uE8FB', new RectangleF(bump.X + 10, bump.Y, 30, bump.Height), Color.White, 16);
+            Icons.Draw(g, Icons.Ready, new RectangleF(bump.X + 10, bump.Y, 30, bump.Height), Color.White, 16);
             Theme.DrawText(g, "TÜMÜ HAZIR", Theme.Font(12f, FontStyle.Bold), Color.White, new RectangleF(bump.X + 30, bump.Y, bump.Width - 30, bump.Height), StringAlignment.Center, StringAlignment.Center);
             // The start target is registered only while some item is still waiting, so tapping the
             // "Hazırlanıyor" state does nothing.

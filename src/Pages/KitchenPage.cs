@@ -42,8 +42,8 @@ namespace TorraLia.Pages
             _filter.SelectedChanged += _ => Fill();
 
             var act = new FlowLayoutPanel { Dock = DockStyle.Right, Width = 420, FlowDirection = FlowDirection.RightToLeft, BackColor = Theme.KdsBg, WrapContents = false };
-            act.Controls.Add(Btn("Yenile", '\uE895', () => Reload()));
-            act.Controls.Add(Btn("Son Hazırlananlar", '\uE81C', () => ShowRecent()));
+            act.Controls.Add(Btn("Yenile", Icons.Sync, () => Reload()));
+            act.Controls.Add(Btn("Son Hazırlananlar", Icons.History, () => ShowRecent()));
             _stats = new PaintPanel { Dock = DockStyle.Fill, BackColor = Theme.KdsBg };
             _stats.Paint += PaintStats;
             // Docking takes effect in reverse order of adding. Adding the Fill panel first lets
@@ -156,7 +156,7 @@ namespace TorraLia.Pages
         private void ShowRecent()
         {
             var list = KitchenService.RecentlyReady();
-            var d = new DialogBase("Son hazırlananlar (geri çağırmak için dokunun)", 620, 680, '\uE81C', null);
+            var d = new DialogBase("Son hazırlananlar (geri çağırmak için dokunun)", 620, 680, Icons.History, null);
             var iv = new ItemView { Dock = DockStyle.Fill, GridMode = false, BackColor = System.Drawing.Color.White, Gap = 6, Pad = new Padding(0, 4, 4, 4), RowHeight = o => 54, EmptyText = "Son 2 saatte hazırlanan ürün yok" };
             iv.Painter = (g, r, o, st) =>
             {

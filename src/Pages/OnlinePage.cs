@@ -109,7 +109,7 @@ namespace TorraLia.Pages
                 RowHeight = _ => rowH,
                 KeyOf = o => ((Order)o).Id,
                 EmptyText = "Sipariş yok",
-                EmptyIcon = '\uE909'
+                EmptyIcon = Icons.Globe
             };
             box.Controls.Add(iv);
             box.Controls.Add(t);
@@ -199,7 +199,7 @@ namespace TorraLia.Pages
                 if (Session.Can("ayarlar")) opts.Add(cfg.IsEnabled ? "Entegrasyonu kapat" : "Entegrasyonu aç");
                 // The dialog returns before Ui.Guard runs, so a dismissed dialog simply falls
                 // through to Reload.
-                int sel = Dlg.Choice(cfg.Platform, opts, cfg.SimulationMode ? "Simülasyon modunda gerçek platforma bağlanılmaz." : cfg.BaseUrl, '\uE909');
+                int sel = Dlg.Choice(cfg.Platform, opts, cfg.SimulationMode ? "Simülasyon modunda gerçek platforma bağlanılmaz." : cfg.BaseUrl, Icons.Globe);
                 Ui.Guard(delegate
                 {
                     if (sel == 0)
@@ -260,7 +260,7 @@ namespace TorraLia.Pages
             {
                 RectangleF itemsBox = new RectangleF(r.X + 14, r.Y + 106, r.Width - 28, 30);
                 Theme.FillRound(g, Color.White, itemsBox, 8f);
-                Icons.Draw(g, '\uE719', new RectangleF(itemsBox.X + 4, itemsBox.Y, 26, itemsBox.Height), brand, 13);
+                Icons.Draw(g, Icons.Bag, new RectangleF(itemsBox.X + 4, itemsBox.Y, 26, itemsBox.Height), brand, 13);
                 Theme.DrawText(g, items, Theme.Semi(9.5f), Theme.Text, new RectangleF(itemsBox.X + 32, itemsBox.Y, itemsBox.Width - 40, itemsBox.Height), StringAlignment.Near, StringAlignment.Center);
             }
             if (!string.IsNullOrWhiteSpace(order.Note))
@@ -272,7 +272,7 @@ namespace TorraLia.Pages
             // Onayla / Reddet
             RectangleF ok = AcceptRect(r), no = RejectRect(r);
             Theme.FillRound(g, Theme.Success, ok, 10f);
-            Icons.Draw(g, '\uE73E', new RectangleF(ok.X + 8, ok.Y, 30, ok.Height), Color.White, 16);
+            Icons.Draw(g, Icons.Check, new RectangleF(ok.X + 8, ok.Y, 30, ok.Height), Color.White, 16);
             Theme.DrawText(g, "ONAYLA", Theme.Font(11.5f, FontStyle.Bold), Color.White, new RectangleF(ok.X + 28, ok.Y, ok.Width - 28, ok.Height), StringAlignment.Center, StringAlignment.Center);
             Theme.FillRound(g, Color.White, no, 10f);
             Theme.DrawRound(g, Theme.Danger, no, 10f, 1.5f);
@@ -308,7 +308,7 @@ namespace TorraLia.Pages
         public static bool RejectOrder(Order o)
         {
             string[] reasons = { "Restoran yoğun", "Ürün tükendi", "Teslimat bölgesi dışında", "Restoran kapanıyor", "Diğer" };
-            int sel = Dlg.Choice("Red nedeni", reasons, o.Platform + " • " + o.CustomerName, '\uE711');
+            int sel = Dlg.Choice("Red nedeni", reasons, o.Platform + " • " + o.CustomerName, Icons.Close);
             if (sel < 0) return false;
             IntegrationHub.Reject(o.Id, reasons[sel]);
             Toast.Show("Sipariş reddedildi", ToastKind.Warning);

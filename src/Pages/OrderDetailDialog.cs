@@ -23,7 +23,7 @@ namespace TorraLia.Pages
 
         public OrderDetailDialog(Order o)
             : base("Sipariş #" + o.OrderNo + " • " + (o.OrderType == OrderType.Online ? o.Platform : OrderService.TypeText(o.OrderType)), 1000, 760,
-                   o.OrderType == OrderType.GelAl ? '\uE719' : o.OrderType == OrderType.Online ? '\uE909' : '\uE804', OrderCard.TypeColor(o))
+                   o.OrderType == OrderType.GelAl ? Icons.Bag : o.OrderType == OrderType.Online ? Icons.Globe : Icons.Car, OrderCard.TypeColor(o))
         {
             _o = o;
             _accent = OrderCard.TypeColor(o);
@@ -40,15 +40,15 @@ namespace TorraLia.Pages
             var quick = new TableLayoutPanel { Dock = DockStyle.Top, Height = 78, RowCount = 1, BackColor = Color.White, Padding = new Padding(0, 6, 0, 0) };
             var buttons = new[]
             {
-                Quick("Siparişi Düzenle", '\uE70F', Theme.Primary, () => { Finish(DialogResult.OK); (Dlg.MainWindow as MainForm)?.Push(OrderPage.ForOrder(_o.Id)); },
+                Quick("Siparişi Düzenle", Icons.Edit, Theme.Primary, () => { Finish(DialogResult.OK); (Dlg.MainWindow as MainForm)?.Push(OrderPage.ForOrder(_o.Id)); },
                     flow && Session.Can("paket_siparis")),
-                Quick("Kurye Ata", '\uE806', Theme.Teal, () => { DeliveryActions.AssignCourier(_o); Finish(DialogResult.OK); },
+                Quick("Kurye Ata", Icons.Bus, Theme.Teal, () => { DeliveryActions.AssignCourier(_o); Finish(DialogResult.OK); },
                     flow && !gel && Session.Can("kurye_yonet")),
-                Quick("Haritada Göster", '\uE707', Theme.Info, () => DeliveryActions.OpenMap(_o.DeliveryAddress), !gel && !string.IsNullOrWhiteSpace(o.DeliveryAddress)),
-                Quick("Ödeme Al", '\uE825', Theme.Success, () => { if (!OrderPage.RequirePermission("odeme_al")) return; Dlg.Show(new PaymentDialog(_o.Id)); Finish(DialogResult.OK); },
+                Quick("Haritada Göster", Icons.Map, Theme.Info, () => DeliveryActions.OpenMap(_o.DeliveryAddress), !gel && !string.IsNullOrWhiteSpace(o.DeliveryAddress)),
+                Quick("Ödeme Al", Icons.Money, Theme.Success, () => { if (!OrderPage.RequirePermission("odeme_al")) return; Dlg.Show(new PaymentDialog(_o.Id)); Finish(DialogResult.OK); },
                     flow && o.Remaining > 0),
-                Quick("Adisyon Yazdır", '\uE749', Theme.Sidebar, () => { if (OrderPage.RequirePermission("adisyon_yazdir")) PrintService.PrintBill(_o.Id, false); }, true),
-                Quick("Siparişi İptal Et", '\uE74D', Theme.Danger, CancelOrder, open),
+                Quick("Adisyon Yazdır", Icons.Print, Theme.Sidebar, () => { if (OrderPage.RequirePermission("adisyon_yazdir")) PrintService.PrintBill(_o.Id, false); }, true),
+                Quick("Siparişi İptal Et", Icons.Delete, Theme.Danger, CancelOrder, open),
             };
             quick.ColumnCount = buttons.Length;
             foreach (var b in buttons)
@@ -82,8 +82,8 @@ namespace TorraLia.Pages
             Body.Controls.Add(steps);
 
             // Footer buttons run right to left: the next step of the delivery comes first.
-            if (flow && !gel && o.DeliveryStatus != DeliveryStatus.Yolda) Act("Yola Çıktı", BtnStyle.Warning, '\uE806', () => DeliveryActions.Dispatch(_o), 170);
-            if (flow) Act("Teslim Edildi", BtnStyle.Success, '\uE8FB', () => DeliveryActions.Deliver(_o), 180);
+            if (flow && !gel && o.DeliveryStatus != DeliveryStatus.Yolda) Act("Yola Çıktı", BtnStyle.Warning, Icons.Bus, () => DeliveryActions.Dispatch(_o), 170);
+            if (flow) Act("Teslim Edildi", BtnStyle.Success, Icons.CheckBig, () => DeliveryActions.Deliver(_o), 180);
             AddButton("Kapat", BtnStyle.Secondary, '\0', null, DialogResult.Cancel, 120);
         }
 
@@ -116,7 +116,7 @@ namespace TorraLia.Pages
             // Without the cancel permission the method returns before any prompt is shown.
             if (!OrderPage.RequirePermission("siparis_iptal")) return;
             var reasons = AppSettings.CancelReasons.ToList();
-            int i = Dlg.Choice("İptal nedeni", reasons, $"#{_o.OrderNo} {_o.CustomerName} siparişi iptal edilecek.", '\uE74D');
+            int i = Dlg.Choice("İptal nedeni", reasons, $"#{_o.OrderNo} {_o.CustomerName} siparişi iptal edilecek.", Icons.Delete);
             // A negative index means the choice was dismissed; nothing is changed.
             if (i < 0) return;
             // The order is cancelled locally first, and only online orders then notify the
@@ -137,20 +137,20 @@ namespace TorraLia.Pages
             {
                 var r = new RectangleF(0, 14, c.Width - 1, 64);
                 Theme.FillRound(g, Theme.DangerSoft, r, 14);
-                Icons.Draw(g, '\uE783', new RectangleF(r.X + 16, r.Y, 40, r.Height), Theme.Danger, 22);
+                Icons.Draw(g, Icons.Error, new RectangleF(r.X + 16, r.Y, 40, r.Height), Theme.Danger, 22);
                 Theme.DrawText(g, "Bu sipariş iptal edildi", Theme.Semi(13), Theme.Danger, new RectangleF(r.X + 64, r.Y, r.Width - 80, r.Height));
                 return;
             }
             bool gel = _o.OrderType == OrderType.GelAl;
             var steps = new List<(string name, char icon, DateTime? at, int okLevel)> {
-                ("Alındı", '\uE77F', _o.CreatedAt, 0),
-                ("Hazırlanıyor", '\uED56', null, 1),
-                ("Hazır", '\uE8FB', null, 2),
+                ("Alındı", Icons.Clipboard, _o.CreatedAt, 0),
+                ("Hazırlanıyor", Icons.Pizza, null, 1),
+                ("Hazır", Icons.Ready, null, 2),
             };
             // Pickup orders skip the "Yolda" step, giving four steps instead of five; levels stay
             // fixed (3 is simply absent), so comparisons against the status value still line up.
-            if (!gel) steps.Add(("Yolda", '\uE806', _o.DispatchedAt, 3));
-            steps.Add(("Teslim Edildi", '\uE8FB', _o.DeliveredAt, 4));
+            if (!gel) steps.Add(("Yolda", Icons.Bus, _o.DispatchedAt, 3));
+            steps.Add(("Teslim Edildi", Icons.CheckBig, _o.DeliveredAt, 4));
             int current = (int)_o.DeliveryStatus;
             // A closed order is drawn as fully delivered whatever its delivery status says, so
             // every step reads as done.
@@ -186,7 +186,7 @@ namespace TorraLia.Pages
                     using (var glow = new SolidBrush(Theme.Lighten(_accent, 0.82f))) g.FillEllipse(glow, RectangleF.Inflate(rr, 6, 6));
                 using (var br = new SolidBrush(done || now ? _accent : Theme.SurfaceAlt)) g.FillEllipse(br, rr);
                 if (!done && !now) using (var pen = new Pen(Theme.Border, 1.5f)) g.DrawEllipse(pen, rr);
-                Icons.Draw(g, done && !now ? '\uE73E' : icon, rr, done || now ? Color.White : Theme.TextLight, 17);
+                Icons.Draw(g, done && !now ? Icons.Check : icon, rr, done || now ? Color.White : Theme.TextLight, 17);
                 Theme.DrawText(g, name, now ? Theme.Semi(10.5f) : Theme.F(10), done || now ? Theme.Text : Theme.TextMuted,
                     new RectangleF(x - stepW / 2, y + rad + 8, stepW, 22), StringAlignment.Center);
                 // Times are shown only for steps already reached; the middle steps carry no
@@ -222,19 +222,19 @@ namespace TorraLia.Pages
             var g = e.Graphics; Theme.HighQuality(g); g.Clear(Color.White);
             int w = ((Control)sender).Width - 1;
             float y = 0;
-            y = InfoCard(g, y, w, '\uE77B', _accent, "Müşteri", _o.CustomerName + (string.IsNullOrWhiteSpace(_o.Phone) ? "" : "\n" + _o.Phone));
+            y = InfoCard(g, y, w, Icons.Person, _accent, "Müşteri", _o.CustomerName + (string.IsNullOrWhiteSpace(_o.Phone) ? "" : "\n" + _o.Phone));
             if (_o.OrderType != OrderType.GelAl)
-                y = InfoCard(g, y, w, '\uE707', Theme.Info, "Teslimat adresi", _o.DeliveryAddress, Theme.F(10.5f));
+                y = InfoCard(g, y, w, Icons.Map, Theme.Info, "Teslimat adresi", _o.DeliveryAddress, Theme.F(10.5f));
             if (!string.IsNullOrWhiteSpace(_o.Note))
-                y = InfoCard(g, y, w, '\uE70B', Theme.Warning, "Müşteri notu", _o.Note, Theme.Semi(10.5f), Theme.Darken(Theme.Warning, 0.35f), Theme.WarningSoft);
+                y = InfoCard(g, y, w, Icons.Note, Theme.Warning, "Müşteri notu", _o.Note, Theme.Semi(10.5f), Theme.Darken(Theme.Warning, 0.35f), Theme.WarningSoft);
             // Zero or negative remaining counts as paid, so overpayment also shows as paid.
             bool paid = _o.Remaining <= 0;
-            y = InfoCard(g, y, w, '\uE825', paid ? Theme.Success : Theme.Warning, "Ödeme",
+            y = InfoCard(g, y, w, Icons.Money, paid ? Theme.Success : Theme.Warning, "Ödeme",
                 paid ? string.Join("  •  ", "Ödendi", _o.PaymentHint).TrimEnd('•', ' ')
                      : (_o.PaymentHint ?? "Ödenmedi") + "\nTahsil edilecek: " + Theme.Money(_o.Remaining),
                 Theme.Semi(11), paid ? Theme.Success : Theme.Darken(Theme.Warning, 0.3f));
             if (_o.OrderType != OrderType.GelAl)
-                y = InfoCard(g, y, w, '\uE806', _o.CourierName == null ? Theme.Danger : Theme.Teal, "Kurye",
+                y = InfoCard(g, y, w, Icons.Bus, _o.CourierName == null ? Theme.Danger : Theme.Teal, "Kurye",
                     _o.CourierName ?? "Henüz atanmadı", Theme.Semi(11), _o.CourierName == null ? Theme.Danger : Theme.Text);
         }
 

@@ -57,11 +57,11 @@ namespace TorraLia.Pages
             var card = new RoundPanel { Dock = DockStyle.Left, Width = 450, Padding = new Padding(10, 10, 14, 14), Shadow = 4 };
             // Üst bilgi
             _head = new PaintPanel { Dock = DockStyle.Top, Height = 74, BackColor = Color.White };
-            var back = new PosButton { Icon = '\uE72B', Style = BtnStyle.Soft, Size = new Size(52, 52), Location = new Point(6, 10), IconSize = 18 };
+            var back = new PosButton { Icon = Icons.Back, Style = BtnStyle.Soft, Size = new Size(52, 52), Location = new Point(6, 10), IconSize = 18 };
             back.Click += (s, e) => Main.GoBack();
             _head.Controls.Add(back);
             _head.Paint += PaintHead;
-            _guestsBtn = new PosButton { Icon = '\uE716', Style = BtnStyle.Outline, Size = new Size(84, 52), IconSize = 18, Location = new Point(330, 10), Font = Theme.Semi(11) };
+            _guestsBtn = new PosButton { Icon = Icons.People, Style = BtnStyle.Outline, Size = new Size(84, 52), IconSize = 18, Location = new Point(330, 10), Font = Theme.Semi(11) };
             _head.Resize += (s, e) => _guestsBtn.Left = _head.Width - _guestsBtn.Width - 6;
             _guestsBtn.Click += (s, e) => Ui.Guard(ChangeGuests);
             new ToolTip().SetToolTip(_guestsBtn, "Kişi sayısı");
@@ -71,7 +71,7 @@ namespace TorraLia.Pages
             _lines = new ItemView
             {
                 Dock = DockStyle.Fill, GridMode = false, BackColor = Color.White, Gap = 6, Pad = new Padding(4, 6, 8, 6),
-                RowHeight = o => RowHeight((OrderItem)o), EmptyText = "Ürün eklemek için sağdaki menüden seçin", EmptyIcon = '\uE7BF',
+                RowHeight = o => RowHeight((OrderItem)o), EmptyText = "Ürün eklemek için sağdaki menüden seçin", EmptyIcon = Icons.Cart,
                 KeyOf = o => o
             };
             _lines.Painter = PaintLine;
@@ -79,12 +79,12 @@ namespace TorraLia.Pages
 
             // Satır araçları
             var bar = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 62, BackColor = Color.White, Padding = new Padding(2, 6, 0, 0), WrapContents = false };
-            _minus = LineBtn('\uE738', "Azalt", () => ChangeQty(-1));
-            _plus = LineBtn('\uE710', "Artır", () => ChangeQty(1));
-            _qty = LineBtn('\uE8EF', "Miktar", SetQty);
-            _note = LineBtn('\uE70B', "Not", EditNote);
-            _gift = LineBtn('\uEB51', "İkram", ToggleGift);
-            _remove = LineBtn('\uE74D', "Sil", RemoveLine);
+            _minus = LineBtn(Icons.Minus, "Azalt", () => ChangeQty(-1));
+            _plus = LineBtn(Icons.Add, "Artır", () => ChangeQty(1));
+            _qty = LineBtn(Icons.Calculator, "Miktar", SetQty);
+            _note = LineBtn(Icons.Note, "Not", EditNote);
+            _gift = LineBtn(Icons.Gift, "İkram", ToggleGift);
+            _remove = LineBtn(Icons.Delete, "Sil", RemoveLine);
             _remove.Style = BtnStyle.Soft; _remove.CustomColor = Theme.Danger;
             bar.Controls.AddRange(new Control[] { _minus, _plus, _qty, _note, _gift, _remove });
 
@@ -95,9 +95,9 @@ namespace TorraLia.Pages
             // Aksiyon çubuğu
             var actions = new TableLayoutPanel { Dock = DockStyle.Bottom, Height = 70, ColumnCount = 3, RowCount = 1, BackColor = Color.White, Padding = new Padding(0, 8, 0, 0) };
             actions.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 42)); actions.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 42)); actions.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 16));
-            _send = new PosButton { Text = "Gönder", Icon = '\uE72A', Style = BtnStyle.Success, Dock = DockStyle.Fill, Margin = new Padding(0, 0, 6, 0), Font = Theme.Semi(12) };
-            _pay = new PosButton { Text = "Ödeme", Icon = '\uE8C7', Style = BtnStyle.Primary, Dock = DockStyle.Fill, Margin = new Padding(6, 0, 6, 0), Font = Theme.Semi(12) };
-            _more = new PosButton { Icon = '\uE700', Style = BtnStyle.Dark, Dock = DockStyle.Fill, Margin = new Padding(6, 0, 0, 0) };
+            _send = new PosButton { Text = "Gönder", Icon = Icons.Forward, Style = BtnStyle.Success, Dock = DockStyle.Fill, Margin = new Padding(0, 0, 6, 0), Font = Theme.Semi(12) };
+            _pay = new PosButton { Text = "Ödeme", Icon = Icons.Card, Style = BtnStyle.Primary, Dock = DockStyle.Fill, Margin = new Padding(6, 0, 6, 0), Font = Theme.Semi(12) };
+            _more = new PosButton { Icon = Icons.Menu, Style = BtnStyle.Dark, Dock = DockStyle.Fill, Margin = new Padding(6, 0, 0, 0) };
             // Non-table orders always go back after sending; table orders go back only when the
             // preference says so.
             _send.Click += (s, e) => Ui.Guard(() => Send(_type != OrderType.Masa || Prefs.ReturnAfterSend));
@@ -119,7 +119,7 @@ namespace TorraLia.Pages
             _search = Ui.Search("Ürün ara veya barkod okut...", 440);
             _search.Location = new Point(2, 4);
             topBar.Controls.Add(_search);
-            var kb = Ui.Button("", '\uE765', BtnStyle.Outline, 48, 46, () => { Ui.Inner(_search)?.Focus(); Ui.OpenTouchKeyboard(); });
+            var kb = Ui.Button("", Icons.Keyboard, BtnStyle.Outline, 48, 46, () => { Ui.Inner(_search)?.Focus(); Ui.OpenTouchKeyboard(); });
             kb.Location = new Point(452, 4);
             topBar.Controls.Add(kb);
             _search.OnValueChanged += (s, e) => FillProducts();
@@ -134,7 +134,7 @@ namespace TorraLia.Pages
             {
                 Dock = DockStyle.Fill, TileMinWidth = tileSizes[ti], TileHeight = tileHeights[ti], Gap = 12,
                 Pad = new Padding(2, 10, 8, 10), KeyOf = o => ((Product)o).Id, SelectOnClick = false,
-                EmptyText = "Ürün bulunamadı", EmptyIcon = '\uE721'
+                EmptyText = "Ürün bulunamadı", EmptyIcon = Icons.Search
             };
             _grid.Painter = PaintProduct;
             _grid.ItemClick += o => Ui.Guard(() => AddProduct((Product)o));
@@ -551,7 +551,7 @@ namespace TorraLia.Pages
             if (!RequirePermission("urun_iptal", "Mutfağa gönderilmiş ürünü iptal etmek için yetki gereklidir.")) return;
             var reasons = AppSettings.CancelReasons.ToList();
             // A negative choice means the reason dialog was dismissed and nothing is cancelled.
-            int which = Dlg.Choice($"{qty:0.##} x {it.ProductName} • İptal nedeni", reasons, null, '\uE74D');
+            int which = Dlg.Choice($"{qty:0.##} x {it.ProductName} • İptal nedeni", reasons, null, Icons.Delete);
             if (which < 0) return;
             string reason = reasons[which];
             // The flag passed to CancelItem depends on whether the chosen reason text contains
@@ -641,7 +641,7 @@ namespace TorraLia.Pages
         {
             if (_pending.Count == 0) return true;
             int pick = Dlg.Choice("Gönderilmemiş ürünler var", new[] { "Gönder ve çık", "Gönderme, sil", "Siparişe dön" },
-                $"{_pending.Count} kalem henüz mutfağa gönderilmedi.", '\uE7BA', new[] { Theme.Success, Theme.Danger, Theme.Info });
+                $"{_pending.Count} kalem henüz mutfağa gönderilmedi.", Icons.Warning, new[] { Theme.Success, Theme.Danger, Theme.Info });
             // A send failure is shown and keeps the user on the page, so unsent items are not
             // lost.
             if (pick == 0) { try { return Send(); } catch (Exception ex) { Dlg.Error(ex.Message); return false; } }
@@ -654,7 +654,7 @@ namespace TorraLia.Pages
         {
             if (_orderId == null) return;
             int oid = _orderId.Value;
-            var d = new DialogBase("Sipariş İşlemleri", 820, 560, '\uE700');
+            var d = new DialogBase("Sipariş İşlemleri", 820, 560, Icons.Menu);
             var flow = new FlowLayoutPanel { Dock = DockStyle.Fill, BackColor = Color.White };
             void Add(string text, char icon, Color color, Action act, bool visible = true)
             {
@@ -668,20 +668,20 @@ namespace TorraLia.Pages
             bool masa = _type == OrderType.Masa;
             // Transferring moves the whole order to another table, so this page goes back when it
             // succeeds.
-            Add("Masa Aktar", '\uE8AB', Theme.Info, () => { if (TransferFlow(oid, _tableName)) Main.GoBack(); }, masa);
-            Add("Ürün Aktar", '\uE8A7', Theme.Teal, MoveItemsFlow, masa);
+            Add("Masa Aktar", Icons.Transfer, Theme.Info, () => { if (TransferFlow(oid, _tableName)) Main.GoBack(); }, masa);
+            Add("Ürün Aktar", Icons.Share, Theme.Teal, MoveItemsFlow, masa);
             // Table actions are shown only for table orders, where a table id exists.
-            Add("Masa Birleştir", '\uE8C8', Theme.Purple, () => MergeFlow(oid, _tableId.Value, _tableName), masa);
-            Add("İndirim", '\uE94C', Theme.Danger, DiscountFlow);
-            Add((_order?.BillRequested ?? false) ? "Hesap İsteğini Kaldır" : "Hesap İstendi", '\uE7C1', Theme.Warning,
+            Add("Masa Birleştir", Icons.Merge, Theme.Purple, () => MergeFlow(oid, _tableId.Value, _tableName), masa);
+            Add("İndirim", Icons.Percent, Theme.Danger, DiscountFlow);
+            Add((_order?.BillRequested ?? false) ? "Hesap İsteğini Kaldır" : "Hesap İstendi", Icons.Flag, Theme.Warning,
                 () => OrderService.SetBillRequested(oid, !(_order?.BillRequested ?? false)), masa);
-            Add("Adisyon Yazdır", '\uE749', Theme.Sidebar, () => { if (RequirePermission("adisyon_yazdir")) PrintService.PrintBill(oid, false); });
+            Add("Adisyon Yazdır", Icons.Print, Theme.Sidebar, () => { if (RequirePermission("adisyon_yazdir")) PrintService.PrintBill(oid, false); });
             // Cancelled lines are left off the kitchen reprint.
-            Add("Mutfak Fişi", '\uED56', Theme.Primary, () => PrintService.PrintKitchen(oid, _saved.Where(i => i.Status != ItemStatus.Iptal), true));
-            Add("Servis Edildi", '\uE8FB', Theme.Success, () => { OrderService.MarkServed(oid); Toast.Show("Hazır ürünler servis edildi", ToastKind.Success); }, masa);
-            Add("Garson Değiştir", '\uE77B', Theme.Info, ChangeWaiter, masa);
-            Add("Sipariş Notu", '\uE70B', Theme.TextMuted, () => { var n = Dlg.Text("Sipariş notu", _order?.Note, multiline: true); if (n != null) OrderService.SetNote(oid, n); });
-            Add("Siparişi İptal Et", '\uE74D', Theme.Danger, CancelWholeOrder);
+            Add("Mutfak Fişi", Icons.Pizza, Theme.Primary, () => PrintService.PrintKitchen(oid, _saved.Where(i => i.Status != ItemStatus.Iptal), true));
+            Add("Servis Edildi", Icons.CheckBig, Theme.Success, () => { OrderService.MarkServed(oid); Toast.Show("Hazır ürünler servis edildi", ToastKind.Success); }, masa);
+            Add("Garson Değiştir", Icons.Person, Theme.Info, ChangeWaiter, masa);
+            Add("Sipariş Notu", Icons.Note, Theme.TextMuted, () => { var n = Dlg.Text("Sipariş notu", _order?.Note, multiline: true); if (n != null) OrderService.SetNote(oid, n); });
+            Add("Siparişi İptal Et", Icons.Delete, Theme.Danger, CancelWholeOrder);
             d.Content.Controls.Add(flow);
             d.AddButton("Kapat", BtnStyle.Secondary, '\0', null, DialogResult.Cancel, 120);
             Dlg.Show(d);
@@ -693,7 +693,7 @@ namespace TorraLia.Pages
             var presets = Prefs.DiscountPresets;
             string[] opts = presets.Select(p => "%" + p.ToString("0.##")).Concat(new[] { "Tutar Gir", "Yüzde Gir", "İndirimi Kaldır" }).ToArray();
             decimal maxP = Prefs.MaxDiscountPercent;
-            int pick = Dlg.Choice("İndirim • Ara toplam " + Theme.Money(Gross), opts, maxP > 0 ? $"En fazla %{maxP:0.##} indirim yapılabilir." : null, '\uE94C');
+            int pick = Dlg.Choice("İndirim • Ara toplam " + Theme.Money(Gross), opts, maxP > 0 ? $"En fazla %{maxP:0.##} indirim yapılabilir." : null, Icons.Percent);
             if (pick < 0) return;
             decimal amount;
             int len = presets.Length;
@@ -721,7 +721,7 @@ namespace TorraLia.Pages
         void ChangeWaiter()
         {
             var users = Session.ActiveUsers().Where(u => Perm.Parse(u.Permissions).Contains("masa_siparis")).ToList();
-            int pick = Dlg.Choice("Garson seçin", users.Select(u => u.FullName).ToList(), icon: '\uE77B');
+            int pick = Dlg.Choice("Garson seçin", users.Select(u => u.FullName).ToList(), icon: Icons.Person);
             if (pick >= 0) OrderService.ChangeWaiter(_orderId.Value, users[pick].Id);
         }
 
@@ -732,7 +732,7 @@ namespace TorraLia.Pages
             // payment screen first.
             if (Paid > 0) { Dlg.Warn("Bu siparişte ödeme alınmış. Önce ödemeleri ödeme ekranından silin."); return; }
             var reasons = AppSettings.CancelReasons.ToList();
-            int which = Dlg.Choice("Sipariş iptal nedeni", reasons, "Siparişteki tüm ürünler iptal edilecek.", '\uE74D');
+            int which = Dlg.Choice("Sipariş iptal nedeni", reasons, "Siparişteki tüm ürünler iptal edilecek.", Icons.Delete);
             if (which < 0) return;
             OrderService.CancelOrder(_orderId.Value, reasons[which], true);
             // Unsent lines are cleared so leaving the page does not ask to send them to a

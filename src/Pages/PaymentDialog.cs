@@ -33,7 +33,7 @@ namespace TorraLia.Pages
         List<OrderItem> _allItems = new List<OrderItem>();
 
         public PaymentDialog(int orderId)
-            : base("Ödeme", 1240, 800, '\uE8C7', Theme.Success)
+            : base("Ödeme", 1240, 800, Icons.Card, Theme.Success)
         {
             _orderId = orderId;
             Body.Padding = new Padding(20, 14, 20, 8);
@@ -71,7 +71,7 @@ namespace TorraLia.Pages
                 RowHeight = x => 54,
                 SelectOnClick = false,
                 EmptyText = "Ödenmemiş ürün yok",
-                EmptyIcon = '\uE8FB'
+                EmptyIcon = Icons.CheckBig
             };
             _itemView.Painter = PaintItem;
             _itemView.ItemClick += o =>
@@ -102,12 +102,12 @@ namespace TorraLia.Pages
                 BackColor = Color.White,
                 Padding = new Padding(0, 6, 0, 0)
             };
-            selBar.Controls.Add(Ui.Button("Tümünü Seç", '\uE8FD', BtnStyle.Soft, 160, 46, () =>
+            selBar.Controls.Add(Ui.Button("Tümünü Seç", Icons.List, BtnStyle.Soft, 160, 46, () =>
             {
                 foreach (var it in _itemView.Items.Cast<OrderItem>()) _sel[it] = Unpaid(it);
                 SelectionChanged();
             }));
-            selBar.Controls.Add(Ui.Button("Temizle", '\uE711', BtnStyle.Outline, 130, 46, () =>
+            selBar.Controls.Add(Ui.Button("Temizle", Icons.Close, BtnStyle.Outline, 130, 46, () =>
             {
                 _sel.Clear();
                 SelectionChanged();
@@ -167,22 +167,22 @@ namespace TorraLia.Pages
             methods.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
             methods.RowStyles.Add(new RowStyle(SizeType.Percent, 50));
             methods.RowStyles.Add(new RowStyle(SizeType.Percent, 50));
-            methods.Controls.Add(Method("Nakit", '\uE825', Theme.Success, () => DoPay("Nakit")), 0, 0);
-            methods.Controls.Add(Method("Kredi Kartı", '\uE8C7', Theme.Info, () => DoPay("Kredi Kartı"), Prefs.PayCard), 1, 0);
+            methods.Controls.Add(Method("Nakit", Icons.Money, Theme.Success, () => DoPay("Nakit")), 0, 0);
+            methods.Controls.Add(Method("Kredi Kartı", Icons.Card, Theme.Info, () => DoPay("Kredi Kartı"), Prefs.PayCard), 1, 0);
             var meal = Prefs.MealCards;
-            methods.Controls.Add(Method("Yemek Kartı", '\uE8EC', Theme.Purple, () =>
+            methods.Controls.Add(Method("Yemek Kartı", Icons.Tag, Theme.Purple, () =>
             {
                 // A single configured meal card is paid straight away with no picker. A picker
                 // index below zero means it was cancelled.
                 if (meal.Length == 1) { DoPay(meal[0]); return; }
-                int i = Dlg.Choice("Yemek kartı türü", meal, null, '\uE8EC');
+                int i = Dlg.Choice("Yemek kartı türü", meal, null, Icons.Tag);
                 if (i >= 0) DoPay(meal[i]);
             }, Prefs.PayMealCard && meal.Length > 0), 0, 1);
             var other = Prefs.OtherPayments;
-            methods.Controls.Add(Method("Diğer", '\uE825', Theme.Sidebar, () =>
+            methods.Controls.Add(Method("Diğer", Icons.Money, Theme.Sidebar, () =>
             {
                 if (other.Length == 1) { DoPay(other[0]); return; }
-                int i = Dlg.Choice("Ödeme türü", other, null, '\uE825');
+                int i = Dlg.Choice("Ödeme türü", other, null, Icons.Money);
                 if (i >= 0) DoPay(other[i]);
             }, Prefs.PayOther && other.Length > 0), 1, 1);
 
@@ -199,7 +199,7 @@ namespace TorraLia.Pages
                 RowHeight = x => 52,
                 SelectOnClick = false,
                 EmptyText = "Henüz ödeme alınmadı",
-                EmptyIcon = '\uE825'
+                EmptyIcon = Icons.Money
             };
             _payView.Painter = PaintPayment;
             // Runs through Ui.Guard, like the buttons, so a failed deletion doesn't escape the
@@ -224,8 +224,8 @@ namespace TorraLia.Pages
             Body.Controls.Add(row);
 
             AddButton("Kapat", BtnStyle.Secondary, '\0', null, DialogResult.Cancel, 130);
-            AddButton("Adisyon Yazdır", BtnStyle.Outline, '\uE749', () => PrintService.PrintBill(_orderId, false), DialogResult.None, 190);
-            AddButton("İndirim", BtnStyle.Outline, '\uE94C', Discount, DialogResult.None, 140);
+            AddButton("Adisyon Yazdır", BtnStyle.Outline, Icons.Print, () => PrintService.PrintBill(_orderId, false), DialogResult.None, 190);
+            AddButton("İndirim", BtnStyle.Outline, Icons.Percent, Discount, DialogResult.None, 140);
             KeyPress += (s, e) =>
             {
                 // Hardware keys go to the keypad. Both '.' and ',' become the comma separator, and

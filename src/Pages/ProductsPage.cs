@@ -64,11 +64,11 @@ namespace TorraLia.Pages
                 Padding = new Padding(0, 8, 0, 0) };
             // A new category goes to the end of the sort order and takes its colour from the
             // palette in turn, wrapping round by modulo.
-            catAct.Controls.Add(Ui.Button("Ekle", '\uE710', BtnStyle.Soft, 86, 46, () =>
+            catAct.Controls.Add(Ui.Button("Ekle", Icons.Add, BtnStyle.Soft, 86, 46, () =>
                 EditCategory(new Category { SortOrder = _cats.Count + 1, Color = Theme.Palette[_cats.Count % Theme.Palette.Length] })));
-            catAct.Controls.Add(Ui.Button("", '\uE70F', BtnStyle.Outline, 50, 46, () =>
+            catAct.Controls.Add(Ui.Button("", Icons.Edit, BtnStyle.Outline, 50, 46, () =>
             { if (_catView.Selected as Category is Category c && c.Id != 0) EditCategory(c); }));
-            catAct.Controls.Add(Ui.Button("", '\uE74D', BtnStyle.Outline, 50, 46, DeleteCategory));
+            catAct.Controls.Add(Ui.Button("", Icons.Delete, BtnStyle.Outline, 50, 46, DeleteCategory));
 
             catWrap.Controls.Add(_catView);
             catWrap.Controls.Add(catAct);
@@ -82,15 +82,15 @@ namespace TorraLia.Pages
             _search.Margin = new Padding(0, 4, 16, 0);
             _search.OnValueChanged += (s, e) => FillGrid();
             tools.Controls.Add(_search);
-            tools.Controls.Add(Btn("Yeni Ürün", '\uE710', BtnStyle.Primary, 160, () => EditProduct(new Product
+            tools.Controls.Add(Btn("Yeni Ürün", Icons.Add, BtnStyle.Primary, 160, () => EditProduct(new Product
             {
                 CategoryId = (_catView.Selected as Category)?.Id ?? _cats.FirstOrDefault()?.Id ?? 0,
                 VatRate = 10
             })));
-            tools.Controls.Add(Btn("Düzenle", '\uE70F', BtnStyle.Outline, 140, () => { var p = Current(); if (p != null) EditProduct(p); }));
-            tools.Controls.Add(Btn("Sil", '\uE74D', BtnStyle.Outline, 100, DeleteProduct));
-            tools.Controls.Add(Btn("Fiyat Güncelle", '\uE94C', BtnStyle.Outline, 170, BulkPrice));
-            var passive = Btn("Pasifler", '\uE7B3', BtnStyle.Outline, 130, null);
+            tools.Controls.Add(Btn("Düzenle", Icons.Edit, BtnStyle.Outline, 140, () => { var p = Current(); if (p != null) EditProduct(p); }));
+            tools.Controls.Add(Btn("Sil", Icons.Delete, BtnStyle.Outline, 100, DeleteProduct));
+            tools.Controls.Add(Btn("Fiyat Güncelle", Icons.Percent, BtnStyle.Outline, 170, BulkPrice));
+            var passive = Btn("Pasifler", Icons.Eye, BtnStyle.Outline, 130, null);
             // Toggling the filter reloads from the service because passive items are filtered out
             // at load time, not in FillGrid.
             passive.Click += (s, e) => { _showPassive = !_showPassive; passive.Checked = _showPassive; Reload(); };
@@ -175,7 +175,7 @@ namespace TorraLia.Pages
 
         private void EditCategory(Category c)
         {
-            var dlg = new EditDialog(c.Id == 0 ? "Yeni Kategori" : "Kategori Düzenle", 700, 460, '\uE8EC');
+            var dlg = new EditDialog(c.Id == 0 ? "Yeni Kategori" : "Kategori Düzenle", 700, 460, Icons.Tag);
             var name = dlg.TextField("Kategori adı", c.Name, 400);
             var order = dlg.NumberField("Sıra", c.SortOrder, 160);
             var color = dlg.ColorField("Renk", c.Color, 620);
@@ -209,7 +209,7 @@ namespace TorraLia.Pages
             // A product needs a category, so the dialog will not open until at least one category
             // exists.
             if (_cats.Count == 0) { Dlg.Warn("Önce bir kategori ekleyin."); return; }
-            var dlg = new EditDialog(p.Id == 0 ? "Yeni Ürün" : "Ürün Düzenle", 760, 760, '\uE8EC');
+            var dlg = new EditDialog(p.Id == 0 ? "Yeni Ürün" : "Ürün Düzenle", 760, 760, Icons.Tag);
             var name = dlg.TextField("Ürün adı", p.Name, 440);
             var cat = dlg.SelectField("Kategori", _cats, c => c.Id == p.CategoryId, c => c.Name, 240);
             var price = dlg.NumberField("Satış fiyatı (₺, KDV dahil)", p.Price, 220, true);
@@ -286,7 +286,7 @@ namespace TorraLia.Pages
 
             // The entered amount is used as a magnitude. The direction chosen here decides the
             // sign, and any other result from the dialog ends the method.
-            int dir = Dlg.Choice("Yön", new[] { "%" + val.Value.ToString("0.##") + " zam yap", "%" + val.Value.ToString("0.##") + " indir" }, null, '\uE94C');
+            int dir = Dlg.Choice("Yön", new[] { "%" + val.Value.ToString("0.##") + " zam yap", "%" + val.Value.ToString("0.##") + " indir" }, null, Icons.Percent);
             if (dir < 0) return;
             if (dir == 1 && val.Value >= 100m) { Dlg.Warn("İndirim oranı %100'den küçük olmalıdır."); return; }
 

@@ -65,8 +65,8 @@ namespace TorraLia.Pages
                 else Reload();
             }
             bar.Controls.Add(_range); bar.Controls.Add(_from); bar.Controls.Add(_to);
-            Btn("Excel (CSV)", '\uE8A7', BtnStyle.Outline, 150, () => Export());
-            Btn("Z Raporu", '\uE749', BtnStyle.Dark, 140, () => PrintService.PrintZReport(From, To, true));
+            Btn("Excel (CSV)", Icons.Share, BtnStyle.Outline, 150, () => Export());
+            Btn("Z Raporu", Icons.Print, BtnStyle.Dark, 140, () => PrintService.PrintZReport(From, To, true));
             PosButton Btn(string text, char icon, BtnStyle style, int w, Action a) { var b = Ui.Button(text, icon, style, w, 48, a); b.Margin = new Padding(0, 4, 8, 0); bar.Controls.Add(b); return b; }
 
             _kpis = new PaintPanel { Dock = DockStyle.Top, Height = 112, BackColor = Theme.Bg };
@@ -183,12 +183,12 @@ namespace TorraLia.Pages
             var g = e.Graphics; Theme.HighQuality(g); g.Clear(Theme.Bg);
             var cells = new[]
             {
-                ("Net satış", Theme.Money(_sum.Net), Theme.Primary, '\uEAFC'),
-                ("Tahsilat", Theme.Money(_sum.Collected), Theme.Success, '\uE825'),
-                ("Sipariş / Kişi", $"{_sum.OrderCount} / {_sum.GuestCount}", Theme.Info, '\uE7BF'),
-                ("Ortalama adisyon", Theme.Money(_sum.AvgTicket), Theme.Purple, '\uE9D2'),
-                ("İndirim + İkram", Theme.Money(_sum.Discount + _sum.Complimentary), Theme.Warning, '\uE94C'),
-                ("İptal", Theme.Money(_sum.CancelledAmount), Theme.Danger, '\uE74D')
+                ("Net satış", Theme.Money(_sum.Net), Theme.Primary, Icons.Trend),
+                ("Tahsilat", Theme.Money(_sum.Collected), Theme.Success, Icons.Money),
+                ("Sipariş / Kişi", $"{_sum.OrderCount} / {_sum.GuestCount}", Theme.Info, Icons.Cart),
+                ("Ortalama adisyon", Theme.Money(_sum.AvgTicket), Theme.Purple, Icons.Chart),
+                ("İndirim + İkram", Theme.Money(_sum.Discount + _sum.Complimentary), Theme.Warning, Icons.Percent),
+                ("İptal", Theme.Money(_sum.CancelledAmount), Theme.Danger, Icons.Delete)
             };
             // There are six cards with five 12px gaps (60px total). For example, a width of 1260
             // gives cw = 200.

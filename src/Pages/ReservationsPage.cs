@@ -26,15 +26,15 @@ namespace TorraLia.Pages
             _date = Ui.Date(DateTime.Today, 240);
             _date.Margin = new Padding(8, 8, 8, 0);
             _date.ValueChanged += (s, e) => Reload();
-            bar.Controls.Add(Btn("", '\uE76B', BtnStyle.Outline, 50, () => _date.Value = _date.Value.AddDays(-1)));
+            bar.Controls.Add(Btn("", Icons.ChevronLeft, BtnStyle.Outline, 50, () => _date.Value = _date.Value.AddDays(-1)));
             bar.Controls.Add(_date);
-            bar.Controls.Add(Btn("", '\uE76C', BtnStyle.Outline, 50, () => _date.Value = _date.Value.AddDays(1)));
-            bar.Controls.Add(Btn("Bugün", '\uE787', BtnStyle.Outline, 120, () => _date.Value = DateTime.Today));
+            bar.Controls.Add(Btn("", Icons.ChevronRight, BtnStyle.Outline, 50, () => _date.Value = _date.Value.AddDays(1)));
+            bar.Controls.Add(Btn("Bugün", Icons.Calendar, BtnStyle.Outline, 120, () => _date.Value = DateTime.Today));
             // A new booking starts at 20:00 on the day being viewed.
-            bar.Controls.Add(Btn("Yeni Rezervasyon", '\uE710', BtnStyle.Primary, 200, () => Edit(new Reservation { ReservedAt = _date.Value.Date.AddHours(20) })));
-            bar.Controls.Add(Btn("Düzenle", '\uE70F', BtnStyle.Outline, 130, () => { var r = Current(); if (r != null) Edit(r); }));
-            bar.Controls.Add(Btn("Geldi", '\uE8FB', BtnStyle.Success, 110, () => SetStatus(1)));
-            bar.Controls.Add(Btn("İptal", '\uE711', BtnStyle.Danger, 110, () => SetStatus(2)));
+            bar.Controls.Add(Btn("Yeni Rezervasyon", Icons.Add, BtnStyle.Primary, 200, () => Edit(new Reservation { ReservedAt = _date.Value.Date.AddHours(20) })));
+            bar.Controls.Add(Btn("Düzenle", Icons.Edit, BtnStyle.Outline, 130, () => { var r = Current(); if (r != null) Edit(r); }));
+            bar.Controls.Add(Btn("Geldi", Icons.CheckBig, BtnStyle.Success, 110, () => SetStatus(1)));
+            bar.Controls.Add(Btn("İptal", Icons.Close, BtnStyle.Danger, 110, () => SetStatus(2)));
 
             var panel = new RoundPanel { Dock = DockStyle.Fill, Padding = new Padding(8, 8, 12, 12) };
             _grid = Ui.Grid();
@@ -103,7 +103,7 @@ namespace TorraLia.Pages
         private void Edit(Reservation r)
         {
             var tables = FloorService.Tables(true);
-            var dlg = new EditDialog(r.Id == 0 ? "Yeni Rezervasyon" : "Rezervasyon Düzenle", 720, 560, '\uEC92');
+            var dlg = new EditDialog(r.Id == 0 ? "Yeni Rezervasyon" : "Rezervasyon Düzenle", 720, 560, Icons.CalendarClock);
             var name = dlg.TextField("Müşteri adı", r.CustomerName, 320);
             name.UpperCase = true;
             var phone = dlg.TextField("Telefon", r.Phone, 300);

@@ -39,13 +39,13 @@ namespace TorraLia.Pages
             {
                 var ro = (Role)o;
                 Theme.FillRound(g, st.Selected ? Theme.PrimarySoft : (st.Hover ? Theme.SurfaceAlt : Color.White), r, 10);
-                Icons.Draw(g, '\uE8D7', new RectangleF(r.X + 8, r.Y, 30, r.Height), Theme.Primary, 15);
+                Icons.Draw(g, Icons.Key, new RectangleF(r.X + 8, r.Y, 30, r.Height), Theme.Primary, 15);
                 Theme.DrawText(g, ro.Name, Theme.Semi(10.5f), Theme.Text, new RectangleF(r.X + 42, r.Y + 4, r.Width - 50, 24));
                 Theme.DrawText(g, Perm.Parse(ro.Permissions).Count + " yetki", Theme.F(8.5f), Theme.TextMuted, new RectangleF(r.X + 42, r.Y + 26, r.Width - 50, 20));
             };
             _roles.ItemClick += o => ShowRole((Role)o);
             var rbar = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 58, BackColor = Color.White, Padding = new Padding(0, 8, 0, 0) };
-            rbar.Controls.Add(Ui.Button("Yeni Rol", '\uE710', BtnStyle.Soft, 130, 46, () =>
+            rbar.Controls.Add(Ui.Button("Yeni Rol", Icons.Add, BtnStyle.Soft, 130, 46, () =>
             {
                 var nm = Dlg.Text("Yeni rol adı");
                 if (string.IsNullOrWhiteSpace(nm)) return;
@@ -54,7 +54,7 @@ namespace TorraLia.Pages
                 UserService.SaveRole(new Role { Name = nm.Trim(), Permissions = "" });
                 Reload();
             }));
-            rbar.Controls.Add(Ui.Button("", '\uE74D', BtnStyle.Outline, 50, 46, () =>
+            rbar.Controls.Add(Ui.Button("", Icons.Delete, BtnStyle.Outline, 50, 46, () =>
             {
                 if (!(_roles.Selected is Role ro) || !Dlg.Confirm(ro.Name + " rolü silinsin mi?", "Rol Sil")) return;
                 var err = UserService.DeleteRole(ro.Id);
@@ -88,9 +88,9 @@ namespace TorraLia.Pages
                 _checks[kv.Key] = cb;
             }
             var rt2 = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 66, BackColor = Color.White, Padding = new Padding(0, 10, 0, 0) };
-            rt2.Controls.Add(Ui.Button("Yetkileri Kaydet", '\uE73E', BtnStyle.Primary, 200, 50, Save));
-            rt2.Controls.Add(Ui.Button("Tümünü Seç", '\uE8FD', BtnStyle.Soft, 150, 50, () => { foreach (var c in _checks.Values) c.Checked = true; }));
-            rt2.Controls.Add(Ui.Button("Temizle", '\uE711', BtnStyle.Outline, 120, 50, () => { foreach (var c in _checks.Values) c.Checked = false; }));
+            rt2.Controls.Add(Ui.Button("Yetkileri Kaydet", Icons.Check, BtnStyle.Primary, 200, 50, Save));
+            rt2.Controls.Add(Ui.Button("Tümünü Seç", Icons.List, BtnStyle.Soft, 150, 50, () => { foreach (var c in _checks.Values) c.Checked = true; }));
+            rt2.Controls.Add(Ui.Button("Temizle", Icons.Close, BtnStyle.Outline, 120, 50, () => { foreach (var c in _checks.Values) c.Checked = false; }));
             rig.Controls.Add(_perms);
             rig.Controls.Add(rt2);
             rig.Controls.Add(_title);

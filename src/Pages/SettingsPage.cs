@@ -46,24 +46,24 @@ namespace TorraLia.Pages
             bool canLog = Session.Can("raporlar");
 
             G("İŞLETME");
-            AddCat("general", "İşletme Bilgileri", "Ad, iletişim, vergi bilgileri", '\uEC06', BuildGeneral, canEdit);
-            AddCat("orders", "Sipariş & Satış", "Masa, ürün ekleme, stok, notlar", '\uE7BF', BuildOrders, canEdit);
-            AddCat("payment", "Ödeme & Kasa", "Yöntemler, indirim, fiş", '\uE8C7', BuildPayment, canEdit);
-            AddCat("print", "Fiş & Yazıcılar", "Yazıcı, kağıt, fiş düzeni", '\uE749', BuildPrint, canEdit);
-            AddCat("kitchen", "Mutfak Ekranı", "Süre uyarıları, sesli bildirim", '\uED56', BuildKitchen, canEdit);
+            AddCat("general", "İşletme Bilgileri", "Ad, iletişim, vergi bilgileri", Icons.Building, BuildGeneral, canEdit);
+            AddCat("orders", "Sipariş & Satış", "Masa, ürün ekleme, stok, notlar", Icons.Cart, BuildOrders, canEdit);
+            AddCat("payment", "Ödeme & Kasa", "Yöntemler, indirim, fiş", Icons.Card, BuildPayment, canEdit);
+            AddCat("print", "Fiş & Yazıcılar", "Yazıcı, kağıt, fiş düzeni", Icons.Print, BuildPrint, canEdit);
+            AddCat("kitchen", "Mutfak Ekranı", "Süre uyarıları, sesli bildirim", Icons.Pizza, BuildKitchen, canEdit);
             G("PERSONEL & YERLEŞİM");
-            AddCat("floor", "Bölgeler & Masalar", "Salon, bahçe, masa düzeni", '\uE80A', () => Wrap("Bölgeler & Masalar", "Bölgeleri ve masaları düzenleyin; toplu masa ekleyin", '\uE80A', new FloorEditor()), canEdit);
-            AddCat("users", "Kullanıcılar", "Personel hesapları, PIN", '\uE716', () => Wrap("Kullanıcılar", "Personel hesapları, roller ve hızlı giriş PIN'leri", '\uE716', new UsersEditor()), canUsers);
-            AddCat("roles", "Roller & Yetkiler", "Garson, kasiyer, mutfak yetkileri", '\uE8D7', () => Wrap("Roller & Yetkiler", "Her rolün hangi işlemleri yapabileceğini belirleyin", '\uE8D7', new RolesEditor()), canUsers);
-            AddCat("security", "Güvenlik", "Otomatik kilit, şifre", '\uE72E', BuildSecurity);
+            AddCat("floor", "Bölgeler & Masalar", "Salon, bahçe, masa düzeni", Icons.Grid, () => Wrap("Bölgeler & Masalar", "Bölgeleri ve masaları düzenleyin; toplu masa ekleyin", Icons.Grid, new FloorEditor()), canEdit);
+            AddCat("users", "Kullanıcılar", "Personel hesapları, PIN", Icons.People, () => Wrap("Kullanıcılar", "Personel hesapları, roller ve hızlı giriş PIN'leri", Icons.People, new UsersEditor()), canUsers);
+            AddCat("roles", "Roller & Yetkiler", "Garson, kasiyer, mutfak yetkileri", Icons.Key, () => Wrap("Roller & Yetkiler", "Her rolün hangi işlemleri yapabileceğini belirleyin", Icons.Key, new RolesEditor()), canUsers);
+            AddCat("security", "Güvenlik", "Otomatik kilit, şifre", Icons.Lock, BuildSecurity);
             G("CİHAZ & BAĞLANTILAR");
-            AddCat("device", "Bu Terminal", "Açılış, görünüm, bağlantı", '\uE7F8', BuildDevice);
-            AddCat("display", "Müşteri Ekranı", "İkinci ekran, reklamlar", '\uE7F4', BuildCustomerDisplay, canEdit);
-            AddCat("integrations", "Entegrasyonlar", "Yemeksepeti, Getir, Trendyol", '\uE909', () => Wrap("Entegrasyonlar", "Online sipariş platformlarının bağlantı ayarları", '\uE909', new IntegrationsEditor()), canEdit);
+            AddCat("device", "Bu Terminal", "Açılış, görünüm, bağlantı", Icons.Laptop, BuildDevice);
+            AddCat("display", "Müşteri Ekranı", "İkinci ekran, reklamlar", Icons.Monitor, BuildCustomerDisplay, canEdit);
+            AddCat("integrations", "Entegrasyonlar", "Yemeksepeti, Getir, Trendyol", Icons.Globe, () => Wrap("Entegrasyonlar", "Online sipariş platformlarının bağlantı ayarları", Icons.Globe, new IntegrationsEditor()), canEdit);
             G("SİSTEM");
-            AddCat("backup", "Yedekleme", "Otomatik ve elle yedek", '\uE7B8', BuildBackup, canEdit);
-            AddCat("log", "İşlem Geçmişi", "Kim, ne zaman, ne yaptı", '\uE81C', BuildLog, canEdit || canLog);
-            AddCat("about", "Sistem Bilgisi", "Sürüm, veritabanı, kurulum", '\uE946', BuildAbout);
+            AddCat("backup", "Yedekleme", "Otomatik ve elle yedek", Icons.Archive, BuildBackup, canEdit);
+            AddCat("log", "İşlem Geçmişi", "Kim, ne zaman, ne yaptı", Icons.History, BuildLog, canEdit || canLog);
+            AddCat("about", "Sistem Bilgisi", "Sürüm, veritabanı, kurulum", Icons.Info, BuildAbout);
 
             // Walk backwards so RemoveAt never shifts an index still to be visited. A header is
             // dropped when it is the last item or is directly followed by another header, so a
@@ -209,7 +209,7 @@ namespace TorraLia.Pages
         /// </summary>
         private static string Amounts(IEnumerable<decimal> list) => string.Join(" ", list.Select(x => x.ToString("0.##", CultureInfo.GetCultureInfo("tr-TR"))));
 
-        private static PosButton SaveBtn(Action a) => Ui.Button("Kaydet", '\uE73E', BtnStyle.Primary, 180, 52, a);
+        private static PosButton SaveBtn(Action a) => Ui.Button("Kaydet", Icons.Check, BtnStyle.Primary, 180, 52, a);
 
         /// <summary>
         /// Shared tail of every shared-setting save: Db.Touch("settings"), an audit entry and the
@@ -249,16 +249,16 @@ namespace TorraLia.Pages
 
         private Control BuildGeneral()
         {
-            var page = new SettingsSheet("İşletme Bilgileri", "Fişlerde, giriş ekranında ve müşteri ekranında görünen restoran bilgileri", '\uEC06');
+            var page = new SettingsSheet("İşletme Bilgileri", "Fişlerde, giriş ekranında ve müşteri ekranında görünen restoran bilgileri", Icons.Building);
 
-            var s = page.Section("Restoran", "Tüm terminallerde ortak kullanılır", '\uEC06');
+            var s = page.Section("Restoran", "Tüm terminallerde ortak kullanılır", Icons.Building);
             var name = s.Add("Restoran adı", "Fiş başlığı, giriş ekranı ve müşteri ekranında görünür", Txt(AppSettings.Get("RestaurantName", "")));
             var phone = s.Add("Telefon", "Fişte ve müşteri ekranının alt bandında gösterilir", Txt(AppSettings.Get("RestaurantPhone", ""), 300));
             var web = s.Add("Web sitesi / sosyal medya", "Doluysa fiş başlığında yazdırılır (ör. instagram.com/restoran)", Txt(AppSettings.Get("RestaurantWeb", "")));
             var mail = s.Add("E-posta", "İletişim ve raporlar için", Txt(AppSettings.Get("RestaurantEmail", "")));
             var addr = s.Block("Adres", "Fişin üst kısmında yazdırılır", Txt(AppSettings.Get("RestaurantAddress", ""), 420), true);
 
-            var f = page.Section("Resmi bilgiler", "Doluysa fiş başlığında yazdırılır", '\uE825', Theme.Info);
+            var f = page.Section("Resmi bilgiler", "Doluysa fiş başlığında yazdırılır", Icons.Bank, Theme.Info);
             var title = f.Add("Ticari unvan", "Restoran adından farklıysa (ör. ABC Gıda Ltd. Şti.)", Txt(AppSettings.Get("CompanyTitle", "")));
             var tax = f.Add("Vergi dairesi / numarası", "Ör. Kadıköy VD / 1234567890", Txt(AppSettings.Get("TaxInfo", "")));
 
@@ -281,25 +281,25 @@ namespace TorraLia.Pages
 
         private Control BuildOrders()
         {
-            var page = new SettingsSheet("Sipariş & Satış", "Masa servisi, ürün ekleme, stok kontrolü ve paket servis kuralları", '\uE7BF');
+            var page = new SettingsSheet("Sipariş & Satış", "Masa servisi, ürün ekleme, stok kontrolü ve paket servis kuralları", Icons.Cart);
 
-            var a = page.Section("Masa servisi", null, '\uE80A');
+            var a = page.Section("Masa servisi", null, Icons.Grid);
             var guests = a.Add<Toggle>("Masa açılırken kişi sayısı sorulsun", "Kapalıyken kişi sayısı sipariş ekranındaki kişi düğmesinden girilebilir", Ui.Switch(Prefs.AskGuestCount));
             var back = a.Add<Toggle>("Gönder'e basınca masalar ekranına dönülsün", "Kapalıyken sipariş ekranında kalınır; garson ürün eklemeye devam edebilir", Ui.Switch(Prefs.ReturnAfterSend));
             var longMin = a.Add("Uzun süredir açık masa uyarısı (dakika)", "Bu süreyi aşan masaların süresi kırmızı gösterilir. 0 = kapalı", Num(Prefs.TableLongMinutes));
 
-            var b = page.Section("Ürün ekleme & stok", null, '\uE7B8', Theme.Teal);
+            var b = page.Section("Ürün ekleme & stok", null, Icons.Box, Theme.Teal);
             var merge = b.Add<Toggle>("Aynı ürün tekrar eklenince miktar artırılsın", "Kapalıyken her dokunuş ayrı satır olarak eklenir (ayrı not yazmak için kullanışlı)", Ui.Switch(Prefs.MergeSameItems));
             // Stored keys line up with the labels below by position; reorder both together.
             var stockKeys = new[] { "warn", "block", "off" };
             var stock = b.Add("Stok yetersizken", "Stok takibi açık ürünler için geçerlidir",
                 Sel(new[] { "Uyar, onaylanırsa ekle", "Satışı engelle", "Kontrol etme" }, Array.IndexOf(stockKeys, Prefs.StockMode)));
 
-            var c = page.Section("Paket servis", null, '\uE804', Theme.Info);
+            var c = page.Section("Paket servis", null, Icons.Car, Theme.Info);
             var fee = c.Add("Varsayılan teslimat ücreti (₺)", "Yeni paket siparişlere otomatik eklenir", Num(Prefs.DeliveryFee));
             var min = c.Add("Minimum paket sipariş tutarı (₺)", "Altındaki paket siparişlerde uyarı verilir. 0 = kapalı", Num(Prefs.MinDeliveryOrder));
 
-            var d = page.Section("Listeler", "Her satıra bir değer yazın", '\uE8FD', Theme.Purple);
+            var d = page.Section("Listeler", "Her satıra bir değer yazın", Icons.List, Theme.Purple);
             var notes = d.Block("Hızlı ürün notları", "Ürüne not eklerken tek dokunuşla seçilebilen öneriler", Area(Prefs.NoteSuggestions, 140), true);
             var reasons = d.Block("İptal nedenleri", "İçinde 'Zayi' veya 'Fire' geçen nedenlerde ürün stoğa geri dönmez", Area(AppSettings.CancelReasons, 120), true);
 
@@ -327,9 +327,9 @@ namespace TorraLia.Pages
 
         private Control BuildPayment()
         {
-            var page = new SettingsSheet("Ödeme & Kasa", "Ödeme yöntemleri, hızlı tutarlar, indirim sınırları ve fiş yazdırma", '\uE8C7');
+            var page = new SettingsSheet("Ödeme & Kasa", "Ödeme yöntemleri, hızlı tutarlar, indirim sınırları ve fiş yazdırma", Icons.Card);
 
-            var a = page.Section("Ödeme yöntemleri", "Kapatılan yöntemler ödeme ekranında pasif görünür", '\uE825', Theme.Success);
+            var a = page.Section("Ödeme yöntemleri", "Kapatılan yöntemler ödeme ekranında pasif görünür", Icons.Money, Theme.Success);
             // Cash stays on and cannot be switched off, so its state is never saved.
             a.Add<Toggle>("Nakit", "Her zaman açıktır; fazla girilen tutar para üstü olarak hesaplanır", Ui.Switch(true)).Enabled = false;
             var card = a.Add<Toggle>("Kredi kartı", null, Ui.Switch(Prefs.PayCard));
@@ -338,14 +338,14 @@ namespace TorraLia.Pages
             var mealList = a.Block("Yemek kartı türleri", "Her satıra bir kart (tek kart yazılırsa seçim sorulmaz)", Area(Prefs.MealCards, 120), true);
             var otherList = a.Block("Diğer ödeme türleri", "Her satıra bir tür", Area(Prefs.OtherPayments, 100), true);
 
-            var b = page.Section("Ödeme ekranı", null, '\uE8EF', Theme.Info);
+            var b = page.Section("Ödeme ekranı", null, Icons.Calculator, Theme.Info);
             var quick = b.Add("Hızlı tutar düğmeleri", "Girilen tutara eklenir; en fazla 3 tutar, boşlukla ayırın (ör. 50 100 200)", Txt(Amounts(Prefs.QuickAmounts), 240));
             // Positional keys matching the receipt-mode labels.
             var modeKeys = new[] { "none", "ask", "auto" };
             var mode = b.Add("Hesap kapanınca satış fişi", "Otomatikte fiş yazıcısına gönderilir",
                 Sel(new[] { "Yazdırma", "Her seferinde sor", "Otomatik yazdır" }, Array.IndexOf(modeKeys, Prefs.ReceiptMode)));
 
-            var c = page.Section("İndirim", "İndirim yetkisi Roller & Yetkiler bölümünden verilir", '\uE94C', Theme.Danger);
+            var c = page.Section("İndirim", "İndirim yetkisi Roller & Yetkiler bölümünden verilir", Icons.Percent, Theme.Danger);
             var presets = c.Add("Hazır indirim oranları (%)", "İndirim menüsünde düğme olarak görünür; en fazla 6 oran", Txt(Amounts(Prefs.DiscountPresets), 240));
             var max = c.Add("En yüksek indirim oranı (%)", "Bu oranın üzerinde indirim yapılamaz. 0 = sınırsız", Num(Prefs.MaxDiscountPercent));
 
@@ -379,13 +379,13 @@ namespace TorraLia.Pages
             var printers = new List<string> { "(Önizleme göster)" };
             printers.AddRange(PrintService.Printers());
 
-            var page = new SettingsSheet("Fiş & Yazıcılar", "Yazıcı seçimi, kağıt boyutu ve fişte görünecek bilgiler (tüm restorana uygulanır)", '\uE749');
-            var a = page.Section("Yazıcılar", "Yazıcı seçilmezse fiş ekranda önizleme olarak açılır", '\uE749');
+            var page = new SettingsSheet("Fiş & Yazıcılar", "Yazıcı seçimi, kağıt boyutu ve fişte görünecek bilgiler (tüm restorana uygulanır)", Icons.Print);
+            var a = page.Section("Yazıcılar", "Yazıcı seçilmezse fiş ekranda önizleme olarak açılır", Icons.Print);
             var receipt = a.Add("Adisyon / satış fişi yazıcısı", "Kasadaki termal yazıcı", PrinterBox("ReceiptPrinter"));
             var kitchen = a.Add("Mutfak yazıcısı", "Mutfak fişleri bu yazıcıdan çıkar", PrinterBox("KitchenPrinter"));
             var autoK = a.Add<Toggle>("Mutfağa gönderilen siparişler otomatik yazdırılsın", "Mutfak ekranı kullanılmıyorsa açık tutun", Ui.Switch(AppSettings.GetBool("AutoPrintKitchen")));
 
-            var b = page.Section("Fiş düzeni", null, '\uE7C3', Theme.Info);
+            var b = page.Section("Fiş düzeni", null, Icons.Page, Theme.Info);
             var paper = b.Add("Kağıt genişliği", null, Sel(new[] { "80 mm (standart)", "58 mm (dar)" }, Prefs.PaperWidth == 58 ? 1 : 0, 220));
             var copies = b.Add("Adisyon kopya sayısı", "1–5", Num(Prefs.ReceiptCopies, 100));
             var header = b.Add("Fiş üst notu", "Restoran bilgilerinin altına yazdırılır (ör. Wi-Fi şifresi)", Txt(Prefs.ReceiptHeaderNote));
@@ -394,7 +394,7 @@ namespace TorraLia.Pages
             var vat = b.Add<Toggle>("KDV dökümü yazdırılsın", "Toplamın üzerinde oranlara göre KDV tutarları", Ui.Switch(Prefs.ReceiptShowVat));
             var legal = b.Add<Toggle>("\"Mali değeri yoktur\" ibaresi", "Adisyon yazıcısı yazar kasa değilse açık tutulması önerilir", Ui.Switch(Prefs.ReceiptLegalNote));
 
-            var k = page.Section("Mutfak fişi", null, '\uED56', Theme.Primary);
+            var k = page.Section("Mutfak fişi", null, Icons.Pizza, Theme.Primary);
             var kCopies = k.Add("Mutfak fişi kopya sayısı", "1–5", Num(Prefs.KitchenCopies, 100));
             var big = k.Add<Toggle>("Büyük yazı", "Ürün adları uzaktan okunacak büyüklükte yazdırılır", Ui.Switch(Prefs.KitchenBigFont));
 
@@ -432,7 +432,7 @@ namespace TorraLia.Pages
 
             page.Footer(
                 SaveBtn(() => Save(false)),
-                Ui.Button("Kaydet ve Deneme Fişi", '\uE749', BtnStyle.Outline, 240, 52, () =>
+                Ui.Button("Kaydet ve Deneme Fişi", Icons.Print, BtnStyle.Outline, 240, 52, () =>
                 {
                     // Saving first makes the test print use the printer and layout shown on
                     // screen.
@@ -445,14 +445,14 @@ namespace TorraLia.Pages
 
         private Control BuildKitchen()
         {
-            var page = new SettingsSheet("Mutfak Ekranı", "Sipariş fişlerinin renk uyarıları ve bildirimler", '\uED56');
+            var page = new SettingsSheet("Mutfak Ekranı", "Sipariş fişlerinin renk uyarıları ve bildirimler", Icons.Pizza);
 
-            var s = page.Section("Süre uyarıları", "Fiş başlığının rengi siparişin mutfakta bekleme süresine göre değişir", '\uE823', Theme.Warning);
+            var s = page.Section("Süre uyarıları", "Fiş başlığının rengi siparişin mutfakta bekleme süresine göre değişir", Icons.Clock, Theme.Warning);
             var warn = s.Add("Turuncu uyarı (dakika)", "Bu süreden sonra fiş turuncu olur", Num(Prefs.KdsWarnMinutes, 120));
             var late = s.Add("Kırmızı / gecikmiş (dakika)", "Bu süreden sonra fiş kırmızı olur ve 'Geciken' sayısına eklenir", Num(Prefs.KdsLateMinutes, 120));
             s.Note("Yeşil: yeni sipariş  •  Turuncu: hazırlanma süresi uzuyor  •  Kırmızı: gecikmiş sipariş");
 
-            var b = page.Section("Bildirim", null, '\uEA8F', Theme.Info);
+            var b = page.Section("Bildirim", null, Icons.Bell, Theme.Info);
             var sound = b.Add<Toggle>("Yeni siparişte sesli uyarı", "Mutfak ekranı açıkken yeni fiş geldiğinde Windows uyarı sesi çalınır", Ui.Switch(Prefs.KdsSound));
 
             page.Footer(SaveBtn(() =>
@@ -474,9 +474,9 @@ namespace TorraLia.Pages
             // Everyone can open this page to change their own PIN; only users with "ayarlar" may
             // change the shared options, which are disabled and have no save button otherwise.
             bool canEdit = Session.Can("ayarlar");
-            var page = new SettingsSheet("Güvenlik", "Oturum güvenliği, şifre ve yetkili onayı", '\uE72E');
+            var page = new SettingsSheet("Güvenlik", "Oturum güvenliği, şifre ve yetkili onayı", Icons.Lock);
 
-            var a = page.Section("Oturum", canEdit ? "Tüm terminallere uygulanır" : "Bu ayarları yalnızca yetkili kullanıcılar değiştirebilir", '\uE72E', Theme.Danger);
+            var a = page.Section("Oturum", canEdit ? "Tüm terminallere uygulanır" : "Bu ayarları yalnızca yetkili kullanıcılar değiştirebilir", Icons.Lock, Theme.Danger);
             var mins = new[] { 0, 1, 2, 5, 10, 15, 30, 60 };
             int mi = Array.IndexOf(mins, Prefs.AutoLockMinutes);
             var labels = mins.Select(x => x == 0 ? "Kapalı" : x + " dakika").ToList();
@@ -487,14 +487,14 @@ namespace TorraLia.Pages
             var exit = a.Add<Toggle>("Programdan çıkarken onay iste", null, Ui.Switch(Prefs.ConfirmExit));
             lockSel.Enabled = exit.Enabled = canEdit;
 
-            var b = page.Section("Şifre & PIN", "Oturum açan kullanıcı: " + Session.User?.FullName + " (" + Session.User?.RoleName + ")", '\uE8D7', Theme.Purple);
+            var b = page.Section("Şifre & PIN", "Oturum açan kullanıcı: " + Session.User?.FullName + " (" + Session.User?.RoleName + ")", Icons.Key, Theme.Purple);
             b.Add("Kendi şifremi / PIN'imi değiştir", "Hızlı giriş için 4 haneli PIN, kullanıcı adıyla giriş için şifre",
-                Ui.Button("Değiştir", '\uE8D7', BtnStyle.Outline, 160, 46, ChangeOwnCredentials));
+                Ui.Button("Değiştir", Icons.Key, BtnStyle.Outline, 160, 46, ChangeOwnCredentials));
 
-            var ap = page.Section("Yetkili onayı", null, '\uE716', Theme.Info);
+            var ap = page.Section("Yetkili onayı", null, Icons.People, Theme.Info);
             ap.Note("Yetkisi olmayan bir kullanıcı ürün iptali, ikram, indirim veya ödeme silme gibi bir işlem yapmak istediğinde, yetkili bir kullanıcının PIN kodu istenir. Onaylar İşlem Geçmişi'ne kaydedilir.");
             if (Session.Can("kullanici_yonetimi"))
-                ap.Add("Rollerin yetkilerini düzenle", null, Ui.Button("Roller & Yetkiler", '\uE76C', BtnStyle.Soft, 200, 46, () => Select("roles")));
+                ap.Add("Rollerin yetkilerini düzenle", null, Ui.Button("Roller & Yetkiler", Icons.ChevronRight, BtnStyle.Soft, 200, 46, () => Select("roles")));
 
             if (canEdit)
                 page.Footer(SaveBtn(() =>
@@ -511,7 +511,7 @@ namespace TorraLia.Pages
         {
             var u = Session.User;
             if (u == null) return;
-            var d = new EditDialog("Şifre / PIN Değiştir", 640, 380, '\uE8D7');
+            var d = new EditDialog("Şifre / PIN Değiştir", 640, 380, Icons.Key);
             var pw = d.TextField("Yeni şifre (değişmeyecekse boş)", "", 280, true);
             var pw2 = d.TextField("Yeni şifre (tekrar)", "", 280, true);
             var pin = d.TextField("Yeni PIN (4 hane, değişmeyecekse boş)", "", 280, true);
@@ -538,7 +538,7 @@ namespace TorraLia.Pages
         private Control BuildDevice()
         {
             var cfg = AppConfig.Current;
-            var page = new SettingsSheet("Bu Terminal", "Yalnızca bu bilgisayara (" + cfg.TerminalName + ") uygulanan ayarlar", '\uE7F8');
+            var page = new SettingsSheet("Bu Terminal", "Yalnızca bu bilgisayara (" + cfg.TerminalName + ") uygulanan ayarlar", Icons.Laptop);
 
             // Stored key paired with its label; the empty key means the start page is chosen by
             // permissions. An unknown stored key selects that first entry.
@@ -548,7 +548,7 @@ namespace TorraLia.Pages
                 ("delivery", "Paket Servis"), ("online", "Online Siparişler"), ("kitchen", "Mutfak Ekranı"),
                 ("courier", "Teslimatlarım"), ("cash", "Kasa")
             };
-            var v = page.Section("Açılış & görünüm", null, '\uE7F4');
+            var v = page.Section("Açılış & görünüm", null, Icons.Monitor);
             var start = v.Add("Girişten sonra açılacak ekran", "Ör. mutfak bilgisayarında Mutfak Ekranı, garson tabletinde Masalar",
                 Sel(pages.Select(x => x.Item2).ToList(), Math.Max(0, Array.FindIndex(pages, x => x.Item1 == (cfg.StartPage ?? "")))));
             var collapsed = v.Add<Toggle>("Sol menü daraltılmış başlasın", "Küçük ekranlarda içerik için daha fazla yer kalır", Ui.Switch(cfg.SidebarCollapsed));
@@ -556,7 +556,7 @@ namespace TorraLia.Pages
                 Sel(new[] { "Küçük", "Orta", "Büyük" }, cfg.TileSize, 200));
             var sound = v.Add<Toggle>("Bildirim sesi", "Online sipariş ve bildirim geldiğinde ses çalınır", Ui.Switch(cfg.NotifySound));
 
-            var t = page.Section("Veritabanı bağlantısı", "Tüm terminaller aynı SQL Server veritabanına bağlanarak verileri anlık paylaşır", '\uE909', Theme.Info);
+            var t = page.Section("Veritabanı bağlantısı", "Tüm terminaller aynı SQL Server veritabanına bağlanarak verileri anlık paylaşır", Icons.Globe, Theme.Info);
             t.Add("Terminal adı", null, Value(cfg.TerminalName));
             t.Add("Bilgisayar", null, Value(Environment.MachineName));
             t.Add("SQL Server", null, Value(cfg.Server));
@@ -564,7 +564,7 @@ namespace TorraLia.Pages
             t.Add("Kimlik doğrulama", null, Value(cfg.WindowsAuth ? "Windows" : "SQL (" + cfg.UserId + ")"));
             t.Add("Ayar dosyası", null, Value(AppConfig.FilePath, Theme.TextMuted));
             t.Add("Bağlantı ayarlarını değiştir", "Değişiklikten sonra program yeniden başlatılır",
-                Ui.Button("Değiştir", '\uE909', BtnStyle.Outline, 160, 46, () =>
+                Ui.Button("Değiştir", Icons.Globe, BtnStyle.Outline, 160, 46, () =>
                 {
                     // Connection changes only take effect after a restart, so the user is offered
                     // one right away.
@@ -594,7 +594,7 @@ namespace TorraLia.Pages
         private Control BuildCustomerDisplay()
         {
             var cfg = AppConfig.Current;
-            var page = new SettingsSheet("Müşteri Ekranı", "Çift ekranlı kasalarda müşteriye dönük ekranda reklam, adisyon ve ödeme bilgisi", '\uE7F4');
+            var page = new SettingsSheet("Müşteri Ekranı", "Çift ekranlı kasalarda müşteriye dönük ekranda reklam, adisyon ve ödeme bilgisi", Icons.Monitor);
 
             // Only secondary monitors are offered; labels number them from 2 because the primary
             // screen is 1.
@@ -607,23 +607,23 @@ namespace TorraLia.Pages
             var a = page.Section("Ekran", screens.Count == 0
                 ? "Bu bilgisayarda tek ekran algılandı. İkinci monitör bağlandığında müşteri ekranı otomatik olarak orada açılır."
                 : $"{screens.Count + 1} ekran algılandı. Müşteri ekranı seçilen monitörde tam ekran açılır, kasiyerin çalışmasını etkilemez.",
-                '\uE7F4', screens.Count == 0 ? Theme.Warning : Theme.Success);
+                Icons.Monitor, screens.Count == 0 ? Theme.Warning : Theme.Success);
             var enabled = a.Add<Toggle>("Bu bilgisayarda müşteri ekranını kullan", "Bu ayar yalnızca bu terminale uygulanır", Ui.Switch(cfg.CustomerDisplay));
             // The screen is matched by device name; if it is no longer connected, the first entry
             // is shown.
             var monitor = a.Add("Müşteri ekranı monitörü", null, Sel(labels, Math.Max(0, screens.FindIndex(s => s.DeviceName == cfg.CustomerScreen)), 360));
 
-            var r = page.Section("Reklamlar", "Bekleme sırasında tam ekran, sipariş alınırken ekranın sağında gösterilir", '\uE7B3', Theme.Purple);
+            var r = page.Section("Reklamlar", "Bekleme sırasında tam ekran, sipariş alınırken ekranın sağında gösterilir", Icons.Eye, Theme.Purple);
             var seconds = r.Add("Slayt süresi (saniye)", "3–120", Num(cfg.AdSeconds, 120));
             var folder = Txt(cfg.AdsFolderOrDefault, 520);
             var pathPanel = new Panel { Size = new Size(820, 44), BackColor = Color.White };
             pathPanel.Controls.Add(folder);
-            var browse = Ui.Button("Seç...", '\uE8B7', BtnStyle.Outline, 120, 44, () =>
+            var browse = Ui.Button("Seç...", Icons.Folder, BtnStyle.Outline, 120, 44, () =>
             {
                 using (var f = new FolderBrowserDialog { SelectedPath = folder.Text, Description = "Reklam görsellerinin bulunduğu klasörü seçin" })
                     if (f.ShowDialog(FindForm()) == DialogResult.OK) folder.Text = f.SelectedPath;
             });
-            var open = Ui.Button("Klasörü Aç", '\uE8B7', BtnStyle.Soft, 150, 44, () =>
+            var open = Ui.Button("Klasörü Aç", Icons.Folder, BtnStyle.Soft, 150, 44, () =>
             {
                 // Creates the folder first so Explorer opens a real folder even when the path was
                 // just typed.
@@ -657,7 +657,7 @@ namespace TorraLia.Pages
                         ? (open2 ? "Ayarlar kaydedildi, ekran açıldı" : "Ayarlar kaydedildi; ikinci ekran bulunamadı")
                         : "Müşteri ekranı kapatıldı", ToastKind.Success);
                 }),
-                Ui.Button("Önizleme", '\uE7F8', BtnStyle.Outline, 160, 52, () =>
+                Ui.Button("Önizleme", Icons.Laptop, BtnStyle.Outline, 160, 52, () =>
                 {
                     // The preview reads the edits from cfg, which then gets its saved values back.
                     var keep = cfg.Clone();
@@ -673,7 +673,7 @@ namespace TorraLia.Pages
 
         private Control BuildBackup()
         {
-            var page = new SettingsSheet("Yedekleme", "Veritabanının (tüm sipariş, ürün, müşteri ve ayarlar) yedeğini alın", '\uE7B8');
+            var page = new SettingsSheet("Yedekleme", "Veritabanının (tüm sipariş, ürün, müşteri ve ayarlar) yedeğini alın", Icons.Archive);
 
             // Backup file listing and cleanup only work when SQL Server runs on this machine,
             // since the files live on the server.
@@ -681,12 +681,12 @@ namespace TorraLia.Pages
             var last = BackupService.LastBackup;
             var err = AppSettings.Get("LastBackupError", "");
 
-            var s = page.Section("Durum", null, '\uE7B8', last == null ? Theme.Warning : Theme.Success);
+            var s = page.Section("Durum", null, Icons.Archive, last == null ? Theme.Warning : Theme.Success);
             s.Add("Son yedek", last == null ? "Henüz yedek alınmadı" : AppSettings.Get("LastBackupFile", ""),
                 Value(last == null ? "Yok" : last.Value.ToString("dd MMMM yyyy, HH:mm"), last == null ? Theme.Warning : Theme.Success));
             if (!string.IsNullOrEmpty(err)) s.Add("Son otomatik yedek hatası", err, Value("Hata", Theme.Danger));
             s.Add("Şimdi yedek al", "Yedek alma birkaç saniye sürebilir; bu sırada program kullanılabilir",
-                Ui.Button("Şimdi Yedekle", '\uE7B8', BtnStyle.Primary, 200, 46, () =>
+                Ui.Button("Şimdi Yedekle", Icons.Archive, BtnStyle.Primary, 200, 46, () =>
                 {
                     // The backup runs on the UI thread, so the wait cursor is the only feedback
                     // until it returns.
@@ -698,26 +698,26 @@ namespace TorraLia.Pages
                     Select("backup");
                 }));
 
-            var a = page.Section("Otomatik yedek", "Gün içinde ilk açılan (veya açık olan) terminal o günün yedeğini alır", '\uE895', Theme.Info);
+            var a = page.Section("Otomatik yedek", "Gün içinde ilk açılan (veya açık olan) terminal o günün yedeğini alır", Icons.Sync, Theme.Info);
             var auto = a.Add<Toggle>("Her gün otomatik yedek al", null, Ui.Switch(Prefs.AutoBackup));
             string suggested = BackupService.SuggestedFolder;
             var folder = a.Add("Yedek klasörü", "SQL Server'ın kurulu olduğu bilgisayardaki klasör. Boş bırakılırsa: " + (string.IsNullOrEmpty(suggested) ? "SQL Server varsayılanı" : suggested), Txt(Prefs.BackupFolder, 380, suggested));
             var keep = a.Add("Yedekleri sakla (gün)", local ? "Daha eski yedek dosyaları otomatik silinir" : "Eski yedekler yalnızca sunucu bilgisayarında açılan programdan silinebilir", Num(Prefs.BackupKeepDays, 120));
 
-            var b = page.Section("Yedek dosyaları", local ? BackupService.Folder : "Yedek dosyaları sunucu bilgisayarındadır; listeyi görmek için programı sunucuda açın", '\uE8B7', Theme.Teal);
+            var b = page.Section("Yedek dosyaları", local ? BackupService.Folder : "Yedek dosyaları sunucu bilgisayarındadır; listeyi görmek için programı sunucuda açın", Icons.Folder, Theme.Teal);
             if (local)
             {
                 var files = BackupService.List();
                 var list = new ItemView
                 {
                     Height = Math.Min(300, Math.Max(80, files.Count * 52 + 12)), GridMode = false, BackColor = Color.White,
-                    Gap = 4, Pad = new Padding(0, 4, 4, 4), RowHeight = _ => 48, SelectOnClick = false, EmptyText = "Bu klasörde yedek yok", EmptyIcon = '\uE7B8'
+                    Gap = 4, Pad = new Padding(0, 4, 4, 4), RowHeight = _ => 48, SelectOnClick = false, EmptyText = "Bu klasörde yedek yok", EmptyIcon = Icons.Archive
                 };
                 list.Painter = (g, r, o, st) =>
                 {
                     var f = (BackupService.BackupFile)o;
                     Theme.FillRound(g, st.Hover ? Theme.SurfaceAlt : Theme.Bg, r, 10);
-                    Icons.Draw(g, '\uE7B8', new RectangleF(r.X + 8, r.Y, 30, r.Height), Theme.Teal, 15);
+                    Icons.Draw(g, Icons.Archive, new RectangleF(r.X + 8, r.Y, 30, r.Height), Theme.Teal, 15);
                     Theme.DrawText(g, Path.GetFileName(f.Path), Theme.Semi(10), Theme.Text, new RectangleF(r.X + 44, r.Y, r.Width - 300, r.Height), StringAlignment.Near, StringAlignment.Center, true);
                     Theme.DrawText(g, f.Date.ToString("dd.MM.yyyy HH:mm"), Theme.F(9.5f), Theme.TextMuted, new RectangleF(r.Right - 250, r.Y, 140, r.Height), StringAlignment.Far, StringAlignment.Center, true);
                     // Bytes shown as MB with one decimal, e.g. 5 242 880 bytes gives "5.0 MB".
@@ -725,7 +725,7 @@ namespace TorraLia.Pages
                 };
                 list.SetItems(files);
                 b.Block(null, null, list, true);
-                b.Add("Klasörü aç", null, Ui.Button("Klasörü Aç", '\uE8B7', BtnStyle.Soft, 160, 46, () =>
+                b.Add("Klasörü aç", null, Ui.Button("Klasörü Aç", Icons.Folder, BtnStyle.Soft, 160, 46, () =>
                 {
                     Directory.CreateDirectory(BackupService.Folder);
                     Process.Start("explorer.exe", "\"" + BackupService.Folder + "\"");
@@ -753,7 +753,7 @@ namespace TorraLia.Pages
 
         private Control BuildLog()
         {
-            var page = new SettingsSheet("İşlem Geçmişi", "Giriş-çıkış, iptal, indirim, ikram, ödeme silme ve ayar değişiklikleri", '\uE81C');
+            var page = new SettingsSheet("İşlem Geçmişi", "Giriş-çıkış, iptal, indirim, ikram, ödeme silme ve ayar değişiklikleri", Icons.History);
 
             var panel = new Panel { BackColor = Theme.Bg };
             var filterBar = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 62, BackColor = Theme.Bg, WrapContents = false, Padding = new Padding(0, 4, 0, 8) };
@@ -802,7 +802,7 @@ namespace TorraLia.Pages
             // The timer is not a child control, so it is disposed with the panel.
             panel.Disposed += (s, e) => timer.Dispose();
 
-            filterBar.Controls.AddRange(new Control[] { from, to, q, Ui.Button("Yenile", '\uE895', BtnStyle.Outline, 130, 46, Load), count });
+            filterBar.Controls.AddRange(new Control[] { from, to, q, Ui.Button("Yenile", Icons.Sync, BtnStyle.Outline, 130, 46, Load), count });
             panel.Controls.Add(grid);
             panel.Controls.Add(filterBar);
             page.FillWith(panel);
@@ -817,9 +817,9 @@ namespace TorraLia.Pages
         private Control BuildAbout()
         {
             var cfg = AppConfig.Current;
-            var page = new SettingsSheet("Sistem Bilgisi", "Program, veritabanı ve çoklu bilgisayar kurulumu", '\uE946');
+            var page = new SettingsSheet("Sistem Bilgisi", "Program, veritabanı ve çoklu bilgisayar kurulumu", Icons.Info);
 
-            var a = page.Section("Program", null, '\uE7F8');
+            var a = page.Section("Program", null, Icons.Laptop);
             a.Add("TorraLia Pro", "Restoran yönetim sistemi", Value("Sürüm " + typeof(SettingsPage).Assembly.GetName().Version.ToString(3)));
             a.Add("İşletim sistemi", null, Value(Environment.OSVersion.VersionString + (Environment.Is64BitOperatingSystem ? " (64 bit)" : "")));
             a.Add("Bilgisayar / terminal", null, Value(Environment.MachineName + "  •  " + cfg.TerminalName));
@@ -827,15 +827,15 @@ namespace TorraLia.Pages
 
             var upd = UpdateService.Pending;
             var u = page.Section("Güncelleme", "Yeni sürümler internetten indirilir; tüm terminaller kendini ayrı ayrı günceller",
-                '\uE896', upd != null ? Theme.Success : Theme.Info);
+                Icons.Download, upd != null ? Theme.Success : Theme.Info);
             if (upd != null)
             {
                 u.Add("Sürüm " + upd.Version.ToString(3) + " indirildi", UpdateService.ApplyOnExit ? "Program kapatıldığında kurulacak" : "Kurulmayı bekliyor",
-                    Ui.Button("Şimdi Kur", '\uE896', BtnStyle.Success, 170, 46, () => UpdateFlow.Run(true)));
+                    Ui.Button("Şimdi Kur", Icons.Download, BtnStyle.Success, 170, 46, () => UpdateFlow.Run(true)));
             }
             var last = UpdateService.LastCheck;
             u.Add("Güncellemeleri denetle", last == null ? "Bu oturumda henüz denetlenmedi" : $"Son denetim: {last:HH:mm}" + (UpdateService.LastError != null ? "  •  Hata: " + UpdateService.LastError : ""),
-                Ui.Button("Denetle", '\uE895', BtnStyle.Primary, 170, 46, async () => { await UpdateFlow.Run(true); Select("about"); }));
+                Ui.Button("Denetle", Icons.Sync, BtnStyle.Primary, 170, 46, async () => { await UpdateFlow.Run(true); Select("about"); }));
             Toggle autoCheck = null;
             InputBox url = null;
             // The auto-check and URL fields exist only for users with "ayarlar"; the save footer
@@ -847,7 +847,7 @@ namespace TorraLia.Pages
             }
             u.Note("Güncelleme kurulurken program kapanır, dosyalar yenilenir ve program kendiliğinden yeniden açılır. Zorunlu işaretlenen sürümler sorulmadan kurulur.");
 
-            var b = page.Section("Veritabanı", cfg.Server + "  •  " + cfg.Database, '\uE909', Theme.Info);
+            var b = page.Section("Veritabanı", cfg.Server + "  •  " + cfg.Database, Icons.Globe, Theme.Info);
             // Any failure here is shown as a note, so the rest of the page still appears when the
             // database cannot be reached.
             try
@@ -868,7 +868,7 @@ namespace TorraLia.Pages
             }
             catch (Exception ex) { b.Note("Veritabanı bilgisi alınamadı: " + ex.Message); }
 
-            var n = page.Section("Çoklu bilgisayar kurulumu", "Kasa, garson tableti ve mutfak ekranı aynı verileri paylaşır", '\uE716', Theme.Purple);
+            var n = page.Section("Çoklu bilgisayar kurulumu", "Kasa, garson tableti ve mutfak ekranı aynı verileri paylaşır", Icons.People, Theme.Purple);
             n.Note("1) Sunucu bilgisayarda SQL Server Express kurulu olsun; SQL Server Configuration Manager'dan TCP/IP protokolünü açın ve SQL Browser hizmetini çalıştırın.");
             n.Note("2) Windows Güvenlik Duvarı'nda SQL Server (1433/TCP) ve SQL Browser (1434/UDP) için izin verin.");
             n.Note("3) Diğer bilgisayarlarda programı kurup bağlantı ayarlarında sunucu olarak \"" + Environment.MachineName + "\\SQLEXPRESS\" (veya IP\\SQLEXPRESS) yazın.");

@@ -65,7 +65,7 @@ namespace TorraLia.Pages
             bar.Controls.Add(_view); bar.Controls.Add(_search);
             bar.Controls.Add(Btn("Stok Girişi", Icons.Add, BtnStyle.Success, 150, () => MoveStock("Giriş", 1)));
             bar.Controls.Add(Btn("Çıkış / Fire", Icons.Minus, BtnStyle.Danger, 150, () => MoveStock("Fire", -1)));
-            bar.Controls.Add(Btn("Sayım", '\uE8EF', BtnStyle.Info, 120, Count));
+            bar.Controls.Add(Btn("Sayım", Icons.Calculator, BtnStyle.Info, 120, Count));
             bar.Controls.Add(Btn("", Icons.Sync, BtnStyle.Outline, 50, Reload));
 
             _filter = new TabStrip { Dock = DockStyle.Top, Height = 50 };

@@ -43,12 +43,12 @@ namespace TorraLia.Pages
 
             var right = new FlowLayoutPanel { Dock = DockStyle.Right, Width = 470, FlowDirection = FlowDirection.RightToLeft,
                                               BackColor = Theme.Bg, WrapContents = false, Padding = new Padding(0, 2, 0, 0) };
-            var reload = Ui.Button("", '\uE895', BtnStyle.Outline, 50, 48, Reload);
-            _mine = Ui.Button("Benim Masalarım", '\uE77B', BtnStyle.Outline, 190, 48, () =>
+            var reload = Ui.Button("", Icons.Sync, BtnStyle.Outline, 50, 48, Reload);
+            _mine = Ui.Button("Benim Masalarım", Icons.Person, BtnStyle.Outline, 190, 48, () =>
             {
                 _onlyMine = !_onlyMine; _mine.Checked = _onlyMine; Fill(true);
             });
-            var take = Ui.Button("Gel-Al Sipariş", '\uE719', BtnStyle.Soft, 180, 48, NewTakeaway);
+            var take = Ui.Button("Gel-Al Sipariş", Icons.Bag, BtnStyle.Soft, 180, 48, NewTakeaway);
             take.Visible = Session.Can("paket_siparis");
             foreach (Control c in new Control[] { reload, _mine, take })
             {
@@ -69,7 +69,7 @@ namespace TorraLia.Pages
                 Pad = new Padding(4, 14, 10, 14),
                 KeyOf = o => ((TableInfo)o).Id,
                 EmptyText = "Bu bölgede masa yok",
-                EmptyIcon = '\uE80A'
+                EmptyIcon = Icons.Grid
             };
             _view.Painter = (g, r, o, st) => TablePainter.Paint(g, r, (TableInfo)o, st);
             _view.ItemClick += o => Ui.Guard(() => Open((TableInfo)o));
@@ -205,7 +205,7 @@ namespace TorraLia.Pages
             var names = new List<string> { "Siparişi Aç", "Adisyon Yazdır",
                                            t.BillRequested ? "Hesap İsteğini Kaldır" : "Hesap İstendi",
                                            "Masa Aktar", "Masa Birleştir", "Ödeme Al" };
-            int c = Dlg.Choice(t.Name + " • " + Theme.Money(t.Total), names, icon: '\uE80A');
+            int c = Dlg.Choice(t.Name + " • " + Theme.Money(t.Total), names, icon: Icons.Grid);
             // Read after the choice dialog; safe because the empty-table case returned above. Any
             // other choice value, such as a cancelled dialog, matches no case and does nothing.
             int oid = t.OrderId.Value;

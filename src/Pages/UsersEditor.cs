@@ -20,8 +20,8 @@ namespace TorraLia.Pages
             FlowLayoutPanel tools = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 60, BackColor = Theme.Bg };
             // A new user is active by default and gets a random colour from the palette, which can
             // still be changed in the dialog.
-            tools.Controls.Add(Ui.Button("Yeni Kullanıcı", '\uE1E2', BtnStyle.Primary, 180, 48, () => Edit(new User { IsActive = true, Color = Theme.Palette[new Random().Next(Theme.Palette.Length)] })));
-            tools.Controls.Add(Ui.Button("Düzenle", '\uE70F', BtnStyle.Outline, 130, 48, () => { User u = _grid.CurrentRow?.DataBoundItem as User; if (u != null) Edit(u); }));
+            tools.Controls.Add(Ui.Button("Yeni Kullanıcı", Icons.AddPerson, BtnStyle.Primary, 180, 48, () => Edit(new User { IsActive = true, Color = Theme.Palette[new Random().Next(Theme.Palette.Length)] })));
+            tools.Controls.Add(Ui.Button("Düzenle", Icons.Edit, BtnStyle.Outline, 130, 48, () => { User u = _grid.CurrentRow?.DataBoundItem as User; if (u != null) Edit(u); }));
             RoundPanel rp = new RoundPanel { Dock = DockStyle.Fill, Padding = new Padding(8, 8, 12, 12) };
             _grid = Ui.Grid(); _grid.Dock = DockStyle.Fill; _grid.AutoGenerateColumns = false;
             Ui.Col(_grid, "FullName", "Ad Soyad", 160); Ui.Col(_grid, "Username", "Kullanıcı adı", 110); Ui.Col(_grid, "RoleName", "Rol", 100); Ui.Col(_grid, "Phone", "Telefon", 110);
@@ -42,7 +42,7 @@ namespace TorraLia.Pages
         private void Edit(User u)
         {
             List<Role> roles = UserService.Roles();
-            EditDialog d = new EditDialog(u.Id == 0 ? "Yeni Kullanıcı" : u.FullName, 720, 620, '\uE77B');
+            EditDialog d = new EditDialog(u.Id == 0 ? "Yeni Kullanıcı" : u.FullName, 720, 620, Icons.Person);
             InputBox name = d.TextField("Ad Soyad", u.FullName, 320);
             InputBox uname = d.TextField("Kullanıcı adı", u.Username, 300);
             var role = d.SelectField<Role>("Rol", roles, r => r.Id == u.RoleId, r => r.Name, 320);

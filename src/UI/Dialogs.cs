@@ -39,7 +39,7 @@ namespace TorraLia.UI
             _title = Ui.Label(title, 14, true);
             _title.Location = new Point(tx, 20);
             Header.Controls.Add(_title);
-            var close = new PosButton { Icon = '\uE711', Style = BtnStyle.Ghost, Size = new Size(44, 44), Anchor = AnchorStyles.Top | AnchorStyles.Right, IconSize = 16 };
+            var close = new PosButton { Icon = Icons.Close, Style = BtnStyle.Ghost, Size = new Size(44, 44), Anchor = AnchorStyles.Top | AnchorStyles.Right, IconSize = 16 };
             close.Location = new Point(width - 60, 12);
             close.Click += (s, e) => { DialogResult = DialogResult.Cancel; Close(); };
             Header.Controls.Add(close);
@@ -143,16 +143,16 @@ namespace TorraLia.UI
             return Show(d);
         }
 
-        public static void Info(string message, string title = "Bilgi") => Message(title, message, '\uE946', Theme.Info, ("Tamam", BtnStyle.Primary, DialogResult.OK));
-        public static void Success(string message, string title = "Başarılı") => Message(title, message, '\uE8FB', Theme.Success, ("Tamam", BtnStyle.Success, DialogResult.OK));
-        public static void Warn(string message, string title = "Uyarı") => Message(title, message, '\uE7BA', Theme.Warning, ("Tamam", BtnStyle.Warning, DialogResult.OK));
-        public static void Error(string message, string title = "Hata") => Message(title, message, '\uE783', Theme.Danger, ("Tamam", BtnStyle.Danger, DialogResult.OK));
+        public static void Info(string message, string title = "Bilgi") => Message(title, message, Icons.Info, Theme.Info, ("Tamam", BtnStyle.Primary, DialogResult.OK));
+        public static void Success(string message, string title = "Başarılı") => Message(title, message, Icons.CheckBig, Theme.Success, ("Tamam", BtnStyle.Success, DialogResult.OK));
+        public static void Warn(string message, string title = "Uyarı") => Message(title, message, Icons.Warning, Theme.Warning, ("Tamam", BtnStyle.Warning, DialogResult.OK));
+        public static void Error(string message, string title = "Hata") => Message(title, message, Icons.Error, Theme.Danger, ("Tamam", BtnStyle.Danger, DialogResult.OK));
 
         public static bool Confirm(string message, string title = "Onay", string yes = "Evet", string no = "Vazgeç", bool danger = false) =>
-            Message(title, message, danger ? '\uE7BA' : '\uE946', danger ? Theme.Danger : Theme.Primary, (yes, danger ? BtnStyle.Danger : BtnStyle.Primary, DialogResult.Yes), (no, BtnStyle.Secondary, DialogResult.No)) == DialogResult.Yes;
+            Message(title, message, danger ? Icons.Warning : Icons.Info, danger ? Theme.Danger : Theme.Primary, (yes, danger ? BtnStyle.Danger : BtnStyle.Primary, DialogResult.Yes), (no, BtnStyle.Secondary, DialogResult.No)) == DialogResult.Yes;
 
         /// <summary>Seçenekli kart: idx (0-based) veya iptalde -1 döner.</summary>
-        public static int Choice(string title, IList<string> options, string message = null, char icon = '\uE8FD', IList<Color> colors = null)
+        public static int Choice(string title, IList<string> options, string message = null, char icon = Icons.List, IList<Color> colors = null)
         {
             // Up to 3 options use one column, 4 to 8 use two, more than 8 use three; the width
             // grows with the column count.
@@ -233,7 +233,7 @@ namespace TorraLia.UI
         public decimal Value => _pad.Decimal;
         public string RawText => _pad.Value;
 
-        public NumberDialog(string title, decimal? initial, bool allowDecimal, string hint, string suffix, bool mask) : base(title, 420, hint == null ? 610 : 650, mask ? '\uE72E' : '\uE8EF')
+        public NumberDialog(string title, decimal? initial, bool allowDecimal, string hint, string suffix, bool mask) : base(title, 420, hint == null ? 610 : 650, mask ? Icons.Lock : Icons.Calculator)
         {
             _mask = mask; _suffix = suffix;
             // A masked PIN accepts up to 8 digits and a normal amount up to 10 characters.
@@ -288,7 +288,7 @@ namespace TorraLia.UI
         /// </summary>
         public string Value => _input is TextArea ta ? ta.Text : (Ui.Inner(_input)?.Text ?? _input.Text);
 
-        public TextDialog(string title, string initial, string hint, IEnumerable<string> suggestions, bool multiline) : base(title, 620, 300 + (multiline ? 70 : 0) + (suggestions != null ? 120 : 0) + (hint != null ? 30 : 0), '\uE70F')
+        public TextDialog(string title, string initial, string hint, IEnumerable<string> suggestions, bool multiline) : base(title, 620, 300 + (multiline ? 70 : 0) + (suggestions != null ? 120 : 0) + (hint != null ? 30 : 0), Icons.Edit)
         {
             var suggs = suggestions != null ? suggestions.ToList() : null;
             if (multiline)
@@ -331,9 +331,9 @@ namespace TorraLia.UI
             Body.Controls.Add(_input);
             if (hint != null) Body.Controls.Add(new Label { Text = hint, Dock = DockStyle.Top, Height = 30, Font = Theme.F(10), ForeColor = Theme.TextMuted });
 
-            AddButton("Kaydet", BtnStyle.Primary, '\uE73E', result: DialogResult.OK);
+            AddButton("Kaydet", BtnStyle.Primary, Icons.Check, result: DialogResult.OK);
             AddButton("Vazgeç", BtnStyle.Secondary, result: DialogResult.Cancel, width: 120);
-            AddButton("Klavye", BtnStyle.Ghost, '\uE765', () => { var t = (_input as TextArea)?.Box ?? (Ui.Inner(_input) ?? _input); t.Focus(); Ui.OpenTouchKeyboard(); }, width: 130);
+            AddButton("Klavye", BtnStyle.Ghost, Icons.Keyboard, () => { var t = (_input as TextArea)?.Box ?? (Ui.Inner(_input) ?? _input); t.Focus(); Ui.OpenTouchKeyboard(); }, width: 130);
             // Focus is set on Shown, after the handle exists, so typing goes straight into the
             // inner text box.
             Shown += (s, e) => { var t = (_input as TextArea)?.Box ?? (Ui.Inner(_input) ?? _input); t.Focus(); };

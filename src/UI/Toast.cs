@@ -50,11 +50,11 @@ namespace TorraLia.UI
             _title = title; _message = message ?? "";
             switch (kind)
             {
-                case ToastKind.Success: _color = Theme.Success; _icon = '\uE8FB'; break;
-                case ToastKind.Warning: _color = Theme.Warning; _icon = '\uE7BA'; break;
-                case ToastKind.Error: _color = Theme.Danger; _icon = '\uE783'; break;
+                case ToastKind.Success: _color = Theme.Success; _icon = Icons.CheckBig; break;
+                case ToastKind.Warning: _color = Theme.Warning; _icon = Icons.Warning; break;
+                case ToastKind.Error: _color = Theme.Danger; _icon = Icons.Error; break;
                 case ToastKind.Online: _color = Theme.Purple; _icon = Icons.Globe; break;
-                default: _color = Theme.Info; _icon = '\uE946'; break;
+                default: _color = Theme.Info; _icon = Icons.Info; break;
             }
             FormBorderStyle = FormBorderStyle.None;
             StartPosition = FormStartPosition.Manual;

@@ -233,7 +233,7 @@ namespace TorraLia.UI.Controls
                     Theme.DrawText(g, Display(o), st.Selected ? Theme.Semi(11f) : Theme.F(11f),
                         st.Selected ? Theme.PrimaryDark : Theme.Text,
                         new RectangleF(r.X + 14, r.Y, r.Width - 28, r.Height), StringAlignment.Near, StringAlignment.Center);
-                    if (st.Selected) Icons.Draw(g, '\uE73E', new RectangleF(r.Right - 36, r.Y, 30, r.Height), Theme.Primary, 16f);
+                    if (st.Selected) Icons.Draw(g, Icons.Check, new RectangleF(r.Right - 36, r.Y, 30, r.Height), Theme.Primary, 16f);
                 },
             };
             popup.Controls.Add(list);
@@ -268,7 +268,7 @@ namespace TorraLia.UI.Controls
             string text = _selected == null ? Placeholder : Display(_selected);
             Theme.DrawText(g, text, Font, _selected == null ? Theme.TextLight : Theme.Text,
                 new RectangleF(12, 0, Width - 44, Height), StringAlignment.Near, StringAlignment.Center);
-            Icons.Draw(g, '\uE70D', new RectangleF(Width - 36, 0, 28, Height), Theme.TextMuted, 13f);
+            Icons.Draw(g, Icons.ChevronDown, new RectangleF(Width - 36, 0, 28, Height), Theme.TextMuted, 13f);
         }
     }
 }

@@ -31,7 +31,7 @@ public class ItemView : Control
     public Func<object, int> RowHeight { get; set; } = _ => 56; // list mode
     public Action<Graphics, Rectangle, object, ItemState> Painter { get; set; }
     public string EmptyText { get; set; } = "Kayıt yok";
-    public char EmptyIcon { get; set; } = '\uE946';
+    public char EmptyIcon { get; set; } = Icons.Info;
     public bool MultiSelect { get; set; }
     public bool SelectOnClick { get; set; } = true;
     public object Selected { get; set; }

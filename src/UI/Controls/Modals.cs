@@ -183,7 +183,7 @@ namespace TorraLia.UI.Controls
                 else if (i == _hover) fill = Dark ? Theme.Lighten(fill, 0.06f) : Theme.Darken(fill, 0.03f);
                 Theme.FillRound(g, fill, r, 10);
                 if (k != "OK" && !Dark) Theme.DrawRound(g, Theme.Alpha(Theme.Border, 160), r, 10, 1f);
-                if (k == "⌫") Icons.Draw(g, '\uE72B', r, fore, 22);
+                if (k == "⌫") Icons.Draw(g, Icons.Back, r, fore, 22);
                 else Theme.DrawText(g, k == "OK" ? OkText : k, k == "OK" ? Theme.Semi(12f) : Theme.Semi(17f), fore, r, StringAlignment.Center, StringAlignment.Center);
             }
         }
