@@ -125,7 +125,7 @@ namespace TorraLia.Forms
                 AutoSize = true, Location = new Point(24, 12), BackColor = Color.Transparent, UseMnemonic = false };
             _subtitle = new Label { Font = Theme.F(9.5F), ForeColor = Theme.TextMuted, AutoSize = true, Location = new Point(26, 46), BackColor = Color.Transparent, UseMnemonic = false };
             _header.Controls.Add(_title); _header.Controls.Add(_subtitle);
-            new Bunifu.Framework.UI.BunifuDragControl { TargetControl = _header, Fixed = true, Horizontal = false, Vertical = false };
+            new BunifuDragControl { TargetControl = _header, Fixed = true, Horizontal = false, Vertical = false };
 
             var right = new FlowLayoutPanel { Dock = DockStyle.Right, FlowDirection = FlowDirection.RightToLeft,
                 Width = 640, Padding = new Padding(0, (_header.Height - HeaderItemHeight) / 2, 0, 0),
@@ -341,7 +341,7 @@ namespace TorraLia.Forms
             _current = page;
             // The customer display is reset on every page except the order page, which drives it
             // itself.
-            if (!(page is TorraLia.Pages.OrderPage)) CustomerDisplay.Idle();
+            if (!(page is OrderPage)) CustomerDisplay.Idle();
             _host.ResumeLayout(true);
             UpdateSubtitle();
             // OnActivated runs after the page is in the host and laid out, so it can rely on its
@@ -431,7 +431,7 @@ namespace TorraLia.Forms
             };
             list.SetItems(_notifications);
             dlg.Content.Controls.Add(list);
-            dlg.AddButton("Kapat", BtnStyle.Secondary, '\0', null, System.Windows.Forms.DialogResult.Cancel, 120);
+            dlg.AddButton("Kapat", BtnStyle.Secondary, '\0', null, DialogResult.Cancel, 120);
             Dlg.Show(dlg);
         }
 

@@ -160,7 +160,7 @@ namespace TorraLia.Pages
                 using (var b = new SolidBrush(dark ? Theme.Primary : Theme.Lighten(it.Item3, 0.85f))) g.FillEllipse(b, ic);
                 Icons.Draw(g, it.Item4, ic, dark ? Color.White : it.Item3, 20);
                 Theme.DrawText(g, it.Item1, Theme.F(9.5f), dark ? Theme.SidebarText : Theme.TextMuted, new RectangleF(r.X + 78, r.Y + 16, r.Width - 90, 22));
-                Theme.DrawText(g, Theme.Money(it.Item2), Theme.Font(16, System.Drawing.FontStyle.Bold, "Segoe UI"), dark ? Color.White : Theme.Text, new RectangleF(r.X + 78, r.Y + 38, r.Width - 90, 32));
+                Theme.DrawText(g, Theme.Money(it.Item2), Theme.Font(16, FontStyle.Bold, "Segoe UI"), dark ? Color.White : Theme.Text, new RectangleF(r.X + 78, r.Y + 38, r.Width - 90, 32));
             }
         }
     }

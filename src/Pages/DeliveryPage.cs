@@ -291,13 +291,13 @@ namespace TorraLia.Pages
     /// <summary>Müşteri telefonla aranarak otomatik bulunur; yoksa yeni kayda hazırlanır.</summary>
     public partial class NewDeliveryDialog : DialogBase
     {
-        private readonly UI.Controls.InputBox _phone;
-        private readonly UI.Controls.InputBox _name;
+        private readonly InputBox _phone;
+        private readonly InputBox _name;
         private readonly TextArea _address;
         private readonly TextArea _addrNote;
         private readonly Label _found;
-        private readonly UI.Controls.SelectBox _payment;
-        private readonly UI.Controls.InputBox _fee;
+        private readonly SelectBox _payment;
+        private readonly InputBox _fee;
         private Customer _existing;
 
         public Customer Customer { get; private set; }

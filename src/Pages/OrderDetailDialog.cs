@@ -168,7 +168,7 @@ namespace TorraLia.Pages
                 {
                     // A connector is coloured by the step it leads into: with current = 2, the
                     // lines into levels 1 and 2 use the accent and the line into 3 stays grey.
-                    using (var pen = new Pen(steps[i + 1].okLevel <= current ? _accent : Theme.Border, 4) { StartCap = System.Drawing.Drawing2D.LineCap.Round, EndCap = System.Drawing.Drawing2D.LineCap.Round })
+                    using (var pen = new Pen(steps[i + 1].okLevel <= current ? _accent : Theme.Border, 4) { StartCap = LineCap.Round, EndCap = LineCap.Round })
                         g.DrawLine(pen, x + rad + 6, y, x + stepW - rad - 6, y);
                 }
             }

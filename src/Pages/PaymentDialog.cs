@@ -21,7 +21,7 @@ namespace TorraLia.Pages
         private readonly int _orderId;
         private Order _order;
         private List<OrderItem> _items;
-        private List<Models.Payment> _payments;
+        private List<Payment> _payments;
 
         private readonly ItemView _itemView;
         private readonly ItemView _payView;
@@ -204,7 +204,7 @@ namespace TorraLia.Pages
             _payView.Painter = PaintPayment;
             // Runs through Ui.Guard, like the buttons, so a failed deletion doesn't escape the
             // event handler.
-            _payView.ItemLongPress += o => Ui.Guard(() => DeletePayment((Models.Payment)o));
+            _payView.ItemLongPress += o => Ui.Guard(() => DeletePayment((Payment)o));
             var note = new Label
             {
                 Text = "Silmek için ödemeye uzun basın",
@@ -435,7 +435,7 @@ namespace TorraLia.Pages
             Toast.Show(method + ": " + Theme.Money(credit) + " alındı", ToastKind.Success);
         }
 
-        private void DeletePayment(Models.Payment p)
+        private void DeletePayment(Payment p)
         {
             // Deleting a payment needs the same permission as cancelling an order.
             if (!OrderPage.RequirePermission("siparis_iptal", "Ödeme silmek için yetki gereklidir."))
@@ -493,7 +493,7 @@ namespace TorraLia.Pages
 
         private void PaintPayment(Graphics g, Rectangle r, object o, ItemState st)
         {
-            var p = (Models.Payment)o;
+            var p = (Payment)o;
             Theme.FillRound(g, Theme.SurfaceAlt, r, 10);
             // Any method other than cash or credit card gets the meal-card colour.
             var color = p.Method == "Nakit" ? Theme.Success : p.Method == "Kredi Kartı" ? Theme.Info : Theme.Purple;

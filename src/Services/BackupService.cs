@@ -62,7 +62,7 @@ namespace TorraLia.Services
         public static string BackupNow()
         {
             var cfg = AppConfig.Current;
-            string path = System.IO.Path.Combine(Folder, cfg.Database + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".bak");
+            string path = Path.Combine(Folder, cfg.Database + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".bak");
             // BACKUP bir işlem (transaction) içinde çalışamaz ve uzun sürebilir: ayrı bağlantı, uzun zaman aşımı
             using (var con = new SqlConnection(cfg.BuildConnectionString(cfg.Database)))
             {

@@ -154,7 +154,7 @@ namespace TorraLia.Services
             if (Pending != null && Pending.Version == info.Version && Pending.Ready) return Pending;
 
             Directory.CreateDirectory(Root);
-            string fileName = System.IO.Path.GetFileName(new Uri(info.Url).LocalPath);
+            string fileName = Path.GetFileName(new Uri(info.Url).LocalPath);
             if (string.IsNullOrWhiteSpace(fileName))
                 fileName = "TorraLia_" + info.Version.ToString(3) + (info.IsInstaller ? ".exe" : ".zip");
             string target = Path.Combine(Root, fileName);
@@ -235,7 +235,7 @@ namespace TorraLia.Services
 
             if (info.IsInstaller) return Started(info, StartInstaller(info, restart));
 
-            string appDir = System.AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\');
+            string appDir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\');
             string log = Path.Combine(Root, "guncelleme.log");
 
             // Önce bu uygulamanın kapanmasını bekle, sonra dosyaları değiştir
@@ -268,7 +268,7 @@ namespace TorraLia.Services
         /// </summary>
         private static bool StartInstaller(UpdateInfo info, bool restart)
         {
-            string appDir = System.AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\');
+            string appDir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\');
             string log = Path.Combine(Root, "kurulum-" + info.Version.ToString(3) + ".log");
             string args =
                 "/VERYSILENT /SUPPRESSMSGBOXES /NORESTART /UPDATE=1 " +
@@ -315,7 +315,7 @@ namespace TorraLia.Services
 
         private static string AppDir
         {
-            get { return System.AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\'); }
+            get { return AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\'); }
         }
 
         private static string Sha256(string path)

@@ -50,7 +50,7 @@ namespace TorraLia.Services.Integrations
     public class RestPlatformAdapter : IPlatformAdapter
     {
         private readonly IntegrationConfig _cfg;
-        private static readonly System.Net.Http.HttpClient Http;
+        private static readonly HttpClient Http;
         private static readonly System.Web.Script.Serialization.JavaScriptSerializer Json;
 
         /// <summary>
@@ -61,7 +61,7 @@ namespace TorraLia.Services.Integrations
         {
             Json = new System.Web.Script.Serialization.JavaScriptSerializer();
             System.Net.ServicePointManager.SecurityProtocol |= System.Net.SecurityProtocolType.Tls12;
-            Http = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(20) };
+            Http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
         }
 
         public RestPlatformAdapter(IntegrationConfig cfg) { _cfg = cfg; }
@@ -71,15 +71,15 @@ namespace TorraLia.Services.Integrations
         /// apply to the next call. A blank BaseUrl throws before any network call, and empty
         /// credentials are simply not sent as headers.
         /// </summary>
-        private System.Net.Http.HttpRequestMessage Req(System.Net.Http.HttpMethod m, string path, object body = null)
+        private HttpRequestMessage Req(HttpMethod m, string path, object body = null)
         {
             if (string.IsNullOrWhiteSpace(_cfg.BaseUrl)) throw new InvalidOperationException("API adresi tanımlı değil.");
             var url = _cfg.BaseUrl.TrimEnd('/') + "/" + path.TrimStart('/');
-            var req = new System.Net.Http.HttpRequestMessage(m, url);
+            var req = new HttpRequestMessage(m, url);
             if (!string.IsNullOrEmpty(_cfg.ApiKey)) req.Headers.TryAddWithoutValidation("Authorization", "Bearer " + _cfg.ApiKey);
             if (!string.IsNullOrEmpty(_cfg.ApiSecret)) req.Headers.TryAddWithoutValidation("X-Api-Secret", _cfg.ApiSecret);
             if (!string.IsNullOrEmpty(_cfg.RestaurantId)) req.Headers.TryAddWithoutValidation("X-Restaurant-Id", _cfg.RestaurantId);
-            if (body != null) req.Content = new System.Net.Http.StringContent(Json.Serialize(body), Encoding.UTF8, "application/json");
+            if (body != null) req.Content = new StringContent(Json.Serialize(body), Encoding.UTF8, "application/json");
             return req;
         }
 
@@ -88,7 +88,7 @@ namespace TorraLia.Services.Integrations
         /// non-2xx status becomes an exception that carries the response body, and TestConnection
         /// reports that message.
         /// </summary>
-        private string Send(System.Net.Http.HttpRequestMessage r)
+        private string Send(HttpRequestMessage r)
         {
             var resp = Http.SendAsync(r).GetAwaiter().GetResult();
             var body = resp.Content.ReadAsStringAsync().GetAwaiter().GetResult();
@@ -98,7 +98,7 @@ namespace TorraLia.Services.Integrations
 
         public List<PlatformOrder> FetchNewOrders()
         {
-            var json = Send(Req(System.Net.Http.HttpMethod.Get, "orders/new"));
+            var json = Send(Req(HttpMethod.Get, "orders/new"));
             var list = new List<PlatformOrder>();
             if (string.IsNullOrWhiteSpace(json)) return list;
             // Either of two response shapes is accepted: a bare JSON array, or an object with an
@@ -141,10 +141,10 @@ namespace TorraLia.Services.Integrations
         /// <summary>
         /// An empty object is sent so the POST always carries a JSON body.
         /// </summary>
-        public void Accept(string id) { Send(Req(System.Net.Http.HttpMethod.Post, "orders/" + Uri.EscapeDataString(id) + "/accept", new { })); }
-        public void Reject(string id, string reason) { Send(Req(System.Net.Http.HttpMethod.Post, "orders/" + Uri.EscapeDataString(id) + "/reject", new { reason })); }
+        public void Accept(string id) { Send(Req(HttpMethod.Post, "orders/" + Uri.EscapeDataString(id) + "/accept", new { })); }
+        public void Reject(string id, string reason) { Send(Req(HttpMethod.Post, "orders/" + Uri.EscapeDataString(id) + "/reject", new { reason })); }
         public void UpdateStatus(string id, DeliveryStatus st)
-        { Send(Req(System.Net.Http.HttpMethod.Post, "orders/" + Uri.EscapeDataString(id) + "/status", new { status = st.ToString() })); }
+        { Send(Req(HttpMethod.Post, "orders/" + Uri.EscapeDataString(id) + "/status", new { status = st.ToString() })); }
 
         public string TestConnection()
         {

@@ -59,7 +59,7 @@ namespace TorraLia.UI.Controls
         /// <summary>Sekmenin sayı rozetini günceller (ör. "3" veya "").</summary>
         public void SetBadge(object tag, string badge)
         {
-            var t = System.Linq.Enumerable.FirstOrDefault(_tabs, x => Equals(x.Tag, tag));
+            var t = _tabs.FirstOrDefault(x => Equals(x.Tag, tag));
             // Widths are measured again only when the badge text really changes, because a badge
             // adds 30 px to its tab.
             if (t != null && t.Badge != badge) { t.Badge = badge; Measure(); Invalidate(); }
@@ -88,7 +88,7 @@ namespace TorraLia.UI.Controls
         /// Scroll range is the right edge of the last tab, less the control width, plus a 4 px
         /// margin, and never below 0. Example: right edge 700 and width 500 give 204.
         /// </summary>
-        int MaxScroll => _rects.Count == 0 ? 0 : Math.Max(0, (int)System.Linq.Enumerable.Last(_rects).Right - Width + 4);
+        int MaxScroll => _rects.Count == 0 ? 0 : Math.Max(0, (int)_rects.Last().Right - Width + 4);
         /// <summary>
         /// Rects are in content coordinates, so adding _scroll turns a client point into a content
         /// point.
