@@ -218,15 +218,15 @@ LEFT JOIN Users k ON k.Id = o.CourierId";
 
             // A running counter used for product SortOrder and the generated barcode. It is reset
             // to 0 before the first product.
-            int order2 = 0;
+            int productOrder = 0;
             // Critical stock is 10 only for stock-tracked products and 0 for the rest.
-            // Stock-tracked products get a barcode of "869" followed by 1000000 + order2×37. For
-            // example, with order2 = 36 that is 869 followed by 1001332. Other products get a null
+            // Stock-tracked products get a barcode of "869" followed by 1000000 + productOrder×37. For
+            // example, with productOrder = 36 that is 869 followed by 1001332. Other products get a null
             // barcode.
             void Prod(int cat, string name, decimal price, decimal vat = 10, bool stock = false, decimal qty = 0, bool kitchen = true, decimal cost = 0)
                 => s.Exec(@"INSERT INTO Products(CategoryId, Name, Price, VatRate, TrackStock, StockQty, CriticalStock, SendToKitchen, SortOrder, CostPrice, Barcode)
                          VALUES(@cat,@name,@price,@vat,@stock,@qty,@crit,@kitchen,@o,@cost,@barcode)",
-                    x => x.Int(cat).Text(name).Money(price).Money(vat).Bool(stock).Money(qty).Money(stock ? 10 : 0).Bool(kitchen).Int(++order2).Money(cost).Text(stock ? "869" + (1000000 + order2 * 37) : null));
+                    x => x.Int(cat).Text(name).Money(price).Money(vat).Bool(stock).Money(qty).Money(stock ? 10 : 0).Bool(kitchen).Int(++productOrder).Money(cost).Text(stock ? "869" + (1000000 + productOrder * 37) : null));
 
             // Areas are inserted in the order given, and their SortOrder values 1 to 4 set the
             // display order.
@@ -237,7 +237,7 @@ LEFT JOIN Users k ON k.Id = o.CourierId";
             Tables(area4, "VIP-", 3, 10);
 
             // Resets the counter so products are numbered from 1 across all categories.
-            order2 = 0;
+            productOrder = 0;
             int cBasla = Cat("Başlangıçlar", "#F59E0B", 1, "E8EC");
             Prod(cBasla, "Mercimek Çorbası", 90, 10); Prod(cBasla, "Ezogelin Çorbası", 90, 10); Prod(cBasla, "Humus", 120, 10);
             Prod(cBasla, "Sigara Böreği", 140, 10); Prod(cBasla, "Patates Kızartması", 110, 10); Prod(cBasla, "Soğan Halkası", 120, 10);

@@ -114,10 +114,10 @@ namespace TorraLia.Pages
             // A cancelled dialog gives null. Zero and negative amounts are also refused, so the
             // type alone decides the direction of every movement.
             if (n == null || n <= 0) return;
-            var oldSugs = type == "Çıkış"
+            var suggestions = type == "Çıkış"
                 ? new[] { "Market alışverişi", "Tedarikçi ödemesi", "Personel avansı", "Fatura", "Kurye yakıt" }
                 : (type == "Giriş" ? new[] { "Bozuk para", "Sermaye", "Diğer gelir" } : new[] { "Gün başı" });
-            string desc = Dlg.Text("Açıklama", type == "Açılış" ? "Gün başı" : "", null, oldSugs);
+            string desc = Dlg.Text("Açıklama", type == "Açılış" ? "Gün başı" : "", null, suggestions);
             // A null description means the user cancelled. An empty string is still accepted and
             // recorded.
             if (desc == null) return;

@@ -41,13 +41,11 @@ namespace TorraLia.Pages
             grid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 58));
             grid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 42));
 
-            Label h1;
-            _mine = MakeList("Benim teslimatlarım", Theme.Primary, grid, 0, out h1);
+            _mine = MakeList("Benim teslimatlarım", Theme.Primary, grid, 0, out _);
             // Clicks go through Ui.Guard so a failing action on a card does not escape the event
             // handler.
             _mine.ItemClick += o => Ui.Guard(() => MyActions((Order)o));
-            Label h2;
-            _waiting = MakeList("Kurye bekleyen hazır paketler", Theme.Info, grid, 1, out h2);
+            _waiting = MakeList("Kurye bekleyen hazır paketler", Theme.Info, grid, 1, out _);
             _waiting.ItemClick += o => Ui.Guard(() => Claim((Order)o));
 
             // The fill grid is added before the top-docked summary. WinForms docks the last-added

@@ -20,7 +20,7 @@ namespace TorraLia.Pages
             BackColor = Theme.Bg; AutoScroll = true;
 
             var top = new RoundPanel { Dock = DockStyle.Top, Height = 150, Padding = new Padding(24, 16, 24, 16) };
-            var l1 = Ui.Label("Platformlardan sipariş çeken terminal", 11, true); l1.Location = new Point(24, 16);
+            var termTitle = Ui.Label("Platformlardan sipariş çeken terminal", 11, true); termTitle.Location = new Point(24, 16);
             // An empty setting means no terminal has been chosen yet, which is shown in the danger
             // colour.
             var current = AppSettings.Get("IntegrationTerminal", "");
@@ -40,7 +40,7 @@ namespace TorraLia.Pages
                 Toast.Show("Entegrasyon terminali ayarlandı", ToastKind.Success);
             });
             setBtn.Anchor = AnchorStyles.Top | AnchorStyles.Right;
-            top.Controls.AddRange(new Control[] { l1, termVal, hint, setBtn });
+            top.Controls.AddRange(new Control[] { termTitle, termVal, hint, setBtn });
             // The button is re-placed on each resize, 240 px in from the right edge.
             top.Resize += (s, e) => setBtn.Location = new Point(top.Width - 240, 40);
 
@@ -94,9 +94,9 @@ namespace TorraLia.Pages
             var secret = Field("API gizli anahtarı", cfg.ApiSecret, true);
             var rid = Field("Restoran / şube kimliği", cfg.RestaurantId);
 
-            var l5 = Ui.Label("Sorgulama aralığı (sn)", 9, true, Theme.TextMuted); l5.Location = new Point(22, y);
+            var pollLabel = Ui.Label("Sorgulama aralığı (sn)", 9, true, Theme.TextMuted); pollLabel.Location = new Point(22, y);
             var poll = Ui.Input(cfg.PollSeconds.ToString(), false, 120); poll.Location = new Point(22, y + 20); poll.Height = 38;
-            card.Controls.Add(l5); card.Controls.Add(poll);
+            card.Controls.Add(pollLabel); card.Controls.Add(poll);
 
             var saveBtn = Ui.Button("Kaydet", Icons.Check, BtnStyle.Primary, 130, 46, () =>
             {

@@ -370,7 +370,7 @@ namespace TorraLia.Pages
             // Unsent quantities are subtracted so the tile shows the stock that will be left after
             // this order is sent, e.g. stock 5 with 2 pending shows 3.
             decimal inPending = _pending.Where(i => i.ProductId == p.Id).Sum(i => i.Quantity);
-            bool out_ = p.TrackStock && p.StockQty - inPending <= 0;
+            bool outOfStock = p.TrackStock && p.StockQty - inPending <= 0;
 
             var rect = new RectangleF(r.X, r.Y, r.Width, r.Height);
             Theme.Card(g, rect, 14, st.Hover ? Theme.Lighten(color, 0.94f) : Color.White, Theme.Lighten(color, 0.7f), 4);
@@ -378,8 +378,8 @@ namespace TorraLia.Pages
             using (var br = new SolidBrush(color)) g.FillRectangle(br, rect.X, rect.Y, rect.Width, 6);
             g.ResetClip();
 
-            Theme.DrawText(g, p.Name, Theme.Semi(11), out_ ? Theme.TextLight : Theme.Text, new RectangleF(r.X + 12, r.Y + 14, r.Width - 24, 46), StringAlignment.Near, StringAlignment.Near, true, true);
-            Theme.DrawText(g, Theme.Money(p.Price), Theme.Font(12.5f, FontStyle.Bold), out_ ? Theme.TextLight : Theme.Darken(color, 0.15f), new RectangleF(r.X + 12, r.Bottom - 38, r.Width - 24, 28), StringAlignment.Near, StringAlignment.Center, true);
+            Theme.DrawText(g, p.Name, Theme.Semi(11), outOfStock ? Theme.TextLight : Theme.Text, new RectangleF(r.X + 12, r.Y + 14, r.Width - 24, 46), StringAlignment.Near, StringAlignment.Near, true, true);
+            Theme.DrawText(g, Theme.Money(p.Price), Theme.Font(12.5f, FontStyle.Bold), outOfStock ? Theme.TextLight : Theme.Darken(color, 0.15f), new RectangleF(r.X + 12, r.Bottom - 38, r.Width - 24, 28), StringAlignment.Near, StringAlignment.Center, true);
 
             if (p.TrackStock)
             {
@@ -556,8 +556,8 @@ namespace TorraLia.Pages
             string reason = reasons[which];
             // The flag passed to CancelItem depends on whether the chosen reason text contains
             // "zayi" or "fire", compared in lower case.
-            bool waste = !reason.ToLower().Contains("zayi") && !reason.ToLower().Contains("fire");
-            OrderService.CancelItem(it.Id, qty, reason, waste);
+            bool returnToStock = !reason.ToLower().Contains("zayi") && !reason.ToLower().Contains("fire");
+            OrderService.CancelItem(it.Id, qty, reason, returnToStock);
             Toast.Show($"{qty:0.##} x {it.ProductName} iptal edildi", ToastKind.Warning);
             // The order is reloaded so the cancelled quantity and totals come from the database.
             ReloadOrder();

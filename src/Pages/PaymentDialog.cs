@@ -77,8 +77,7 @@ namespace TorraLia.Pages
             _itemView.ItemClick += o =>
             {
                 var it = (OrderItem)o;
-                decimal cur;
-                _sel.TryGetValue(it, out cur);
+                _sel.TryGetValue(it, out var cur);
                 // Each tap adds one unit to this line's selection; once the next unit would go
                 // past the unpaid quantity the selection wraps back to zero and the line is
                 // deselected. Example: with 2 unpaid, taps give 1, 2, then 0.
@@ -386,14 +385,14 @@ namespace TorraLia.Pages
                 credit = Remaining;            // sipariş bu tutarla kapanır
             }
 
-            List<(int, decimal)> qty = null;
+            List<(int, decimal)> paidItems = null;
             // Payment is tied to the selected lines only when the selected lines are worth the
             // credited amount to within one kuruş. Otherwise the payment is recorded against the
             // order total alone, with no item quantities.
             if (_sel.Count > 0 && Math.Abs(_sel.Sum(kv => kv.Key.UnitPrice * kv.Value) - credit) < 0.01m)
-                qty = _sel.Select(kv => (kv.Key.Id, kv.Value)).ToList();
+                paidItems = _sel.Select(kv => (kv.Key.Id, kv.Value)).ToList();
 
-            bool closed = OrderService.AddPayment(_orderId, credit, method, null, qty);
+            bool closed = OrderService.AddPayment(_orderId, credit, method, null, paidItems);
             Reload();
             // Reload clears the selection and refreshes the order, so the change is set after it.
             // Setting the pad later raises ValueChanged, which resets this again; that is why it
@@ -469,8 +468,7 @@ namespace TorraLia.Pages
         private void PaintItem(Graphics g, Rectangle r, object o, ItemState st)
         {
             var i = (OrderItem)o;
-            decimal sel;
-            _sel.TryGetValue(i, out sel);
+            _sel.TryGetValue(i, out var sel);
             bool selected = sel > 0;
             Theme.FillRound(g, selected ? Theme.SuccessSoft : Theme.SurfaceAlt, r, 10);
             if (selected) Theme.DrawRound(g, Theme.Success, r, 10, 1.5f);

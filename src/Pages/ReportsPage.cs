@@ -87,7 +87,7 @@ namespace TorraLia.Pages
             _topProducts = new BarChart { Dock = DockStyle.Fill, Title = "En çok satan ürünler", Horizontal = true, BarColor = Theme.Success, BackColor = Color.White };
             grid.Controls.Add(Wrap(_byTime), 0, 0);
             grid.Controls.Add(Wrap(_byMethod), 1, 0);
-            var w3 = Wrap(_topProducts); grid.Controls.Add(w3, 0, 1); grid.SetColumnSpan(w3, 2);
+            var topWrap = Wrap(_topProducts); grid.Controls.Add(topWrap, 0, 1); grid.SetColumnSpan(topWrap, 2);
             _chartsHost.Controls.Add(grid);
 
             _gridCard = new RoundPanel { Dock = DockStyle.Fill, Padding = new Padding(8, 8, 12, 12), Visible = false };

@@ -69,7 +69,7 @@ namespace TorraLia.Pages
             left.Controls.Add(rbar);
             left.Controls.Add(rt);
 
-            var rig = new RoundPanel { Dock = DockStyle.Fill, Padding = new Padding(24, 18, 24, 18), Margin = new Padding(16, 0, 0, 0) };
+            var right = new RoundPanel { Dock = DockStyle.Fill, Padding = new Padding(24, 18, 24, 18), Margin = new Padding(16, 0, 0, 0) };
             _title = new Label { Dock = DockStyle.Top, Height = 40, Font = Theme.Semi(13), ForeColor = Theme.Text, BackColor = Color.White };
             _perms = new FlowLayoutPanel { Dock = DockStyle.Fill, BackColor = Color.White, AutoScroll = true };
             foreach (var kv in Perm.All)
@@ -87,18 +87,18 @@ namespace TorraLia.Pages
                 _perms.Controls.Add(row);
                 _checks[kv.Key] = cb;
             }
-            var rt2 = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 66, BackColor = Color.White, Padding = new Padding(0, 10, 0, 0) };
-            rt2.Controls.Add(Ui.Button("Yetkileri Kaydet", Icons.Check, BtnStyle.Primary, 200, 50, Save));
-            rt2.Controls.Add(Ui.Button("Tümünü Seç", Icons.List, BtnStyle.Soft, 150, 50, () => { foreach (var c in _checks.Values) c.Checked = true; }));
-            rt2.Controls.Add(Ui.Button("Temizle", Icons.Close, BtnStyle.Outline, 120, 50, () => { foreach (var c in _checks.Values) c.Checked = false; }));
-            rig.Controls.Add(_perms);
-            rig.Controls.Add(rt2);
-            rig.Controls.Add(_title);
+            var permBar = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 66, BackColor = Color.White, Padding = new Padding(0, 10, 0, 0) };
+            permBar.Controls.Add(Ui.Button("Yetkileri Kaydet", Icons.Check, BtnStyle.Primary, 200, 50, Save));
+            permBar.Controls.Add(Ui.Button("Tümünü Seç", Icons.List, BtnStyle.Soft, 150, 50, () => { foreach (var c in _checks.Values) c.Checked = true; }));
+            permBar.Controls.Add(Ui.Button("Temizle", Icons.Close, BtnStyle.Outline, 120, 50, () => { foreach (var c in _checks.Values) c.Checked = false; }));
+            right.Controls.Add(_perms);
+            right.Controls.Add(permBar);
+            right.Controls.Add(_title);
 
             var gap = new Panel { Dock = DockStyle.Left, Width = 16, BackColor = Theme.Bg };
             // Same reverse docking order: the right Fill panel first, then the gap, then the left
             // panel.
-            Controls.Add(rig);
+            Controls.Add(right);
             Controls.Add(gap);
             Controls.Add(left);
             Reload();

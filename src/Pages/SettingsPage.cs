@@ -652,9 +652,9 @@ namespace TorraLia.Pages
                 {
                     Save();
                     cfg.Save();
-                    bool open2 = CustomerDisplay.Start(false);
+                    bool shown = CustomerDisplay.Start(false);
                     Toast.Show("Müşteri ekranı", cfg.CustomerDisplay
-                        ? (open2 ? "Ayarlar kaydedildi, ekran açıldı" : "Ayarlar kaydedildi; ikinci ekran bulunamadı")
+                        ? (shown ? "Ayarlar kaydedildi, ekran açıldı" : "Ayarlar kaydedildi; ikinci ekran bulunamadı")
                         : "Müşteri ekranı kapatıldı", ToastKind.Success);
                 }),
                 Ui.Button("Önizleme", Icons.Laptop, BtnStyle.Outline, 160, 52, () =>

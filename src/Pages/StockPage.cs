@@ -103,7 +103,7 @@ namespace TorraLia.Pages
 
             // hareketler sekmesi
             _movesHost = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Bg, Visible = false };
-            var w2 = new RoundPanel { Dock = DockStyle.Fill, Padding = new Padding(8, 8, 12, 12) };
+            var movesWrap = new RoundPanel { Dock = DockStyle.Fill, Padding = new Padding(8, 8, 12, 12) };
             _moves = Ui.Grid(); _moves.Dock = DockStyle.Fill; _moves.AutoGenerateColumns = false;
             Ui.Col(_moves, "CreatedAt", "Tarih", 110, "dd.MM.yyyy HH:mm");
             Ui.Col(_moves, "ProductName", "Ürün", 160);
@@ -114,8 +114,8 @@ namespace TorraLia.Pages
             Ui.Col(_moves, "UserName", "Kullanıcı", 110);
             _moves.CellFormatting += (s, e) => { if (e.RowIndex < 0 || _moves.Columns[e.ColumnIndex].Name != "Quantity") return;
                 if (_moves.Rows[e.RowIndex].DataBoundItem is StockMovement m) e.CellStyle.ForeColor = m.Quantity < 0 ? Theme.Danger : Theme.Success; };
-            w2.Controls.Add(_moves);
-            _movesHost.Controls.Add(w2);
+            movesWrap.Controls.Add(_moves);
+            _movesHost.Controls.Add(movesWrap);
 
             // Docking is resolved from the last-added control first. The cards therefore take the
             // very top, the bar sits below them, and the Fill panels get the remaining space.

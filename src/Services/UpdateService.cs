@@ -119,20 +119,19 @@ namespace TorraLia.Services
         private static UpdateInfo Parse(string json)
         {
             var ser = new JavaScriptSerializer();
-            var obj = ser.Deserialize<Dictionary<string, object>>(json);
-            var map = new Dictionary<string, object>(obj, StringComparer.OrdinalIgnoreCase);
+            var parsed = ser.Deserialize<Dictionary<string, object>>(json);
+            var map = new Dictionary<string, object>(parsed, StringComparer.OrdinalIgnoreCase);
             Func<string, string> s = k => map.TryGetValue(k, out object v) && v != null
                 ? Convert.ToString(v, CultureInfo.InvariantCulture)
                 : null;
-            Version v2;
-            if (!Version.TryParse(s("version"), out v2))
+            if (!Version.TryParse(s("version"), out var version))
                 throw new InvalidDataException("version.json içinde geçerli bir \"version\" yok.");
             string file = s("file") ?? s("url");
             if (string.IsNullOrWhiteSpace(file))
                 throw new InvalidDataException("version.json içinde \"file\" (kurulum veya zip dosya adı) yok.");
             return new UpdateInfo
             {
-                Version = Normalize(v2),
+                Version = Normalize(version),
                 Notes = s("notes") ?? "",
                 File = file.Trim(),
                 Url = file.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? file.Trim() : Url + file.Trim(),
