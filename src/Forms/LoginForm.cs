@@ -158,7 +158,7 @@ namespace TorraLia.Forms
             {
                 if (!_pinPanel.Visible) return;
                 if (char.IsDigit(e.KeyChar)) _pad.Press(e.KeyChar.ToString());
-                else if (e.KeyChar == (char)8) _pad.Press("⌫");
+                else if (e.KeyChar == '\b') _pad.Press("⌫");
             };
         }
 

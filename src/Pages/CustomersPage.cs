@@ -107,7 +107,7 @@ namespace TorraLia.Pages
             {
                 // Only the name is required, so phone and address may be saved empty. Returning
                 // false keeps the dialog open.
-                if (!EditDialog.Require(new (Control, string)[] { (name, "Ad Soyad") })) return false;
+                if (!EditDialog.Require((name, "Ad Soyad"))) return false;
                 c.Name = name.Text.Trim();
                 c.Phone = phone.Text.Trim();
                 c.Address = addr.Text.Trim();

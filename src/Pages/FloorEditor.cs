@@ -98,7 +98,7 @@ namespace TorraLia.Pages
             InputBox order = d.NumberField("Sıra", a.SortOrder, 160);
             d.OnSave(() =>
             {
-                if (!EditDialog.Require(new (Control, string)[] { (name, "Bölge adı") })) return false;
+                if (!EditDialog.Require((name, "Bölge adı"))) return false;
                 a.Name = name.Text.Trim(); a.SortOrder = (int)Ui.ParseDecimal(order.Text);
                 FloorService.SaveArea(a); return true;
             });
@@ -124,7 +124,7 @@ namespace TorraLia.Pages
             }, DialogResult.None, 110);
             d.OnSave(() =>
             {
-                if (!EditDialog.Require(new (Control, string)[] { (name, "Masa adı") })) return false;
+                if (!EditDialog.Require((name, "Masa adı"))) return false;
                 // Capacity is clamped to at least 1, so an entry of 0 or a negative number is
                 // saved as 1.
                 t.Name = name.Text.Trim(); t.Capacity = Math.Max(1, (int)Ui.ParseDecimal(cap.Text));

@@ -34,7 +34,7 @@ namespace TorraLia.Pages
                 // Marks this terminal as the only poller, so orders are not pulled twice. Touching
                 // the settings table signals the change before the hub is started here.
                 AppSettings.Set("IntegrationTerminal", Data.AppConfig.Current.TerminalName);
-                Data.Db.Touch(new[] { "settings" });
+                Data.Db.Touch("settings");
                 IntegrationHub.Start();
                 termVal.Text = Data.AppConfig.Current.TerminalName; termVal.ForeColor = Theme.Success;
                 Toast.Show("Entegrasyon terminali ayarlandı", ToastKind.Success);
@@ -115,7 +115,7 @@ namespace TorraLia.Pages
                 if (cfg.IsEnabled && string.IsNullOrEmpty(AppSettings.Get("IntegrationTerminal", "")))
                 {
                     AppSettings.Set("IntegrationTerminal", Data.AppConfig.Current.TerminalName);
-                    Data.Db.Touch(new[] { "settings" });
+                    Data.Db.Touch("settings");
                     IntegrationHub.Start();
                 }
                 Toast.Show(cfg.Platform + " ayarları kaydedildi", ToastKind.Success);

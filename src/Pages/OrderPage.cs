@@ -71,7 +71,7 @@ namespace TorraLia.Pages
             _lines = new ItemView
             {
                 Dock = DockStyle.Fill, GridMode = false, BackColor = Color.White, Gap = 6, Pad = new Padding(4, 6, 8, 6),
-                RowHeight = o => RowHeight((OrderItem)o), EmptyText = "Ürün eklemek için sağdaki menüden seçin", EmptyIcon = Icons.Cart,
+                RowHeight = o => RowHeight(o), EmptyText = "Ürün eklemek için sağdaki menüden seçin", EmptyIcon = Icons.Cart,
                 KeyOf = o => o
             };
             _lines.Painter = PaintLine;
@@ -450,8 +450,7 @@ namespace TorraLia.Pages
 
         void AddProductWithQty(Product p)
         {
-            int def = 1;
-            var q = Dlg.Number(p.Name + " • Miktar", def, p.Unit != "Adet", "Eklenecek miktarı girin");
+            var q = Dlg.Number(p.Name + " • Miktar", 1, p.Unit != "Adet", "Eklenecek miktarı girin");
             if (q != null && q > 0) AddProduct(p, q.Value);
         }
 

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
-using Bunifu.Framework.UI;
 using TorraLia.Models;
 using TorraLia.Services;
 using TorraLia.UI;
@@ -51,7 +50,7 @@ namespace TorraLia.Pages
 
             // --- Ürünler ---
             var left = new Panel { Dock = DockStyle.Fill, Padding = new Padding(0, 0, 14, 0), BackColor = Color.White };
-            var lblItems = Ui.Label("Ürüne göre öde", 11, true) as BunifuCustomLabel;
+            var lblItems = Ui.Label("Ürüne göre öde", 11, true);
             lblItems.Dock = DockStyle.Top;
             var lblHint = new Label
             {
@@ -185,7 +184,7 @@ namespace TorraLia.Pages
                 if (i >= 0) DoPay(other[i]);
             }, Prefs.PayOther && other.Length > 0), 1, 1);
 
-            var lblPayments = Ui.Label("Alınan ödemeler", 11, true) as BunifuCustomLabel;
+            var lblPayments = Ui.Label("Alınan ödemeler", 11, true);
             lblPayments.Dock = DockStyle.Top;
             lblPayments.Padding = new Padding(0, 14, 0, 6);
             _payView = new ItemView
@@ -351,12 +350,11 @@ namespace TorraLia.Pages
 
         private void SplitPeople()
         {
-            int min = 1;
             var n = Dlg.Number("Kaç kişiye bölünsün?", _order.GuestCount > 1 ? _order.GuestCount : 2, false,
                 "Kalan " + Theme.Money(Remaining) + " eşit bölünür");
             // A cancelled prompt (null) or a count below one does nothing, so the division below
             // never gets zero.
-            if (n == null || n < min) return;
+            if (n == null || n < 1) return;
             // Each share is rounded up to the next kuruş so that n equal shares cover the
             // remaining amount. Example: 100 split 3 ways gives 33.34, since 3 × 33.33 would fall
             // short.

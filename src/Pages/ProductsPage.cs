@@ -67,7 +67,7 @@ namespace TorraLia.Pages
             catAct.Controls.Add(Ui.Button("Ekle", Icons.Add, BtnStyle.Soft, 86, 46, () =>
                 EditCategory(new Category { SortOrder = _cats.Count + 1, Color = Theme.Palette[_cats.Count % Theme.Palette.Length] })));
             catAct.Controls.Add(Ui.Button("", Icons.Edit, BtnStyle.Outline, 50, 46, () =>
-            { if (_catView.Selected as Category is Category c && c.Id != 0) EditCategory(c); }));
+            { if (_catView.Selected is Category c && c.Id != 0) EditCategory(c); }));
             catAct.Controls.Add(Ui.Button("", Icons.Delete, BtnStyle.Outline, 50, 46, DeleteCategory));
 
             catWrap.Controls.Add(_catView);
@@ -197,7 +197,7 @@ namespace TorraLia.Pages
 
         private void DeleteCategory()
         {
-            if (!(_catView.Selected as Category is Category c) || c.Id == 0) return;
+            if (!(_catView.Selected is Category c) || c.Id == 0) return;
             if (!Dlg.Confirm("'" + c.Name + "' kategorisi silinsin mi?", "Kategori Sil", "Sil")) return;
             string err = CatalogService.DeleteCategory(c.Id);
             if (err != null) { Dlg.Warn(err); return; }

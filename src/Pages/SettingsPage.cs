@@ -79,7 +79,7 @@ namespace TorraLia.Pages
                 Dock = DockStyle.Fill, GridMode = false, BackColor = Color.White,
                 Gap = 2, Pad = new Padding(2, 2, 4, 2), SelectOnClick = false,
                 RowHeight = o => o is string ? 34 : 58,
-                KeyOf = o => o is Cat c ? (object)c.Key : o
+                KeyOf = o => o is Cat c ? c.Key : o
             };
             _nav.Painter = PaintNav;
             _nav.ItemClick += o =>

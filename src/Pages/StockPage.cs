@@ -183,7 +183,6 @@ namespace TorraLia.Pages
             // dialog opens, and cancelling it returns null.
             var sel = (_grid.CurrentRow?.DataBoundItem as StockRow)?.P;
             if (sel != null && _stockHost.Visible) return sel;
-            var items = _items;
             var d = new DialogBase(title, 640, 700, Icons.Box);
             Product picked = null;
             var lv = new ItemView { Dock = DockStyle.Fill, GridMode = false, BackColor = Color.White, Gap = 4, Pad = new Padding(0, 4, 6, 4) };
@@ -196,7 +195,7 @@ namespace TorraLia.Pages
                 Theme.DrawText(g, $"{p.StockQty:0.##} {p.Unit}", Theme.Semi(10f), Theme.TextMuted, new RectangleF(r.Right - 130, r.Y, 116, r.Height), StringAlignment.Far, center: true);
             };
             lv.ItemClick += o => { picked = (Product)o; d.Finish(DialogResult.OK); };
-            lv.SetItems(items);
+            lv.SetItems(_items);
             d.Content.Controls.Add(lv);
             d.AddButton("Vazgeç", BtnStyle.Secondary, result: DialogResult.Cancel, width: 120);
             Dlg.Show(d);

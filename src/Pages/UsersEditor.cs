@@ -25,7 +25,7 @@ namespace TorraLia.Pages
             RoundPanel rp = new RoundPanel { Dock = DockStyle.Fill, Padding = new Padding(8, 8, 12, 12) };
             _grid = Ui.Grid(); _grid.Dock = DockStyle.Fill; _grid.AutoGenerateColumns = false;
             Ui.Col(_grid, "FullName", "Ad Soyad", 160); Ui.Col(_grid, "Username", "Kullanıcı adı", 110); Ui.Col(_grid, "RoleName", "Rol", 100); Ui.Col(_grid, "Phone", "Telefon", 110);
-            DataGridViewCheckBoxColumn chk = new DataGridViewCheckBoxColumn { DataPropertyName = "IsActive", HeaderText = "Aktif", FillWeight = 50 }; _grid.Columns.Add(chk);
+            _grid.Columns.Add(new DataGridViewCheckBoxColumn { DataPropertyName = "IsActive", HeaderText = "Aktif", FillWeight = 50 });
             // Guard wraps the double-click edit. The edit button above calls Edit directly without
             // it.
             _grid.CellDoubleClick += (s, e) => { User u = _grid.CurrentRow?.DataBoundItem as User; if (u != null) Ui.Guard(() => Edit(u)); };
@@ -56,7 +56,7 @@ namespace TorraLia.Pages
             Toggle active = d.SwitchField("Aktif", u.IsActive);
             d.OnSave(() =>
             {
-                if (!EditDialog.Require(new (Control, string)[] { (name, "Ad Soyad"), (uname, "Kullanıcı adı") })) return false;
+                if (!EditDialog.Require((name, "Ad Soyad"), (uname, "Kullanıcı adı"))) return false;
                 if (role.SelectedItem == null) { Dlg.Warn("Rol seçin.", "Uyarı"); return false; }
                 string p = pin.Text.Trim();
                 // An empty PIN passes this check. Any other PIN must be exactly four digits, so

@@ -18,7 +18,7 @@ namespace TorraLia.Services
                 // [from, to) are counted.
                 var r = s.Table(@"SELECT COUNT(*) Cnt, ISNULL(SUM(Total + Discount),0) Gross, ISNULL(SUM(Discount),0) Disc, ISNULL(SUM(Total),0) Net, ISNULL(SUM(GuestCount),0) Guests
                                    FROM vOrders WHERE Status=1 AND ClosedAt >= @from AND ClosedAt < @to", new { from, to }).Rows[0];
-                var x = new SalesSummary
+                return new SalesSummary
                 {
                     OrderCount = Convert.ToInt32(r["Cnt"]),
                     Gross = Convert.ToDecimal(r["Gross"]),
@@ -30,7 +30,6 @@ namespace TorraLia.Services
                     Complimentary = s.Scalar<decimal>("SELECT ISNULL(SUM(Quantity*UnitPrice),0) FROM OrderItems WHERE IsComplimentary=1 AND Status<>9 AND CreatedAt >= @from AND CreatedAt < @to", new { from, to }),
                     OpenAmount = s.Scalar<decimal>("SELECT ISNULL(SUM(Total-Paid),0) FROM vOrders WHERE Status=0", null)
                 };
-                return x;
             }
         }
 
