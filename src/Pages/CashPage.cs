@@ -135,7 +135,7 @@ namespace TorraLia.Pages
             // Every payment key other than Nakit, Kredi Kartı and Online falls into the "other"
             // card, so no takings are left off the screen.
             decimal others = _sum.Payments.Where(kv => kv.Key != "Nakit" && kv.Key != "Kredi Kartı" && kv.Key != "Online").Sum(kv => kv.Value);
-            var items = new[]
+            var items = new (string Caption, decimal Value, Color Color, char Icon)[]
             {
                 ("Nakit satış", Get("Nakit"), Theme.Success, Icons.Money),
                 ("Kredi kartı", Get("Kredi Kartı"), Theme.Info, Icons.Card),
@@ -157,10 +157,10 @@ namespace TorraLia.Pages
                 bool dark = i == 7;
                 Theme.Card(g, r, 14, dark ? Theme.Sidebar : Color.White, dark ? (Color?)null : Theme.Border, 4);
                 var ic = new RectangleF(r.X + 16, r.Y + 20, 48, 48);
-                using (var b = new SolidBrush(dark ? Theme.Primary : Theme.Lighten(it.Item3, 0.85f))) g.FillEllipse(b, ic);
-                Icons.Draw(g, it.Item4, ic, dark ? Color.White : it.Item3, 20);
-                Theme.DrawText(g, it.Item1, Theme.F(9.5f), dark ? Theme.SidebarText : Theme.TextMuted, new RectangleF(r.X + 78, r.Y + 16, r.Width - 90, 22));
-                Theme.DrawText(g, Theme.Money(it.Item2), Theme.Font(16, FontStyle.Bold, "Segoe UI"), dark ? Color.White : Theme.Text, new RectangleF(r.X + 78, r.Y + 38, r.Width - 90, 32));
+                using (var b = new SolidBrush(dark ? Theme.Primary : Theme.Lighten(it.Color, 0.85f))) g.FillEllipse(b, ic);
+                Icons.Draw(g, it.Icon, ic, dark ? Color.White : it.Color, 20);
+                Theme.DrawText(g, it.Caption, Theme.F(9.5f), dark ? Theme.SidebarText : Theme.TextMuted, new RectangleF(r.X + 78, r.Y + 16, r.Width - 90, 22));
+                Theme.DrawText(g, Theme.Money(it.Value), Theme.Font(16, FontStyle.Bold, "Segoe UI"), dark ? Color.White : Theme.Text, new RectangleF(r.X + 78, r.Y + 38, r.Width - 90, 32));
             }
         }
     }

@@ -70,7 +70,7 @@ namespace TorraLia.Pages
                 Dock = DockStyle.Top, Height = 150, ColumnCount = 5, RowCount = 1,
                 BackColor = Theme.Bg, Padding = new Padding(0, 16, 0, 0)
             };
-            var specs = new[]
+            var specs = new (string Title, Color Color, char Icon)[]
             {
                 ("Bugünkü Ciro", Theme.Primary, Icons.Trend),
                 ("Tahsilat", Theme.Success, Icons.Money),
@@ -85,21 +85,21 @@ namespace TorraLia.Pages
                 kpiRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 20));
                 var card = new Bunifu.Framework.UI.BunifuCards
                 {
-                    Dock = DockStyle.Fill, color = specs[i].Item2, BorderRadius = 14,
+                    Dock = DockStyle.Fill, color = specs[i].Color, BorderRadius = 14,
                     BottomSahddow = true, LeftSahddow = false, RightSahddow = true, ShadowDepth = 18,
                     BackColor = Color.White, Margin = new Padding(0, 0, 14, 0)
                 };
                 var ico = new PictureBox
                 {
-                    Image = Icons.Get(specs[i].Item3, 26, specs[i].Item2),
+                    Image = Icons.Get(specs[i].Icon, 26, specs[i].Color),
                     SizeMode = PictureBoxSizeMode.CenterImage,
                     Size = new Size(46, 46), Location = new Point(16, 20),
-                    BackColor = Theme.Lighten(specs[i].Item2, 0.88f)
+                    BackColor = Theme.Lighten(specs[i].Color, 0.88f)
                 };
                 Ui.Elipse(ico, 46);
                 var name = new Label
                 {
-                    Text = specs[i].Item1, Font = Theme.F(9.5f), ForeColor = Theme.TextMuted,
+                    Text = specs[i].Title, Font = Theme.F(9.5f), ForeColor = Theme.TextMuted,
                     Location = new Point(74, 20), AutoSize = true, BackColor = Color.White
                 };
                 var val = new Label

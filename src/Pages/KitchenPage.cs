@@ -140,14 +140,14 @@ namespace TorraLia.Pages
             // 1 and warn 1.
             int warnC = _tickets.Count(t => (DateTime.Now - t.FirstSent).TotalMinutes >= warn) - lateC;
             float x = 10;
-            foreach (var it in new[] { ("Fiş", _tickets.Count, Theme.Info), ("Geciken", lateC, Theme.Danger), (warn + "+ dk", warnC, Theme.Warning) })
+            foreach (var it in new (string Label, int Count, System.Drawing.Color Color)[] { ("Fiş", _tickets.Count, Theme.Info), ("Geciken", lateC, Theme.Danger), (warn + "+ dk", warnC, Theme.Warning) })
             {
                 var r = new System.Drawing.RectangleF(x, 8, 118, 40);
                 Theme.FillRound(g, Theme.KdsCard, r, 20);
-                using (var b = new System.Drawing.SolidBrush(it.Item3)) g.FillEllipse(b, r.X + 14, r.Y + 14, 12, 12);
-                Theme.DrawText(g, it.Item1, Theme.F(9.5f), Theme.SidebarText,
+                using (var b = new System.Drawing.SolidBrush(it.Color)) g.FillEllipse(b, r.X + 14, r.Y + 14, 12, 12);
+                Theme.DrawText(g, it.Label, Theme.F(9.5f), Theme.SidebarText,
                     new System.Drawing.RectangleF(r.X + 32, r.Y, 60, r.Height), System.Drawing.StringAlignment.Near, System.Drawing.StringAlignment.Center, true, false);
-                Theme.DrawText(g, it.Item2.ToString(), Theme.Semi(12f), System.Drawing.Color.White,
+                Theme.DrawText(g, it.Count.ToString(), Theme.Semi(12f), System.Drawing.Color.White,
                     new System.Drawing.RectangleF(r.Right - 40, r.Y, 28, r.Height), System.Drawing.StringAlignment.Far, System.Drawing.StringAlignment.Center, true, false);
                 x += 128;
             }

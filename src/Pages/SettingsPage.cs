@@ -542,7 +542,7 @@ namespace TorraLia.Pages
 
             // Stored key paired with its label; the empty key means the start page is chosen by
             // permissions. An unknown stored key selects that first entry.
-            var pages = new[]
+            var pages = new (string Key, string Label)[]
             {
                 ("", "Otomatik (yetkiye göre)"), ("dashboard", "Ana Sayfa"), ("tables", "Masalar"),
                 ("delivery", "Paket Servis"), ("online", "Online Siparişler"), ("kitchen", "Mutfak Ekranı"),
@@ -550,7 +550,7 @@ namespace TorraLia.Pages
             };
             var v = page.Section("Açılış & görünüm", null, Icons.Monitor);
             var start = v.Add("Girişten sonra açılacak ekran", "Ör. mutfak bilgisayarında Mutfak Ekranı, garson tabletinde Masalar",
-                Sel(pages.Select(x => x.Item2).ToList(), Math.Max(0, Array.FindIndex(pages, x => x.Item1 == (cfg.StartPage ?? "")))));
+                Sel(pages.Select(x => x.Label).ToList(), Math.Max(0, Array.FindIndex(pages, x => x.Key == (cfg.StartPage ?? "")))));
             var collapsed = v.Add<Toggle>("Sol menü daraltılmış başlasın", "Küçük ekranlarda içerik için daha fazla yer kalır", Ui.Switch(cfg.SidebarCollapsed));
             var tile = v.Add("Ürün kartı boyutu", "Sipariş ekranındaki ürün düğmeleri; büyük boyut dokunmatik ekranlar için uygundur",
                 Sel(new[] { "Küçük", "Orta", "Büyük" }, cfg.TileSize, 200));
@@ -577,7 +577,7 @@ namespace TorraLia.Pages
             // and its audit entry are not used.
             page.Footer(SaveBtn(() =>
             {
-                cfg.StartPage = pages[Math.Max(0, Idx(start))].Item1;
+                cfg.StartPage = pages[Math.Max(0, Idx(start))].Key;
                 cfg.SidebarCollapsed = collapsed.Value;
                 cfg.TileSize = Math.Max(0, Idx(tile));
                 cfg.NotifySound = sound.Value;
