@@ -129,7 +129,7 @@ namespace TorraLia.Forms
         {
             if (string.IsNullOrWhiteSpace(_server.Text) || string.IsNullOrWhiteSpace(_db.Text) || string.IsNullOrWhiteSpace(_terminal.Text))
             {
-                Dlg.Warn("Sunucu, veritabanı ve terminal adı boş bırakılamaz.", "Uyarı");
+                Dlg.Warn("Sunucu, veritabanı ve terminal adı boş bırakılamaz.");
                 return;
             }
             // Settings are saved only after a successful connection. A failed test leaves _cfg and

@@ -158,7 +158,7 @@ namespace TorraLia.Pages
                 var ico = new RectangleF(r.X + 16, r.Y + 17, 48, 48);
                 using (var b = new SolidBrush(Theme.Lighten(c.Color, 0.85f))) g.FillEllipse(b, ico);
                 Icons.Draw(g, c.Icon, ico, c.Color, 20);
-                Theme.DrawText(g, c.Caption, Theme.F(9.5f, false), Theme.TextMuted,
+                Theme.DrawText(g, c.Caption, Theme.F(9.5f), Theme.TextMuted,
                     new RectangleF(r.X + 78, r.Y + 14, r.Width - 90, 22), StringAlignment.Near, StringAlignment.Center);
                 Theme.DrawText(g, c.Value, Theme.Font(16, FontStyle.Bold), Theme.Text,
                     new RectangleF(r.X + 78, r.Y + 36, r.Width - 90, 32), StringAlignment.Near, StringAlignment.Center);

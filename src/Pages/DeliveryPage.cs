@@ -136,7 +136,7 @@ namespace TorraLia.Pages
                 using (var bg = new SolidBrush(Theme.Hex(c.Color))) g.FillEllipse(bg, r.X + 6, r.Y + 6, 34, 34);
                 Icons.Draw(g, Icons.Bus, new RectangleF(r.X + 6, r.Y + 6, 34, 34), Color.White, 15);
                 Theme.DrawText(g, c.FullName, Theme.Semi(10), Theme.Text, new RectangleF(r.X + 48, r.Y + 3, 120, 22), StringAlignment.Near, StringAlignment.Center);
-                Theme.DrawText(g, load == 0 ? "Müsait" : load + " teslimat", Theme.F(8.5f, false),
+                Theme.DrawText(g, load == 0 ? "Müsait" : load + " teslimat", Theme.F(8.5f),
                     load == 0 ? Theme.Success : Theme.Warning, new RectangleF(r.X + 48, r.Y + 22, 120, 20), StringAlignment.Near, StringAlignment.Center);
                 x += 220;
                 // Each courier chip is 210 wide plus a 10 gap, and drawing starts at x = 96.
@@ -197,13 +197,13 @@ namespace TorraLia.Pages
                 new RectangleF(r.Right - 100, r.Y + 8, 88, 24), StringAlignment.Far, StringAlignment.Center);
 
             Theme.DrawText(g, o.CustomerName, Theme.Semi(11), Theme.Text, new RectangleF(r.X + 14, r.Y + 36, r.Width - 28, 22));
-            Theme.DrawText(g, o.DeliveryAddress ?? o.Phone, Theme.F(9, false), Theme.TextMuted, new RectangleF(r.X + 14, r.Y + 58, r.Width - 28, 36), StringAlignment.Near, StringAlignment.Near, true, true);
+            Theme.DrawText(g, o.DeliveryAddress ?? o.Phone, Theme.F(9), Theme.TextMuted, new RectangleF(r.X + 14, r.Y + 58, r.Width - 28, 36), StringAlignment.Near, StringAlignment.Near, true, true);
 
             Theme.DrawText(g, Theme.Money(o.Total), Theme.Font(12, FontStyle.Bold, "Segoe UI"), Theme.Text, new RectangleF(r.X + 14, r.Bottom - 50, 140, 24));
             // Remaining of zero or less counts as paid. Cancelled cards show no payment text here
             // because the cancel pill takes that spot.
             Theme.DrawText(g, o.Status == OrderStatus.Iptal ? "" : o.Remaining <= 0 ? "Ödendi" : (o.PaymentHint ?? "Ödenmedi"),
-                Theme.F(8.5f, false), o.Remaining <= 0 ? Theme.Success : Theme.Warning, new RectangleF(r.X + 14, r.Bottom - 28, 160, 20));
+                Theme.F(8.5f), o.Remaining <= 0 ? Theme.Success : Theme.Warning, new RectangleF(r.X + 14, r.Bottom - 28, 160, 20));
 
             if (o.Status == OrderStatus.Iptal)
             {
@@ -228,7 +228,7 @@ namespace TorraLia.Pages
         public static void AssignCourier(Order o)
         {
             var couriers = DeliveryService.Couriers();
-            if (couriers.Count == 0) { Dlg.Warn("Tanımlı kurye yok. Ayarlar > Kullanıcılar bölümünden 'Kurye' rolünde kullanıcı ekleyin.", "Uyarı"); return; }
+            if (couriers.Count == 0) { Dlg.Warn("Tanımlı kurye yok. Ayarlar > Kullanıcılar bölümünden 'Kurye' rolünde kullanıcı ekleyin."); return; }
             var load = DeliveryService.ActiveCountByCourier();
             // The option list has the couriers first, in their own order, with the removal entry
             // last. The colour list has no entry for that last option, so it is one shorter than
@@ -375,8 +375,8 @@ namespace TorraLia.Pages
 
         private void Continue(OrderType type)
         {
-            if (string.IsNullOrWhiteSpace(_name.Text)) { Dlg.Warn("Müşteri adını girin.", "Uyarı"); return; }
-            if (type == OrderType.Paket && string.IsNullOrWhiteSpace(_address.Text)) { Dlg.Warn("Paket servis için adres zorunludur.", "Uyarı"); return; }
+            if (string.IsNullOrWhiteSpace(_name.Text)) { Dlg.Warn("Müşteri adını girin."); return; }
+            if (type == OrderType.Paket && string.IsNullOrWhiteSpace(_address.Text)) { Dlg.Warn("Paket servis için adres zorunludur."); return; }
             // The phone is looked up again in case the user typed a number without triggering
             // Lookup. This avoids saving a second customer for a phone that already exists.
             if (_existing == null && !string.IsNullOrWhiteSpace(_phone.Text))

@@ -38,7 +38,7 @@ namespace TorraLia.Pages
             bot.Controls.Add(Ui.Button("", Icons.Edit, BtnStyle.Outline, 50, 46, () => { var a = _areas.Selected as Area; if (a != null) EditArea(a); }));
             // The confirmation runs before the delete. A non-null string from DeleteArea is a
             // message to show, not a failure to throw, and the list is reloaded either way.
-            bot.Controls.Add(Ui.Button("", Icons.Delete, BtnStyle.Outline, 50, 46, () => { var a = _areas.Selected as Area; if (a == null || !Dlg.Confirm(a.Name + " bölgesi silinsin mi?", "Bölge Sil", "Sil", "Vazgeç", true)) return; string e = FloorService.DeleteArea(a.Id); if (e != null) Dlg.Warn(e, "Uyarı"); Reload(); }));
+            bot.Controls.Add(Ui.Button("", Icons.Delete, BtnStyle.Outline, 50, 46, () => { var a = _areas.Selected as Area; if (a == null || !Dlg.Confirm(a.Name + " bölgesi silinsin mi?", "Bölge Sil", "Sil", "Vazgeç", true)) return; string e = FloorService.DeleteArea(a.Id); if (e != null) Dlg.Warn(e); Reload(); }));
             left.Controls.Add(_areas); left.Controls.Add(bot); left.Controls.Add(lt);
 
             // sağ: masalar
@@ -119,7 +119,7 @@ namespace TorraLia.Pages
             if (t.Id != 0) d.AddButton("Sil", BtnStyle.Danger, Icons.Delete, () =>
             {
                 if (!Dlg.Confirm(t.Name + " silinsin mi? (Geçmiş siparişi olan masalar pasif yapılır)", "Masa Sil", "Sil", "Vazgeç", true)) return;
-                string e = FloorService.DeleteTable(t.Id); if (e != null) { Dlg.Warn(e, "Uyarı"); return; }
+                string e = FloorService.DeleteTable(t.Id); if (e != null) { Dlg.Warn(e); return; }
                 d.Finish(DialogResult.OK);
             }, DialogResult.None, 110);
             d.OnSave(() =>

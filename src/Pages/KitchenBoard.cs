@@ -59,7 +59,7 @@ namespace TorraLia.Pages
             if (_down && !_drag)
             {
                 var p = new PointF(e.X, e.Y + _scroll);
-                // Hit rectangles are stored in content coordinates, so line 53 adds the scroll
+                // Hit rectangles are stored in content coordinates, so the point above adds the scroll
                 // offset to the screen point. When rectangles overlap, the last one added wins. If
                 // nothing is hit, the default tuple has a null Tk and no event fires.
                 var hit = _hits.LastOrDefault(h => h.Rect.Contains(p));

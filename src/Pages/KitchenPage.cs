@@ -164,7 +164,7 @@ namespace TorraLia.Pages
                 Theme.FillRound(g, st.Hover ? Theme.PrimarySoft : Theme.SurfaceAlt, r, 10);
                 Theme.DrawText(g, ((double)it.Quantity).ToString("0.##") + " × " + it.ProductName, Theme.Semi(11f), Theme.Text,
                     new System.Drawing.Rectangle(r.X + 14, r.Y, r.Width - 200, r.Height), System.Drawing.StringAlignment.Near);
-                Theme.DrawText(g, "Sipariş " + it.OrderId + " • " + it.ReadyAt?.ToString("HH:mm"), Theme.F(9.5f, false), Theme.TextMuted,
+                Theme.DrawText(g, "Sipariş " + it.OrderId + " • " + it.ReadyAt?.ToString("HH:mm"), Theme.F(9.5f), Theme.TextMuted,
                     new System.Drawing.Rectangle(r.Right - 190, r.Y, 176, r.Height), System.Drawing.StringAlignment.Far);
             };
             iv.ItemClick += o =>

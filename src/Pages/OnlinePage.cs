@@ -176,11 +176,11 @@ namespace TorraLia.Pages
                 else if (!string.IsNullOrEmpty(cfg.LastError)) { state = "Hata: " + cfg.LastError; sc = Theme.Danger; }
                 else { state = cfg.SimulationMode ? "Aktif • Simülasyon" : "Aktif • Canlı"; sc = Theme.Success; }
                 using (var dot = new SolidBrush(sc)) g.FillEllipse(dot, r.X + 80, r.Y + 44, 10, 10);
-                Theme.DrawText(g, state, Theme.F(9f, false), sc, new RectangleF(r.X + 96, r.Y + 37, r.Width - 106, 22), StringAlignment.Near, StringAlignment.Center);
+                Theme.DrawText(g, state, Theme.F(9f), sc, new RectangleF(r.X + 96, r.Y + 37, r.Width - 106, 22), StringAlignment.Near, StringAlignment.Center);
 
                 // The null-conditional covers both a missing config and one that has never synced.
                 string last = cfg?.LastSync == null ? "Henüz senkronize olmadı" : "Son kontrol " + cfg.LastSync.Value.ToString("HH:mm:ss");
-                Theme.DrawText(g, last, Theme.F(8.5f, false), Theme.TextMuted, new RectangleF(r.X + 80, r.Y + 58, r.Width - 90, 20), StringAlignment.Near, StringAlignment.Center);
+                Theme.DrawText(g, last, Theme.F(8.5f), Theme.TextMuted, new RectangleF(r.X + 80, r.Y + 58, r.Width - 90, 20), StringAlignment.Near, StringAlignment.Center);
             }
         }
 
@@ -250,8 +250,8 @@ namespace TorraLia.Pages
             // would read wrongly, so it is replaced outright.
             Theme.DrawText(g, ago == "şimdi" ? "az önce" : ago + " önce", Theme.Semi(9.5f), Theme.Danger, new RectangleF(r.Right - 130, r.Y + 12, 116, 24), StringAlignment.Far, StringAlignment.Center);
 
-            Theme.DrawText(g, order.CustomerName + "  •  " + order.Phone, Theme.F(10f, false), Theme.TextMuted, new RectangleF(r.X + 74, r.Y + 38, r.Width - 90, 22), StringAlignment.Near, StringAlignment.Center);
-            Theme.DrawText(g, order.DeliveryAddress, Theme.F(9.5f, false), Theme.TextMuted, new RectangleF(r.X + 14, r.Y + 70, r.Width - 28, 36), StringAlignment.Near, StringAlignment.Near, true, true);
+            Theme.DrawText(g, order.CustomerName + "  •  " + order.Phone, Theme.F(10f), Theme.TextMuted, new RectangleF(r.X + 74, r.Y + 38, r.Width - 90, 22), StringAlignment.Near, StringAlignment.Center);
+            Theme.DrawText(g, order.DeliveryAddress, Theme.F(9.5f), Theme.TextMuted, new RectangleF(r.X + 14, r.Y + 70, r.Width - 28, 36), StringAlignment.Near, StringAlignment.Near, true, true);
 
             string items;
             // An order whose items are all cancelled maps to an empty string, and its items strip

@@ -366,7 +366,7 @@ namespace TorraLia.Pages
         private void DoPay(string method)
         {
             var amount = _pad.Decimal;
-            if (amount <= 0) { Dlg.Warn("Ödeme tutarını girin.", "Uyarı"); return; }
+            if (amount <= 0) { Dlg.Warn("Ödeme tutarını girin."); return; }
             if (Remaining <= 0) { Dlg.Info("Bu siparişin ödenecek tutarı kalmadı.", "Bilgi"); return; }
             decimal change = 0;
             var credit = amount;
@@ -374,7 +374,7 @@ namespace TorraLia.Pages
             {
                 if (method != "Nakit")
                 {
-                    Dlg.Warn("Girilen tutar kalan tutardan (" + Theme.Money(Remaining) + ") fazla olamaz.", "Uyarı");
+                    Dlg.Warn("Girilen tutar kalan tutardan (" + Theme.Money(Remaining) + ") fazla olamaz.");
                     return;
                 }
                 // Only cash may go over the remaining amount. The excess is handed back as change

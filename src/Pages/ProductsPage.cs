@@ -221,7 +221,7 @@ namespace TorraLia.Pages
             var kitchen = dlg.SwitchField("Mutfağa gönder", p.SendToKitchen, 220, "Mutfak ekranı / fişi");
             var active = dlg.SwitchField("Satışta", p.IsActive, 200);
             var track = dlg.SwitchField("Stok takibi", p.TrackStock, 220, "Satışta stoktan düşer");
-            // For an existing product the stock amount is shown read-only, yet line 224 writes it
+            // For an existing product the stock amount is shown read-only, yet the save callback writes it
             // back unchanged. For a new product it is the opening stock.
             var qty = dlg.NumberField(p.Id == 0 ? "Açılış stoğu" : "Mevcut stok (Stok sayfasından değiştirilir)", p.StockQty, 300, true);
             qty.Enabled = p.Id == 0;

@@ -200,7 +200,7 @@ namespace TorraLia.Pages
                 Theme.Card(g, r, 14, Color.White, Theme.Border, 4);
                 Theme.FillRound(g, color, new RectangleF(r.X + 14, r.Y + 14, 34, 34), 10);
                 Icons.Draw(g, icon, new RectangleF(r.X + 14, r.Y + 14, 34, 34), Color.White, 15);
-                Theme.DrawText(g, label, Theme.F(9f, false), Theme.TextMuted,
+                Theme.DrawText(g, label, Theme.F(9f), Theme.TextMuted,
                     new RectangleF(r.X + 56, r.Y + 14, r.Width - 64, 34), StringAlignment.Near, StringAlignment.Center);
                 Theme.DrawText(g, val, Theme.Font(14, FontStyle.Bold), Theme.Text,
                     new RectangleF(r.X + 14, r.Y + 54, r.Width - 24, 30), StringAlignment.Near, StringAlignment.Center);

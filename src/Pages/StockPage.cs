@@ -38,7 +38,7 @@ namespace TorraLia.Pages
             /// <summary>
             /// Negative stock is clamped to zero so an oversold item adds nothing to the value
             /// instead of subtracting from it. For example, -3 units at 10 gives 0, and 5 units at
-            /// 10 gives 50. The summary card total on line 129 uses the same formula.
+            /// 10 gives 50. The summary card total in PaintCards uses the same formula.
             /// </summary>
             public decimal Value => Math.Max(0m, P.StockQty) * P.CostPrice;
             /// <summary>
@@ -210,7 +210,7 @@ namespace TorraLia.Pages
             var qty = Dlg.Number($"{prod.Name} • {(sign > 0 ? "Giriş" : "Çıkış")} miktarı", null,
                 hint: $"Mevcut: {prod.StockQty:0.##} {prod.Unit}", suffix: " " + prod.Unit);
             // Zero, negative or cancelled input stops here. The direction comes only from sign,
-            // which is applied on line 186.
+            // which is applied in the StockService.Manual calls below.
             if (qty == null || qty <= 0) return;
             if (sign < 0)
             {

@@ -57,20 +57,20 @@ namespace TorraLia.Pages
             d.OnSave(() =>
             {
                 if (!EditDialog.Require((name, "Ad Soyad"), (uname, "Kullanıcı adı"))) return false;
-                if (role.SelectedItem == null) { Dlg.Warn("Rol seçin.", "Uyarı"); return false; }
+                if (role.SelectedItem == null) { Dlg.Warn("Rol seçin."); return false; }
                 string p = pin.Text.Trim();
                 // An empty PIN passes this check. Any other PIN must be exactly four digits, so
                 // "12a4" and "12345" are both rejected.
-                if (p.Length > 0 && (p.Length != 4 || !p.All(char.IsDigit))) { Dlg.Warn("PIN 4 haneli rakamlardan oluşmalıdır.", "Uyarı"); return false; }
+                if (p.Length > 0 && (p.Length != 4 || !p.All(char.IsDigit))) { Dlg.Warn("PIN 4 haneli rakamlardan oluşmalıdır."); return false; }
                 // Stops a user from deactivating their own account, which is checked against
                 // Session.UserId.
-                if (u.Id == Session.UserId && !active.Value) { Dlg.Warn("Kendi hesabınızı pasif yapamazsınız.", "Uyarı"); return false; }
+                if (u.Id == Session.UserId && !active.Value) { Dlg.Warn("Kendi hesabınızı pasif yapamazsınız."); return false; }
                 u.FullName = name.Text.Trim(); u.Username = uname.Text.Trim(); u.RoleId = ((Role)role.SelectedItem).Id; u.Phone = phone.Text.Trim(); u.Color = color.Value; u.IsActive = active.Value;
                 string e = UserService.SaveUser(u, pw.Text, p);
                 // The fields of u have already been assigned at this point. If the save is
                 // refused, the dialog stays open and the object keeps the edited values until the
                 // grid is reloaded below.
-                if (e != null) { Dlg.Warn(e, "Uyarı"); return false; }
+                if (e != null) { Dlg.Warn(e); return false; }
                 return true;
             });
             if (Dlg.Show(d) == DialogResult.OK) Toast.Show("Kullanıcı kaydedildi", ToastKind.Success);

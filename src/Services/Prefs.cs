@@ -126,7 +126,7 @@ namespace TorraLia.Services
             // The limit is rounded to two decimals before comparing; with gross 333.33 and max 10,
             // the limit is 33.33, so 33.33 passes and 33.34 is refused.
             if (amount <= Math.Round(gross * max / 100, 2)) return true;
-            UI.Dlg.Warn("İndirim en fazla %" + max.ToString("0.##") + " olabilir (" + UI.Theme.Money(Math.Round(gross * max / 100, 2)) + ").\nSınır Ayarlar > Ödeme & Kasa bölümünden değiştirilebilir.", "Uyarı");
+            UI.Dlg.Warn("İndirim en fazla %" + max.ToString("0.##") + " olabilir (" + UI.Theme.Money(Math.Round(gross * max / 100, 2)) + ").\nSınır Ayarlar > Ödeme & Kasa bölümünden değiştirilebilir.");
             return false;
         }
         // ---- Yazıcı / fiş çıktısı ----

@@ -207,15 +207,15 @@ namespace TorraLia.UI
                 var statusClr = longT ? Theme.Danger : Theme.TextMuted;
                 if (longT) Theme.FillRound(g, Theme.DangerSoft, new RectangleF(r.X + 8, r.Bottom - 33, 92, 22), 11);
                 Icons.Draw(g, Icons.Clock, new RectangleF(r.X + 12, r.Bottom - 34, 20, 24), statusClr, 13);
-                Theme.DrawText(g, Theme.Elapsed(t.OpenedAt), longT ? Theme.Semi(9f) : Theme.F(9f, false), statusClr, new RectangleF(r.X + 34, r.Bottom - 34, 80, 24));
-                Theme.DrawText(g, t.WaiterName, Theme.F(9f, false), Theme.TextMuted, new RectangleF(r.X + 100, r.Bottom - 34, r.Width - 112, 24), StringAlignment.Far, StringAlignment.Center);
-                if (t.Paid > 0) Theme.DrawText(g, "Ödenen " + Theme.Money(t.Paid), Theme.F(8.5f, false), Theme.Success, new RectangleF(r.X + 14, r.Y + 80, r.Width - 28, 18));
+                Theme.DrawText(g, Theme.Elapsed(t.OpenedAt), longT ? Theme.Semi(9f) : Theme.F(9f), statusClr, new RectangleF(r.X + 34, r.Bottom - 34, 80, 24));
+                Theme.DrawText(g, t.WaiterName, Theme.F(9f), Theme.TextMuted, new RectangleF(r.X + 100, r.Bottom - 34, r.Width - 112, 24), StringAlignment.Far, StringAlignment.Center);
+                if (t.Paid > 0) Theme.DrawText(g, "Ödenen " + Theme.Money(t.Paid), Theme.F(8.5f), Theme.Success, new RectangleF(r.X + 14, r.Y + 80, r.Width - 28, 18));
                 if (t.ReadyCount > 0) Theme.Pill(g, t.ReadyCount + " hazır", Theme.Semi(8.5f), Theme.Info, Color.White, new RectangleF(r.Right - 74, r.Y + 80, 62, 22));
             }
             else
             {
                 Icons.Draw(g, Icons.People, new RectangleF(r.X + 12, r.Bottom - 34, 22, 24), Theme.TextLight, 14);
-                Theme.DrawText(g, t.Capacity + " kişilik", Theme.F(9.5f, false), Theme.TextMuted, new RectangleF(r.X + 36, r.Bottom - 34, r.Width - 48, 24));
+                Theme.DrawText(g, t.Capacity + " kişilik", Theme.F(9.5f), Theme.TextMuted, new RectangleF(r.X + 36, r.Bottom - 34, r.Width - 48, 24));
                 // The reservation line is shown only on tables without an order.
                 if (t.ReservationName != null)
                     Theme.DrawText(g, string.Format("{0:HH:mm}  {1}", t.ReservationAt, t.ReservationName), Theme.Semi(9.5f), Theme.Purple, new RectangleF(r.X + 14, r.Y + 54, r.Width - 28, 24));
