@@ -24,7 +24,7 @@ static class Program
             if (!string.IsNullOrEmpty(env)) return env;
             return json.ValueKind == JsonValueKind.Object && json.TryGetProperty(name, out var v) ? v.ToString() : def;
         }
-        Port = int.Parse(Setting("Port", "1433"));
+        Port = int.Parse(Setting("Port", Port.ToString()));
         Login = Setting("Login", Login);
         Password = Setting("Password", Password);
         Postgres = Setting("Postgres", Postgres);
@@ -141,7 +141,7 @@ CREATE OR REPLACE FUNCTION tds_setup_1() RETURNS void LANGUAGE sql AS '';
         int i = 2;
         while (i < s.Count && (s[i].Is("dbo") || s[i].Text.Equals("dbo", StringComparison.OrdinalIgnoreCase) || s[i].Is("."))) i++;
         if (i >= s.Count || !s[i].IsName) return;
-        string rel = s[i].Kind == K.Ident ? "\"" + TSql.Fold(s[i].Text) + "\"" : s[i].Text;
+        string rel = s[i].Kind == TokKind.Ident ? "\"" + TSql.Fold(s[i].Text) + "\"" : s[i].Text;
         var known = new HashSet<string>();
         using (var cmd = new NpgsqlCommand(@"SELECT attname::text FROM pg_attribute WHERE attrelid = to_regclass($1) AND attnum > 0 AND NOT attisdropped
             UNION SELECT relname::text FROM pg_class WHERE oid = to_regclass($1)", c))

@@ -231,12 +231,12 @@ sealed class Session
             w.Done(0xFE, Error, 0, 0);
             return;
         }
-        var prms = new Dictionary<string, (object, NpgsqlDbType?)>(StringComparer.OrdinalIgnoreCase);
+        var prms = new Dictionary<string, (object value, NpgsqlDbType? type)>(StringComparer.OrdinalIgnoreCase);
         foreach (var a in args.Skip(2)) prms[a.name] = (a.value, a.type);
         Batch(args[0].value as string ?? "", prms, w);
     }
 
-    void Batch(string sql, Dictionary<string, (object, NpgsqlDbType?)> prms, Tds w)
+    void Batch(string sql, Dictionary<string, (object value, NpgsqlDbType? type)> prms, Tds w)
     {
         bool rpc = prms != null;
         try
@@ -292,7 +292,7 @@ sealed class Session
         };
     }
 
-    void Exec(List<Tok> s, Dictionary<string, (object, NpgsqlDbType?)> prms, Tds w, bool rpc)
+    void Exec(List<Tok> s, Dictionary<string, (object value, NpgsqlDbType? type)> prms, Tds w, bool rpc)
     {
         if (s.Count == 0) return;
         byte done = rpc ? (byte)0xFF : (byte)0xFD;
@@ -305,7 +305,7 @@ sealed class Session
             if (branch != null) Exec(branch, prms, w, rpc);
             return;
         }
-        if (s[0].Is("SET") && s.Count >= 3 && s[1].Kind == K.Word && (s[^1].Is("ON") || s[^1].Is("OFF")))
+        if (s[0].Is("SET") && s.Count >= 3 && s[1].Kind == TokKind.Word && (s[^1].Is("ON") || s[^1].Is("OFF")))
         {
             w.Done(done, More, 0, 0);
             return;
@@ -349,14 +349,14 @@ sealed class Session
             Pg.Remember(pg, pgDatabase, s);
     }
 
-    static Func<string, bool> IsNull(Dictionary<string, (object, NpgsqlDbType?)> prms) => n => prms != null && prms.TryGetValue(n, out var v) && v.Item1 == null;
+    static Func<string, bool> IsNull(Dictionary<string, (object value, NpgsqlDbType? type)> prms) => n => prms != null && prms.TryGetValue(n, out var v) && v.value == null;
 
-    void Backup(List<Tok> s, Dictionary<string, (object, NpgsqlDbType?)> prms)
+    void Backup(List<Tok> s, Dictionary<string, (object value, NpgsqlDbType? type)> prms)
     {
         int disk = s.FindIndex(k => k.Is("DISK"));
         if (disk < 0 || disk + 2 >= s.Count) throw new SqlError(102, "Incorrect syntax near 'BACKUP'.");
         var p = s[disk + 2];
-        string file = p.Kind == K.Param ? prms != null && prms.TryGetValue(p.Text, out var v) ? v.Item1 as string : null : p.Text;
+        string file = p.Kind == TokKind.Param ? prms != null && prms.TryGetValue(p.Text, out var v) ? v.value as string : null : p.Text;
         if (file == null) throw new SqlError(137, "Must declare the scalar variable \"" + p.Text + "\".");
         // a bare file name goes to the instance's default backup folder, as on SQL Server
         file = Path.Combine(Program.BackupFolder, file);
@@ -375,18 +375,18 @@ sealed class Session
     {
         public List<(string name, string type, Type clr)> Columns;
         public List<object[]> Rows = new();
-        public List<(W kind, int p, int q)> Kinds;
+        public List<(WireKind kind, int p, int q)> Kinds;
         public int Affected;
     }
 
-    Result Run(PgStatement st, Dictionary<string, (object, NpgsqlDbType?)> prms)
+    Result Run(PgStatement st, Dictionary<string, (object value, NpgsqlDbType? type)> prms)
     {
         using var cmd = new NpgsqlCommand(st.Sql, pg, tx);
         foreach (var name in st.Params)
         {
             if (prms == null || !prms.TryGetValue(name, out var v)) throw new SqlError(137, "Must declare the scalar variable \"" + name + "\".");
-            var p = new NpgsqlParameter { Value = v.Item1 ?? DBNull.Value };
-            if (v.Item1 != null && v.Item2 != null) p.NpgsqlDbType = v.Item2.Value;
+            var p = new NpgsqlParameter { Value = v.value ?? DBNull.Value };
+            if (v.value != null && v.type != null) p.NpgsqlDbType = v.type.Value;
             cmd.Parameters.Add(p);
         }
         var res = new Result();
@@ -415,31 +415,31 @@ sealed class Session
     }
 
     // Column kinds on the wire
-    enum W { Int1, Int2, Int4, Int8, Bit, Float, Real, Dec, DateTime, Date, NVarChar, NVarCharMax, Guid, Binary }
+    enum WireKind { Int1, Int2, Int4, Int8, Bit, Float, Real, Dec, DateTime, Date, NVarChar, NVarCharMax, Guid, Binary }
 
     void WriteColumns(Tds w, Result r, List<Tok> s)
     {
         var names = Pg.Names(pg, pgDatabase);
         w.B(0x81);
         w.U16((ushort)r.Columns.Count);
-        r.Kinds = new List<(W, int, int)>();
+        r.Kinds = new List<(WireKind, int, int)>();
         for (int c = 0; c < r.Columns.Count; c++)
         {
             var (name, type, clr) = r.Columns[c];
             var vals = r.Rows.Select(x => x[c]).Where(x => x is not DBNull).ToList();
-            (W kind, int p, int q) k = clr switch
+            (WireKind kind, int p, int q) k = clr switch
             {
-                _ when clr == typeof(int) => (W.Int4, 0, 0),
-                _ when clr == typeof(long) || clr == typeof(uint) => (W.Int8, 0, 0),
-                _ when clr == typeof(short) => vals.All(v => (short)v is >= 0 and <= 255) ? (W.Int1, 0, 0) : (W.Int2, 0, 0),
-                _ when clr == typeof(bool) => (W.Bit, 0, 0),
-                _ when clr == typeof(double) => (W.Float, 0, 0),
-                _ when clr == typeof(float) => (W.Real, 0, 0),
+                _ when clr == typeof(int) => (WireKind.Int4, 0, 0),
+                _ when clr == typeof(long) || clr == typeof(uint) => (WireKind.Int8, 0, 0),
+                _ when clr == typeof(short) => vals.All(v => (short)v is >= 0 and <= 255) ? (WireKind.Int1, 0, 0) : (WireKind.Int2, 0, 0),
+                _ when clr == typeof(bool) => (WireKind.Bit, 0, 0),
+                _ when clr == typeof(double) => (WireKind.Float, 0, 0),
+                _ when clr == typeof(float) => (WireKind.Real, 0, 0),
                 _ when clr == typeof(decimal) => Dec(type, vals),
-                _ when clr == typeof(DateTime) => type == "date" ? (W.Date, 0, 0) : (W.DateTime, 0, 0),
-                _ when clr == typeof(DateOnly) => (W.Date, 0, 0),
-                _ when clr == typeof(Guid) => (W.Guid, 0, 0),
-                _ when clr == typeof(byte[]) => (W.Binary, 0, 0),
+                _ when clr == typeof(DateTime) => type == "date" ? (WireKind.Date, 0, 0) : (WireKind.DateTime, 0, 0),
+                _ when clr == typeof(DateOnly) => (WireKind.Date, 0, 0),
+                _ when clr == typeof(Guid) => (WireKind.Guid, 0, 0),
+                _ when clr == typeof(byte[]) => (WireKind.Binary, 0, 0),
                 _ => Str(type)
             };
             r.Kinds.Add(k);
@@ -447,37 +447,37 @@ sealed class Session
             w.U16(0x0009);   // nullable, updateability unknown
             switch (k.kind)
             {
-                case W.Int1: w.B(0x26); w.B(1); break;
-                case W.Int2: w.B(0x26); w.B(2); break;
-                case W.Int4: w.B(0x26); w.B(4); break;
-                case W.Int8: w.B(0x26); w.B(8); break;
-                case W.Bit: w.B(0x68); w.B(1); break;
-                case W.Float: w.B(0x6D); w.B(8); break;
-                case W.Real: w.B(0x6D); w.B(4); break;
-                case W.Dec: w.B(0x6A); w.B((byte)(DecLen(k.p) + 1)); w.B((byte)k.p); w.B((byte)k.q); break;
-                case W.DateTime: w.B(0x6F); w.B(8); break;
-                case W.Date: w.B(0x28); break;
-                case W.NVarChar: w.B(0xE7); w.U16((ushort)(k.p * 2)); w.Bytes(Collation); break;
-                case W.NVarCharMax: w.B(0xE7); w.U16(0xFFFF); w.Bytes(Collation); break;
-                case W.Guid: w.B(0x24); w.B(16); break;
-                case W.Binary: w.B(0xA5); w.U16(0xFFFF); break;
+                case WireKind.Int1: w.B(0x26); w.B(1); break;
+                case WireKind.Int2: w.B(0x26); w.B(2); break;
+                case WireKind.Int4: w.B(0x26); w.B(4); break;
+                case WireKind.Int8: w.B(0x26); w.B(8); break;
+                case WireKind.Bit: w.B(0x68); w.B(1); break;
+                case WireKind.Float: w.B(0x6D); w.B(8); break;
+                case WireKind.Real: w.B(0x6D); w.B(4); break;
+                case WireKind.Dec: w.B(0x6A); w.B((byte)(DecLen(k.p) + 1)); w.B((byte)k.p); w.B((byte)k.q); break;
+                case WireKind.DateTime: w.B(0x6F); w.B(8); break;
+                case WireKind.Date: w.B(0x28); break;
+                case WireKind.NVarChar: w.B(0xE7); w.U16((ushort)(k.p * 2)); w.Bytes(Collation); break;
+                case WireKind.NVarCharMax: w.B(0xE7); w.U16(0xFFFF); w.Bytes(Collation); break;
+                case WireKind.Guid: w.B(0x24); w.B(16); break;
+                case WireKind.Binary: w.B(0xA5); w.U16(0xFFFF); break;
             }
             w.BStr(Spelling(name, s, names));
         }
     }
 
-    static (W, int, int) Str(string type)
+    static (WireKind, int, int) Str(string type)
     {
         var m = System.Text.RegularExpressions.Regex.Match(type, @"^character(?: varying)?\((\d+)\)$");
-        return m.Success && int.Parse(m.Groups[1].Value) <= 4000 ? (W.NVarChar, int.Parse(m.Groups[1].Value), 0) : (W.NVarCharMax, 0, 0);
+        return m.Success && int.Parse(m.Groups[1].Value) <= 4000 ? (WireKind.NVarChar, int.Parse(m.Groups[1].Value), 0) : (WireKind.NVarCharMax, 0, 0);
     }
 
-    static (W, int, int) Dec(string type, List<object> vals)
+    static (WireKind, int, int) Dec(string type, List<object> vals)
     {
         var m = System.Text.RegularExpressions.Regex.Match(type, @"^numeric\((\d+),(\d+)\)$");
-        if (m.Success) return (W.Dec, int.Parse(m.Groups[1].Value), int.Parse(m.Groups[2].Value));
+        if (m.Success) return (WireKind.Dec, int.Parse(m.Groups[1].Value), int.Parse(m.Groups[2].Value));
         int scale = vals.Count == 0 ? 0 : vals.Max(v => (decimal.GetBits((decimal)v)[3] >> 16) & 0xFF);
-        return (W.Dec, 38, Math.Min(scale, 28));
+        return (WireKind.Dec, 38, Math.Min(scale, 28));
     }
 
     static int DecLen(int p) => p <= 9 ? 4 : p <= 19 ? 8 : p <= 28 ? 12 : 16;
@@ -488,7 +488,7 @@ sealed class Session
         for (int i = 0; i < s.Count; i++)
         {
             var k = s[i];
-            if (!k.IsName || (k.Kind == K.Word && ((i + 1 < s.Count && s[i + 1].Is("(")) || k.Is("CASE") || k.Is("END")))) continue;
+            if (!k.IsName || (k.Kind == TokKind.Word && ((i + 1 < s.Count && s[i + 1].Is("(")) || k.Is("CASE") || k.Is("END")))) continue;
             if (TSql.Fold(k.Text) == pgName) return k.Text;
         }
         return names.TryGetValue(pgName, out var n) ? n : "";
@@ -503,22 +503,22 @@ sealed class Session
             var v = row[c];
             if (v is DBNull)
             {
-                if (kind == W.NVarChar) w.U16(0xFFFF);
-                else if (kind is W.NVarCharMax or W.Binary) w.I64(-1);
+                if (kind == WireKind.NVarChar) w.U16(0xFFFF);
+                else if (kind is WireKind.NVarCharMax or WireKind.Binary) w.I64(-1);
                 else w.B(0);
                 continue;
             }
             switch (kind)
             {
-                case W.Int1: w.B(1); w.B((byte)(short)v); break;
-                case W.Int2: w.B(2); w.U16((ushort)(short)v); break;
-                case W.Int4: w.B(4); w.I32((int)v); break;
-                case W.Int8: w.B(8); w.I64(Convert.ToInt64(v)); break;
-                case W.Bit: w.B(1); w.B((byte)((bool)v ? 1 : 0)); break;
-                case W.Float: w.B(8); w.Bytes(BitConverter.GetBytes((double)v)); break;
-                case W.Real: w.B(4); w.Bytes(BitConverter.GetBytes((float)v)); break;
-                case W.Dec: w.Decimal((decimal)v, DecLen(p), q); break;
-                case W.DateTime:
+                case WireKind.Int1: w.B(1); w.B((byte)(short)v); break;
+                case WireKind.Int2: w.B(2); w.U16((ushort)(short)v); break;
+                case WireKind.Int4: w.B(4); w.I32((int)v); break;
+                case WireKind.Int8: w.B(8); w.I64(Convert.ToInt64(v)); break;
+                case WireKind.Bit: w.B(1); w.B((byte)((bool)v ? 1 : 0)); break;
+                case WireKind.Float: w.B(8); w.Bytes(BitConverter.GetBytes((double)v)); break;
+                case WireKind.Real: w.B(4); w.Bytes(BitConverter.GetBytes((float)v)); break;
+                case WireKind.Dec: w.Decimal((decimal)v, DecLen(p), q); break;
+                case WireKind.DateTime:
                 {
                     var dt = (DateTime)v;
                     int days = (dt.Date - new DateTime(1900, 1, 1)).Days;
@@ -527,15 +527,15 @@ sealed class Session
                     w.B(8); w.I32(days); w.I32((int)ticks);
                     break;
                 }
-                case W.Date:
+                case WireKind.Date:
                 {
                     int days = v is DateOnly o ? o.DayNumber : (((DateTime)v).Date - DateTime.MinValue).Days;
                     w.B(3); w.B((byte)days); w.B((byte)(days >> 8)); w.B((byte)(days >> 16));
                     break;
                 }
-                case W.Guid: w.B(16); w.Bytes(((Guid)v).ToByteArray()); break;
-                case W.Binary: w.Plp((byte[])v); break;
-                case W.NVarChar:
+                case WireKind.Guid: w.B(16); w.Bytes(((Guid)v).ToByteArray()); break;
+                case WireKind.Binary: w.Plp((byte[])v); break;
+                case WireKind.NVarChar:
                 {
                     var b = Encoding.Unicode.GetBytes(Text(v));
                     w.U16((ushort)b.Length); w.Bytes(b);
@@ -640,7 +640,7 @@ sealed class Reader
         return v;
     }
 
-    public (object, NpgsqlDbType?) Value()
+    public (object value, NpgsqlDbType? type) Value()
     {
         byte type = B();
         switch (type)
@@ -711,7 +711,7 @@ sealed class Reader
         }
     }
 
-    static (object, NpgsqlDbType?) Fixed(byte type, byte[] b)
+    static (object value, NpgsqlDbType? type) Fixed(byte type, byte[] b)
     {
         switch (type)
         {

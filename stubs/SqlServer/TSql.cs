@@ -3,15 +3,15 @@ using System.Text;
 
 namespace SqlServerStandIn;
 
-enum K { Word, Ident, Str, Num, Param, Var, Op }
+enum TokKind { Word, Ident, Str, Num, Param, Var, Op }
 
 sealed class Tok
 {
-    public readonly K Kind;
+    public readonly TokKind Kind;
     public readonly string Text;
-    public Tok(K kind, string text) { Kind = kind; Text = text; }
-    public bool Is(string s) => Kind == K.Op ? Text == s : Kind == K.Word && string.Equals(Text, s, StringComparison.OrdinalIgnoreCase);
-    public bool IsName => Kind == K.Word || Kind == K.Ident;
+    public Tok(TokKind kind, string text) { Kind = kind; Text = text; }
+    public bool Is(string s) => Kind == TokKind.Op ? Text == s : Kind == TokKind.Word && string.Equals(Text, s, StringComparison.OrdinalIgnoreCase);
+    public bool IsName => Kind == TokKind.Word || Kind == TokKind.Ident;
     public override string ToString() => Text;
 }
 
@@ -63,19 +63,19 @@ static class TSql
             if (c == '\'' || ((c == 'N' || c == 'n') && i + 1 < n && s[i + 1] == '\''))
             {
                 if (c != '\'') i++;
-                list.Add(new Tok(K.Str, Quoted(s, ref i, '\'')));
+                list.Add(new Tok(TokKind.Str, Quoted(s, ref i, '\'')));
                 continue;
             }
             if (c == '[' || c == '"')
             {
-                list.Add(new Tok(K.Ident, Quoted(s, ref i, c == '[' ? ']' : '"')));
+                list.Add(new Tok(TokKind.Ident, Quoted(s, ref i, c == '[' ? ']' : '"')));
                 continue;
             }
             if (char.IsDigit(c) || (c == '.' && i + 1 < n && char.IsDigit(s[i + 1])))
             {
                 int st = i;
                 while (i < n && (char.IsLetterOrDigit(s[i]) || s[i] == '.')) i++;
-                list.Add(new Tok(K.Num, s.Substring(st, i - st)));
+                list.Add(new Tok(TokKind.Num, s.Substring(st, i - st)));
                 continue;
             }
             if (c == '@' || char.IsLetter(c) || c == '_' || c == '#')
@@ -84,17 +84,17 @@ static class TSql
                 bool isVar = c == '@' && i < n && s[i] == '@';
                 if (isVar) i++;
                 while (i < n && (char.IsLetterOrDigit(s[i]) || s[i] == '_' || s[i] == '#' || s[i] == '$' || s[i] == '@')) i++;
-                list.Add(new Tok(c != '@' ? K.Word : isVar ? K.Var : K.Param, s.Substring(st, i - st)));
+                list.Add(new Tok(c != '@' ? TokKind.Word : isVar ? TokKind.Var : TokKind.Param, s.Substring(st, i - st)));
                 continue;
             }
             string two = i + 1 < n ? s.Substring(i, 2) : "";
             if (two is "<>" or "!=" or "<=" or ">=" or "!<" or "!>" or "::" or "||")
             {
-                list.Add(new Tok(K.Op, two));
+                list.Add(new Tok(TokKind.Op, two));
                 i += 2;
                 continue;
             }
-            list.Add(new Tok(K.Op, c.ToString()));
+            list.Add(new Tok(TokKind.Op, c.ToString()));
             i++;
         }
         return list;
@@ -158,7 +158,7 @@ static class TSql
         {
             if (t[i].Is("(") || t[i].Is("CASE")) d++;
             else if (t[i].Is(")") || t[i].Is("END")) d--;
-            else if (d == 0 && t[i].Kind == K.Word && w.Any(x => t[i].Is(x))) return i;
+            else if (d == 0 && t[i].Kind == TokKind.Word && w.Any(x => t[i].Is(x))) return i;
         }
         return -1;
     }
@@ -171,7 +171,7 @@ static class TSql
         {
             if (s[i].Is("(")) d++;
             else if (s[i].Is(")")) d--;
-            else if (d == 0 && s[i].Kind == K.Word && StatementStart.Contains(s[i].Text)) b = i;
+            else if (d == 0 && s[i].Kind == TokKind.Word && StatementStart.Contains(s[i].Text)) b = i;
         }
         if (b < 0) throw new SqlError(102, "Incorrect syntax near 'IF'.");
         cond = s.GetRange(1, b - 1);
@@ -249,18 +249,18 @@ static class TSql
         }
         if (rest.Count > 0)
         {
-            res.Add(new Tok(K.Word, "FROM"));
+            res.Add(new Tok(TokKind.Word, "FROM"));
             res.AddRange(rest);
         }
         if (extra != null)
         {
-            res.Add(new Tok(K.Word, "WHERE"));
-            res.Add(new Tok(K.Op, "("));
+            res.Add(new Tok(TokKind.Word, "WHERE"));
+            res.Add(new Tok(TokKind.Op, "("));
             res.AddRange(extra);
-            res.Add(new Tok(K.Op, ")"));
+            res.Add(new Tok(TokKind.Op, ")"));
             if (where >= 0)
             {
-                res.Add(new Tok(K.Word, "AND"));
+                res.Add(new Tok(TokKind.Word, "AND"));
                 res.AddRange(s.Skip(where + 1));
             }
         }
@@ -277,7 +277,7 @@ static class TSql
         if (e < 0) e = s.Count;
         var cols = s.GetRange(o + 1, e - o - 1).Where((k, i) => !(k.Is("INSERTED") || k.Is("DELETED"))).ToList();
         var res = s.Take(o).Concat(s.Skip(e)).ToList();
-        res.Add(new Tok(K.Word, "RETURNING"));
+        res.Add(new Tok(TokKind.Word, "RETURNING"));
         for (int i = 0; i < cols.Count; i++)
             if (!(cols[i].Is(".") && (i == 0 || cols[i - 1].Is(",")))) res.Add(cols[i]);
         return res;
@@ -333,9 +333,9 @@ static class TSql
             return res;
         }
 
-        string Name(Tok k) => k.Kind == K.Ident ? "\"" + Fold(k.Text).Replace("\"", "\"\"") + "\"" : k.Text;
+        string Name(Tok k) => k.Kind == TokKind.Ident ? "\"" + Fold(k.Text).Replace("\"", "\"\"") + "\"" : k.Text;
 
-        bool HasAlias(int j, int b) => j < b && (t[j].Kind == K.Ident || (t[j].Kind == K.Word && !NotAlias.Contains(t[j].Text)) || t[j].Is("AS"));
+        bool HasAlias(int j, int b) => j < b && (t[j].Kind == TokKind.Ident || (t[j].Kind == TokKind.Word && !NotAlias.Contains(t[j].Text)) || t[j].Is("AS"));
 
         string Param(string name)
         {
@@ -372,15 +372,15 @@ static class TSql
                 bool call = i + 1 < b && t[i + 1].Is("(");
                 switch (k.Kind)
                 {
-                    case K.Str: Add(Lit(k.Text)); continue;
-                    case K.Num: Add(k.Text); continue;
-                    case K.Param: Add(Param(k.Text)); continue;
-                    case K.Var: Add(Var(k.Text)); continue;
-                    case K.Ident:
+                    case TokKind.Str: Add(Lit(k.Text)); continue;
+                    case TokKind.Num: Add(k.Text); continue;
+                    case TokKind.Param: Add(Param(k.Text)); continue;
+                    case TokKind.Var: Add(Var(k.Text)); continue;
+                    case TokKind.Ident:
                         if (k.Text.Equals("dbo", StringComparison.OrdinalIgnoreCase) && i + 1 < b && t[i + 1].Is(".")) { i++; continue; }
                         Add(Name(k));
                         continue;
-                    case K.Op:
+                    case TokKind.Op:
                         if (k.Text == "(")
                         {
                             int c = Close(t, i);
@@ -451,7 +451,7 @@ static class TSql
                     {
                         g = Args(i + 1);
                         var n = t[g[0].a];
-                        string name = n.Kind == K.Str ? Lit(n.Text.Replace("[", "").Replace("]", "").Replace("dbo.", "")) : Range(g[0].a, g[0].b);
+                        string name = n.Kind == TokKind.Str ? Lit(n.Text.Replace("[", "").Replace("]", "").Replace("dbo.", "")) : Range(g[0].a, g[0].b);
                         Add("(CASE WHEN to_regclass(" + name + ") IS NULL THEN NULL ELSE 1 END)");
                         i = Close(t, i + 1);
                         continue;
