@@ -52,7 +52,7 @@ namespace TorraLia.UI.Controls
             Controls.Add(head);
         }
 
-        public SettingsSection Section(string title, string desc = null, char icon = (char)0, Color? accent = null)
+        public SettingsSection Section(string title, string desc = null, char icon = '\0', Color? accent = null)
         {
             var s = new SettingsSection { Title = title, Desc = desc, Icon = icon, Accent = accent ?? Theme.Primary, Sheet = this };
             _items.Add(s); _scroll.Controls.Add(s); Drag(s); DoLayout();
